@@ -1,3 +1,4 @@
+using WelbeLio;
 internal static class CatalogImportTests {
     private static void Check(bool ok, string text) {
         if (!ok) throw new System.Exception(text);

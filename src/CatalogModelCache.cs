@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using WelbeLio;
 
 internal sealed class CatalogDocument{public int schema=1;public WardrobeItem[] items;public Dictionary<string,string> plugins=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);}
 internal sealed class CatalogBuild{public CatalogDocument document=new CatalogDocument();public Dictionary<string,PreviewPart[]> parts=new Dictionary<string,PreviewPart[]>(StringComparer.OrdinalIgnoreCase);public Dictionary<string,string> races=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);public Dictionary<string,string> issues=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);}

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using WelbeLio;
 
 internal static class CatalogReader {
     static readonly HashSet<string> Types=new HashSet<string>{"TES4","ARMO","ARMA","HDPT","FLST","RACE"};

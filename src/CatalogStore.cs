@@ -196,7 +196,7 @@ internal static class CatalogStore {
 		};
 	}
 
-	public static void Publish(string root, string profile, string generation, CatalogManifest manifest, Action guard) {
+	public static void Publish(string root, string profile, string generation, CatalogManifest manifest, Action guard = null) {
 		string folder = Folder(root, profile), dir = Generation(folder, generation), pointer = Path.Combine(folder, "current.json");
 		// Every catalog file must already be in the generation and match the manifest before the
 		// pointer can move to it.

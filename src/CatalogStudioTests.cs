@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using WelbeLio;
 
 /// <summary>
 /// Self-test that drives the launcher window through private members by reflection and writes a

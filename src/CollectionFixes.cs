@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using IxleZo.Updater;
 
 internal static class CollectionFixes {
     internal const string Mod = "Velrelix - Ivarstead Terrace Material Fix";

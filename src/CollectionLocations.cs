@@ -152,7 +152,7 @@ internal static class CollectionLocations
         // yet stored in the list.
         string legacyRoot = Legacy(legacy); if (id == "rfad" && legacyRoot != null && Overlap(root, legacyRoot)) throw new IOException("Эта папка относится к VELRELIX. Для RFAD выбери другую папку.");
     }
-    internal static string ReadAt(string file, string id, string legacyRoot)
+    internal static string ReadAt(string file, string id, string legacyRoot = null)
     {
         id = Id(id);
         try
@@ -170,12 +170,12 @@ internal static class CollectionLocations
         catch (NotSupportedException) { return null; }
         catch (System.Security.SecurityException) { return null; }
     }
-    internal static void EnsureSeparateAt(string file, string id, string root, string legacyRoot)
+    internal static void EnsureSeparateAt(string file, string id, string root, string legacyRoot = null)
     {
         id = Id(id); root = ValidateRoot(root);
         Separate(Load(file), id, root, legacyRoot);
     }
-    internal static void RememberAt(string file, string id, string root, string legacyRoot)
+    internal static void RememberAt(string file, string id, string root, string legacyRoot = null)
     {
         id = Id(id); root = ValidateRoot(root);
         // Only existing folders are remembered; Read treats a missing folder as unset anyway.
@@ -193,7 +193,7 @@ internal static class CollectionLocations
             Dictionary<string, string> loaded = Load(target); Separate(loaded, id, root, legacyRoot);
             byte[] before = File.Exists(target) ? File.ReadAllBytes(target) : null;
             loaded[id] = root;
-            string jsonText = Json().Serialize(new jz<int, Dictionary<string, string>>(1, loaded));
+            string jsonText = Json().Serialize(new { Format = 1, Roots = loaded });
             byte[] json = new UTF8Encoding(false).GetBytes(jsonText);
             if (json.Length > Limit) throw new IOException("Список папок сборок слишком большой.");
             string temporary = target + ".new-" + Guid.NewGuid().ToString("N");

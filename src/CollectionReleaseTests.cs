@@ -5,7 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
-using Json = DistributionProtocol.Json;
+using static DistributionProtocol;
 static class CollectionReleaseTests
 {
  const string Fingerprint="46f4ef687a737eedd54e939d10bfcee9d63ba7c3c0632aa2b446c02b2f79c837";

@@ -19,6 +19,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
+using WelbeLio;
 internal static class VideoBackgroundTests {
  static int checks;static void Check(bool ok,string why){checks++;if(!ok)throw new Exception(why);}
  static readonly BindingFlags Flags=BindingFlags.Instance|BindingFlags.NonPublic;

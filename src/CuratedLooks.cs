@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using WelbeLio;
 
 // Four ready-made full outfits for each hero sex.
 // Defaults are rebuilt on every call, so edits to a returned recipe never reach this table.

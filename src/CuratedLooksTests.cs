@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using WelbeLio;
 
 // Offscreen checks: every default must be present and compatible for each base race and sex,
 // appear on the correct mannequin, and be rendered to PNG reports.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using IxleZo.Updater;
 
 static class DistributionMigration {
   const string SacrosanctPlugin = "Sacrosanct - Vampires of Skyrim.esp";
@@ -346,8 +347,8 @@ static class DistributionMigration {
     if(File.Exists(ledger)) foreach(var setting in DistributionProtocol.Json.Deserialize<DistributionSettingDefault[]>(File.ReadAllText(ledger))) {
       if(!DistributionProtocol.Mutable(setting.Path)||DistributionProtocol.Private(setting.Path)) throw new IOException("Недопустимый путь настройки.");
       string file=DistributionProtocol.SafePath(root,setting.Path,true), ext=Path.GetExtension(file).ToLowerInvariant();
-      var before=FileTransaction.Read(file); if(before==null)continue;
-      var oldDefault=Convert.FromBase64String(setting.Before),upgrade=Convert.FromBase64String(setting.After),after=upgrade;
+      byte[] before=FileTransaction.Read(file); if(before==null)continue;
+      byte[] oldDefault=Convert.FromBase64String(setting.Before),upgrade=Convert.FromBase64String(setting.After),after=upgrade;
       // A file still equal to the old default is replaced with the upgrade. Edited ini or toml
       // files get a merge, and other edited files are left as they are.
       if(!FileTransaction.Equal(before,oldDefault)) {

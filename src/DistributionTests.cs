@@ -548,7 +548,7 @@ internal static class DistributionTests
                 Check(four.WaitOne(5000),"prefetch failed");Check(!fifth.WaitOne(200),"queue exceeded four transfers ahead");
                 downloads.Fetch(transfers[0].Chunk,transfers[0].Cache,"A");
                 Check(fifth.WaitOne(5000),"consuming did not release queue capacity");
-                foreach(DistributionTransfer transfer in transfers)downloads.Fetch(transfer.Chunk,transfer.Cache,transfer.Label);
+                foreach(DistributionTransfer queued in transfers)downloads.Fetch(queued.Chunk,queued.Cache,queued.Label);
             }
             // Fetching every transfer again after the prefetch must reuse the caches, so each pack
             // is requested exactly once overall.

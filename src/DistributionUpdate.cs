@@ -19,7 +19,7 @@ internal static class DistributionUpdate {
     return read;
   }
 
-  public static DistributionPlan Scan(string root, DistributionRelease release, CancellationToken stop, Action<DistributionProgress> report, bool fullVerification = false) {
+  public static DistributionPlan Scan(string root, DistributionRelease release, CancellationToken stop = default(CancellationToken), Action<DistributionProgress> report = null, bool fullVerification = false) {
     CollectionLocations.EnsureSeparate("velrelix", root);
     DistributionProtocol.Validate(release, root);
     root = Path.GetFullPath(root);
@@ -423,7 +423,7 @@ internal static class DistributionUpdate {
     return raw;
   }
 
-  public static void Stage(DistributionPlan p, Uri baseUri, CancellationToken stop, Action<DistributionProgress> report, bool allowLoopback = false, PeerSession peerSource = null, bool prepareTree = false, Func<PeerSession> peerProvider = null) {
+  public static void Stage(DistributionPlan p, Uri baseUri, CancellationToken stop, Action<DistributionProgress> report = null, bool allowLoopback = false, PeerSession peerSource = null, bool prepareTree = false, Func<PeerSession> peerProvider = null) {
     CollectionLocations.EnsureSeparate("velrelix", p.Root);
     Dictionary<string, DistributionChunk> chunks = p.Release.Chunks.ToDictionary(c => c.Hash);
     p.PreparedTree = prepareTree ? DistributionPreparedTree.Create(p) : null;
@@ -640,7 +640,7 @@ internal static class DistributionUpdate {
     Match(At(plan.Root, ".velrelix-update/staged/" + file.Hash), file.Hash);
   }
 
-  public static string Apply(DistributionPlan p, Action guard, Action<int> afterWrite = null, Action<DistributionProgress> report = null, Action<DistributionFile> repairStaged = null, Action payloadStarting = null, string installationAttempt = null) {
+  public static string Apply(DistributionPlan p, Action guard = null, Action<int> afterWrite = null, Action<DistributionProgress> report = null, Action<DistributionFile> repairStaged = null, Action payloadStarting = null, string installationAttempt = null) {
     CollectionLocations.EnsureSeparate("velrelix", p.Root);
     if (p.Changes.Count == 0 && !p.NewGame && p.StandardProfile == null && !p.ManagedProfileSetup) return "";
     if (guard != null) guard();
@@ -885,7 +885,7 @@ internal static class DistributionUpdate {
     return value;
   }
 
-  public static void Rollback(string root, Action guard) {
+  public static void Rollback(string root, Action guard = null) {
     CollectionLocations.EnsureSeparate("velrelix", root);
     if (guard != null) guard();
     string rollback = Latest(root);

@@ -73,7 +73,7 @@ static class FileTransaction{
   }catch{foreach(FileChange change in written.AsEnumerable().Reverse())Write(Within(root,change.Path),change.Before);throw;}
   return relative;
  }
- public static void Restore(string root,string kind,Action guard){
+ public static void Restore(string root,string kind,Action guard=null){
   string marker=Within(root,"_CodexNotes/"+kind+"-last-backup.txt");
   string relative=File.ReadAllText(NativePath(marker)).Trim();
   // The marker must name a backup of the same kind, so a "mods" restore cannot apply another

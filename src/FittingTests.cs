@@ -8,6 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
+using WelbeLio;
 static class FittingTests {
   static readonly BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
   static void Check(bool value, string message) { if (!value) throw new Exception(message); }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using IxleZo.Updater;
 
 /// <summary>
 /// Self-test run against a scratch folder under root; it writes PASS or FAIL to the marker file and

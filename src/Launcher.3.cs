@@ -44,6 +44,7 @@ using UserControl = System.Windows.Controls.UserControl;
 using BinaryReader = System.IO.BinaryReader;
 using BinaryWriter = System.IO.BinaryWriter;
 using IDictionary = System.Collections.IDictionary;
+using WelbeLio;
 
 internal sealed partial class Launcher
 {

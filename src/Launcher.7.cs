@@ -23,6 +23,7 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 using Microsoft.Win32;
+using WelbeLio;
 
 internal sealed partial class Launcher
 {

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media.Media3D;
+using WelbeLio;
 
 internal sealed partial class Launcher
 {

@@ -17,6 +17,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using WelbeLio;
 
 internal sealed partial class Launcher {
     const int ArmorPageSize = 60;

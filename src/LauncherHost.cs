@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 
-enum LauncherHostAction { Owner, Launch, Setup }
 /// <summary>
 /// Immutable description of what the host should do. Action chooses between the owner, launch and
 /// setup paths, and the fields carry their paths and hash.

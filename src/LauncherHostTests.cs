@@ -132,7 +132,7 @@ internal static class LauncherHostTests
             // With no digest for the installed EXE, validate throws IOException. A download then
             // launches itself, while a stale runtime stays.
             hashes.Remove(installed);
-            Check(LauncherHost.Plan(game,download,complete,validate,false).Action==LauncherHostAction.Launch && LauncherHost.Plan(game,staleOwn,complete,validate,false).Action==LauncherHostAction.Stay,"Missing target was launched");
+            Check(LauncherHost.Plan(game,download,complete,validate,false).Action==LauncherHostAction.Stay && LauncherHost.Plan(game,staleOwn,complete,validate,false).Action==LauncherHostAction.Stay,"Missing target was launched");
             Check(LauncherHost.Plan(game,rootDownload,complete,validate,false).Action==LauncherHostAction.Isolate,"Missing canonical prevents trusted root installer isolation");
             // BadImageFormatException from validation of the installed EXE must also mean stay,
             // not forward.

@@ -13,6 +13,7 @@ using System.Web.Script.Serialization;
 
 internal static class LauncherSelfUpdate {
     internal const string EndpointAddress = "https://updates.example/download/launcher-v2.json";
+    internal const string LauncherMetadataUrl = EndpointAddress, Product = "WELBELIO", Purpose = "launcher", Channel = "preview";
     internal const string BootstrapFlag = "--launcher-bootstrap";
     internal const string ParentFlag = "--launcher-parent";
     internal const int MaximumEnvelope = 16 * 1024;
@@ -201,7 +202,7 @@ internal static class LauncherSelfUpdate {
         return Prepare(Production(), root, stop, status);
     }
 
-    internal static LauncherUpdateResult Prepare(LauncherUpdateEnvironment env, string root, System.Threading.CancellationToken stop, Action<string> status) {
+    internal static LauncherUpdateResult Prepare(LauncherUpdateEnvironment env, string root, System.Threading.CancellationToken stop = default(System.Threading.CancellationToken), Action<string> status = null) {
         root = Path.GetFullPath(root);
         stop.ThrowIfCancellationRequested();
         if (env.Endpoint == null || env.Endpoint.AbsoluteUri != EndpointAddress) throw new IOException("Неверный адрес проверки лаунчера.");

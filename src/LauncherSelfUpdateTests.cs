@@ -66,7 +66,7 @@ internal static class LauncherSelfUpdateTests {
     static LauncherUpdateEnvironment EnvironmentFor(string fixture, string name, RSACryptoServiceProvider key, FakeTransport transport, bool pretendOld = true) {
         return new LauncherUpdateEnvironment {
             CurrentExecutable = Assembly.GetExecutingAssembly().Location, CacheRoot = Path.Combine(fixture, name), PublicKey = key.ToXmlString(false),
-            Endpoint = new Uri("https://launcher.example/download/launcher-v2.json"), Transport = transport,
+            Endpoint = new Uri(LauncherSelfUpdate.EndpointAddress), Transport = transport,
             StartProcess = p => { throw new Exception("Unexpected process launch"); },
             // Deliberately keep the actual running EXE file version exact. Package tests pretend
             // ordinary installations are old; real no-update tests clear this override.

@@ -965,7 +965,7 @@ internal static class LauncherShortcuts
         return CommonAt(entry, desktop, programs, markers, false, false);
     }
 
-    internal static string EnsureCommonAt(string entry, string desktop, string programs, string markers, bool repair)
+    internal static string EnsureCommonAt(string entry, string desktop, string programs, string markers, bool repair = false)
     {
         return CommonAt(entry, desktop, programs, markers, repair, true);
     }

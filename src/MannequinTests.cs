@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
+using WelbeLio;
 
 /// <summary>
 /// Opens the launcher window, previews a male and a female mannequin, checks the geometry files

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows;
+using WelbeLio;
 
 internal sealed class PlayerData {
 public const string Plugin="IxleZo - Launcher Bridge.esp";

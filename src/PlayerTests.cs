@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using WelbeLio;
 
 /// <summary>
 /// Self-test that checks the live install read-only and runs every write-path check against a
@@ -175,7 +176,7 @@ static class PlayerTests
    // Rebinding one action must change exactly one file.
    Check(plan.Count==1,"Keybinding touched extra files");
    string oldText=FileTransaction.Decode(plan[0].Before),newText=FileTransaction.Decode(plan[0].After);
-   var old=FileTransaction.Json.Deserialize<List<Dictionary<string,object>>>(oldText),edited=FileTransaction.Json.Deserialize<List<Dictionary<string,object>>>(newText);
+   List<Dictionary<string,object>> old=FileTransaction.Json.Deserialize<List<Dictionary<string,object>>>(oldText),edited=FileTransaction.Json.Deserialize<List<Dictionary<string,object>>>(newText);
    // The expected result is the old JSON with only Dodge's pcMainKey replaced by 60; any other
    // field change fails the comparison.
    System.Linq.Enumerable.Single(old,x=>Convert.ToString(x["name"])=="Dodge")["pcMainKey"]=60;

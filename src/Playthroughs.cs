@@ -68,7 +68,7 @@ internal static class Playthroughs {
     return first.Name;
   }
 
-  public static void Select(string root, string name, Action guard) {
+  public static void Select(string root, string name, Action guard = null) {
     if (!List(root).Any(p => p.Name == name)) throw new IOException("Персонаж недоступен в списке.");
     var oldPointer = FileTransaction.Read(FileTransaction.Within(root, Pointer));
     var graphics = GraphicsProfileSync.Plan(root, Current(root), name);
@@ -255,7 +255,7 @@ internal static class Playthroughs {
   // Builds the new profile in a staging folder, validates it,
   // then publishes the finished directory in one rename.
   public static string Create(string root, string sourceProfile, bool ordinator,
-                              bool experience, Action guard, bool adultContent = false,
+                              bool experience, Action guard = null, bool adultContent = false,
                               bool? cultCombat = null) {
     // The guard runs before any planning and again just before publishing, so a state change in
     // between aborts creation.

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
+using WelbeLio;
 
 /// <summary>
 /// Self-test for the fitting-room compatibility rules and off-screen helmet renders. The report

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
+using WelbeLio;
 
 /// <summary>
 /// Self-test for race-restricted helmets, multi-part hair, helmet-hides-hair behavior and the

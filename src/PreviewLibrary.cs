@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
+using WelbeLio;
 
 /// <summary>
 /// Resolves which preview model parts an item has for a race and sex, and which items, models or

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using WelbeLio;
 
 /// <summary>Automated check of the wardrobe UI: slot rules, adding and removing items, the background preview
 /// and an offscreen render of the launcher window.</summary>

@@ -676,7 +676,7 @@ static class RfadPelvarix {
     }
     public static RfadPelvarixReport Apply(string root) { CollectionLocations.EnsureSeparate("rfad", root); return ApplyAt(root, RfadLaunch.EnsureIdle, Embedded, null); }
     internal static RfadPelvarixReport ApplyDuringInstall(string root, Action idle, RfadRelease release = null) { return ApplyDuringInstallAt(root, idle, Embedded, null, release); }
-    internal static RfadPelvarixReport ApplyDuringInstallAt(string root, Action idle, Func<string, byte[]> assets, Action<int> afterWrite, RfadRelease release = null) {
+    internal static RfadPelvarixReport ApplyDuringInstallAt(string root, Action idle, Func<string, byte[]> assets, Action<int> afterWrite = null, RfadRelease release = null) {
         CollectionLocations.EnsureSeparate("rfad", root);
         Plan p = Inspect(root, assets, true, release);
         if (!p.Report.Ready) throw new IOException(string.Join(" ", p.Report.Problems));

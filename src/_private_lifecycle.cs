@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
+using WelbeLio;
 
 /// <summary>
 /// Builds a text fingerprint of tracked files, profile JSON, saves and journal JSON; comparing two
