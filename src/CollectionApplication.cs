@@ -44,7 +44,7 @@ internal sealed class CollectionApplication {
     private CollectionApplication(Application application, string explicitRoot, bool resumeBootstrap) {
         current = this;
         app = application;
-        vasyanRoot = explicitRoot ?? CollectionLocations.Read("vasyan");
+        vasyanRoot = explicitRoot ?? CollectionLocations.Read("velrelix");
         rfadRoot = CollectionLocations.Read("rfad");
         rfadNews = RfadUpdateNews.Load();
         hub = new CollectionHubWindow(VasyanState(), RfadState());
@@ -310,7 +310,7 @@ internal sealed class CollectionApplication {
             if (installed && vasyanIndex != null) status = assessment.Status;
             vasyanAvailable = assessment.AvailableVersion;
         }
-        return new CollectionCardState { Id = "vasyan", Title = "WELBELIO", Root = vasyanRoot,
+        return new CollectionCardState { Id = "velrelix", Title = "WELBELIO", Root = vasyanRoot,
             Installed = installed, InstalledVersion = installedVersion, AvailableVersion = vasyanAvailable, Status = status };
     }
     CollectionCardState RfadState() {
@@ -718,7 +718,7 @@ internal sealed class CollectionApplication {
     /// Returns the current root whenever the request is empty or invalid, or overlaps RFAD, or
     /// cannot be stored; the error is handed back in failure, so the caller decides how to show it.
     /// </summary>
-    internal static string AcceptVasyanRestart(string currentRoot, string requestedRoot,
+    internal static string AcceptVelrelixRestart(string currentRoot, string requestedRoot,
         string selectedRfad, Action<string> remember, out Exception failure) {
         failure = null;
         if (string.IsNullOrWhiteSpace(requestedRoot)) return currentRoot;
@@ -737,8 +737,8 @@ internal sealed class CollectionApplication {
     void ReturnFromVasyan(string acceptedRoot) {
         if (closing) return;
         Exception rememberError;
-        vasyanRoot = AcceptVasyanRestart(vasyanRoot, acceptedRoot, rfadRoot,
-            delegate(string root) { CollectionLocations.Remember("vasyan", root); }, out rememberError);
+        vasyanRoot = AcceptVelrelixRestart(vasyanRoot, acceptedRoot, rfadRoot,
+            delegate(string root) { CollectionLocations.Remember("velrelix", root); }, out rememberError);
         // If the hub cannot be shown again because the app is closing, nothing more is done.
         if (!windowLifetime.TryReturnToHub()) return;
         ConfigurePeers();
@@ -749,8 +749,8 @@ internal sealed class CollectionApplication {
     void OpenVasyan() {
         if (closing) return;
         if (child != null) { child.Activate(); return; }
-        if (string.IsNullOrWhiteSpace(vasyanRoot) && !SelectFolder("vasyan", hub)) return;
-        CollectionLocations.EnsureSeparate("vasyan", vasyanRoot);
+        if (string.IsNullOrWhiteSpace(vasyanRoot) && !SelectFolder("velrelix", hub)) return;
+        CollectionLocations.EnsureSeparate("velrelix", vasyanRoot);
         if (!LauncherHost.IsReady(vasyanRoot)) { OpenVasyanInstaller(); return; }
         bool owned;
         // This named mutex is held while the VASYAN window is open; it is released exactly once,
@@ -787,15 +787,15 @@ internal sealed class CollectionApplication {
             throw;
         }
     }
-    internal static DistributionWindow CreateVasyanInstaller(string root, Window owner,
+    internal static DistributionWindow CreateVelrelixInstaller(string root, Window owner,
         bool resumeBootstrap) {
-        CollectionLocations.EnsureSeparate("vasyan", root);
+        CollectionLocations.EnsureSeparate("velrelix", root);
         return new DistributionWindow(root, resumeBootstrap) { Owner = owner };
     }
 
     void OpenVasyanInstaller(bool resumeBootstrap = false) {
         if (closing) return;
-        var window = CreateVasyanInstaller(vasyanRoot, hub, resumeBootstrap);
+        var window = CreateVelrelixInstaller(vasyanRoot, hub, resumeBootstrap);
         child = window;
         window.Closed += delegate { child = null; ReturnFromVasyan(window.CompletedRoot); };
         hub.Hide();

@@ -143,23 +143,23 @@ internal static class DistributionDiagnostics
             {
                 Text(archive, "report.json", DistributionProtocol.Json.Serialize(new
                 {
-                    schema = 3,
+                    Format = 3,
                     createdUtc = DateTime.UtcNow.ToString("o"),
-                    client = DistributionDiagnostics.Identity.Value,
+                    Client = DistributionDiagnostics.Identity.Value,
                     failure,
                     selectedProfile = selected,
                     selectedProfileValid = DistributionSetup.UsableProfile(root, selected),
                     newGame = plan != null && plan.NewGame,
                     remoteVersion = plan == null ? null : plan.Release.Version,
-                    issue,
+                    Issue = issue,
                     runtimeFiles = runtime,
                     notInInstalledMaterial = plan == null ? new string[0] : plan.ArchivedUnknown.ToArray(),
                     alreadyCurrent = plan == null ? 0 : plan.Unchanged,
-                    plannedChanges = plan == null ? 0 : plan.Changes.Count,
+                    Changes = plan == null ? 0 : plan.Changes.Count,
                     downloadBytes = plan == null ? 0 : plan.DownloadBytes,
                     stageBytes = plan == null ? 0 : plan.StageBytes,
-                    preflightAlreadyCurrent = plan == null ? null : new { files = plan.PreflightAlreadyCurrentFiles, bytes = plan.PreflightAlreadyCurrentBytes },
-                    stagedRepair = plan == null ? null : new { attempts = plan.StagedRepairAttempts, repairedChunks = plan.StagedRepairCompleted, lastHash = plan.StagedRepairLastHash, state = plan.StagedRepairState }
+                    AlreadyCurrentAtCommit = plan == null ? null : new { Files = plan.PreflightAlreadyCurrentFiles, Bytes = plan.PreflightAlreadyCurrentBytes },
+                    StagedRecovery = plan == null ? null : new { Attempts = plan.StagedRepairAttempts, Completed = plan.StagedRepairCompleted, LastHash = plan.StagedRepairLastHash, State = plan.StagedRepairState }
                 }));
                 // Profile files are included only for a valid profile name, so the name cannot
                 // steer the path out of the profiles folder.

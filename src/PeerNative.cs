@@ -32,6 +32,13 @@ internal static class PeerNative
         public int MaxMessage;
     }
     /// <summary>
+    /// ICE transport policy for Config.Policy; 0 lets ICE use every kind of candidate.
+    /// </summary>
+    internal static class TransportPolicies
+    {
+        internal const int Default=0;
+    }
+    /// <summary>
     /// Delegates passed to the module must be kept referenced by the caller for as long as the
     /// callbacks can fire.
     /// </summary>

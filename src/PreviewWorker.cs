@@ -129,7 +129,7 @@ internal static class PreviewWorker {
                     index++;
                     // Status "invisible" means Export found every shape hidden or see-through and
                     // returned no file.
-                    results.WriteLine(FileTransaction.Json.Serialize(new { model = logical, status = error != null ? "error" : file.Length == 0 ? "invisible" : "ok", error = error, file = file, vertices = vertexCount, triangles = triangleCount, shapes = shapeCount, min = vertexCount > 0 ? min : null, max = vertexCount > 0 ? max : null, warnings = textureWarnings.Distinct().ToArray(), dependencies = vanillaAssets.Dependencies() }));
+                    results.WriteLine(FileTransaction.Json.Serialize(new { model = logical, status = error != null ? "error" : file.Length == 0 ? "invisible" : "ok", error = error, file = file, vertices = vertexCount, triangles = triangleCount, shapes = shapeCount, min = vertexCount > 0 ? min : null, max = vertexCount > 0 ? max : null, textures = textureWarnings.Distinct().ToArray(), dependencies = vanillaAssets.Dependencies() }));
                     // Every 20 models the progress count is replaced atomically and a collection
                     // is forced to free the meshes built for the audit.
                     if (index % 20 == 0) { CatalogStore.Atomic(job + ".progress", index.ToString()); GC.Collect(); }

@@ -124,7 +124,7 @@ internal static class RfadVisuals
         }
         if(installing)
         {
-            if(release.Product!="RFAD" || release.BuildId!="rfad-se-by-sample-builder-n-2" || release.Files==null) throw Invalid("не подтверждён каталог сборки.");
+            if(release.Product!="RFAD" || release.BuildId!="rfad-se-by-immersive-chicken-n-2" || release.Files==null) throw Invalid("не подтверждён каталог сборки.");
             // The count of 83 is the 82 manifest files plus the description file.
             RfadFile[] catalog=release.Files.Where(f=>f.Path.StartsWith(Prefix,StringComparison.OrdinalIgnoreCase)).ToArray(); if(catalog.Length!=83) throw Invalid("в каталоге отсутствует полный пакет графики.");
             foreach(RfadVisualAsset f in manifest.Files)
