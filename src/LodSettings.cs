@@ -50,7 +50,7 @@ internal static class LodSettings {
             string[] v = p.Custom[i];
             // Custom must be exactly three finite numbers in 0..10000000; it may be null only when
             // the choice is not -2.
-            if ((v == null && p.Choices[i] != -2) || (v != null && (v.Length != 3 || v.Any(s => !ValidNumber(s))))) throw new InvalidDataException("Некорректные свои значения дальности DynDOLOD.");
+            if ((v == null && p.Choices[i] == -2) || (v != null && (v.Length != 3 || v.Any(s => !ValidNumber(s))))) throw new InvalidDataException("Некорректные свои значения дальности DynDOLOD.");
         }
     }
     static bool ValidNumber(string s) {
