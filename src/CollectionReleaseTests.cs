@@ -49,8 +49,8 @@ static class CollectionReleaseTests
  }
  static string Journal(string root,string version,long sequence)
  {
-  string stamp=".vasyan-update/rollback/20261022-120000-"+new string('a',32);
-  Write(root,".vasyan-update/latest.json",Json.Serialize(stamp));
+  string stamp=".velrelix-update/rollback/20261022-120000-"+new string('a',32);
+  Write(root,".velrelix-update/latest.json",Json.Serialize(stamp));
   Write(root,stamp+"/journal.json","{\"Version\":\""+version+"\",\"State\":\"complete\",\"Sequence\":"+sequence+",\"Files\":[]}");
   return stamp+"/journal.json";
  }
@@ -135,13 +135,13 @@ static class CollectionReleaseTests
    // The journal and latest receipt bytes are captured first so the next checks can prove that
    // reading the installation state writes nothing back.
    string journal=Journal(work,"2.4.7",2026102203);byte[] oldJournal=File.ReadAllBytes(DistributionProtocol.SafePath(work,journal,true));
-   byte[] oldLatest=File.ReadAllBytes(DistributionProtocol.SafePath(work,".vasyan-update/latest.json",true));
+   byte[] oldLatest=File.ReadAllBytes(DistributionProtocol.SafePath(work,".velrelix-update/latest.json",true));
    Check(CollectionRelease.Assess(ReleaseNews.Installed(work),index).Current,"Real completed legacy journal reads as equivalent without mutation");
-   Check(oldJournal.SequenceEqual(File.ReadAllBytes(DistributionProtocol.SafePath(work,journal,true)))&&oldLatest.SequenceEqual(File.ReadAllBytes(DistributionProtocol.SafePath(work,".vasyan-update/latest.json",true))),"Assessment preserves exact old journal and latest receipt bytes");
+   Check(oldJournal.SequenceEqual(File.ReadAllBytes(DistributionProtocol.SafePath(work,journal,true)))&&oldLatest.SequenceEqual(File.ReadAllBytes(DistributionProtocol.SafePath(work,".velrelix-update/latest.json",true))),"Assessment preserves exact old journal and latest receipt bytes");
    // Either pending marker means a transaction is unfinished. Its mere presence must block
    // "current", whatever the file holds. Each marker is deleted again so the next iteration tests
    // it alone.
-   foreach(string pending in new[]{".vasyan-update/pending.json",".vasyan-update/setup-pending.json"})
+   foreach(string pending in new[]{".velrelix-update/pending.json",".velrelix-update/setup-pending.json"})
    {
     Write(work,pending,"pending");Check(!CollectionRelease.Assess(ReleaseNews.Installed(work),index).Current,"Pending transaction blocks current status "+pending);
     File.Delete(DistributionProtocol.SafePath(work,pending,true));
@@ -163,10 +163,10 @@ static class CollectionReleaseTests
    // The expected feed is 2.4.6 and 2.4.4 only. Notes scoped "launcher" or "rfad" are dropped from
    // the VASYAN feed.
    DistributionIndex news=Clone(index);news.History=new[]{Note("2.4.9",2026102205,new[]{"launcher"}),Note("2.4.8",2026102204,new[]{"rfad"}),
-    Note("2.4.7",2026102203,new[]{"rfad"}),Note("2.4.6",2026102202,new[]{"vasyan"}),Note("2.4.4",2026102105,new[]{"vasyan"})};
+    Note("2.4.7",2026102203,new[]{"rfad"}),Note("2.4.6",2026102202,new[]{"velrelix"}),Note("2.4.4",2026102105,new[]{"velrelix"})};
    ReleaseNews.Validate(news);Check(ReleaseNews.Latest(news).Select(n=>n.Version).SequenceEqual(new[]{"2.4.6","2.4.4"}),"VASYAN feed excludes explicit launcher and RFAD scopes");
-   news.History[1].Scopes=new[]{"rfad","vasyan"};Check(ReleaseNews.Latest(news).First().Version=="2.4.8","Explicit multi-product scope is supported without title guessing");
-   news.History[1].Scopes=new[]{"vasyan","vasyan"};Reject(()=>ReleaseNews.Validate(news),"Duplicate news scope refused");
+   news.History[1].Scopes=new[]{"rfad","velrelix"};Check(ReleaseNews.Latest(news).First().Version=="2.4.8","Explicit multi-product scope is supported without title guessing");
+   news.History[1].Scopes=new[]{"velrelix","velrelix"};Reject(()=>ReleaseNews.Validate(news),"Duplicate news scope refused");
    news.History[1].Scopes=new[]{"unknown"};Reject(()=>ReleaseNews.Validate(news),"Unknown news scope refused");
 
    // A throwaway key that is never persisted to the key container; it exists only for this run.
@@ -179,7 +179,7 @@ static class CollectionReleaseTests
     Reject(()=>ReleaseNews.Accept(Signed(altered,key),publicKey,snapshot,DateTime.UtcNow),"Same-sequence changed manifest rejected");
     altered=Clone(index);altered.CollectionContent.Fingerprint=new string('b',64);
     Reject(()=>ReleaseNews.Accept(Signed(altered,key),publicKey,snapshot,DateTime.UtcNow),"Same-sequence content change rejected");
-    altered=Clone(index);altered.History=new[]{Note("2.4.9",2026102205,new[]{"vasyan"})};
+    altered=Clone(index);altered.History=new[]{Note("2.4.9",2026102205,new[]{"velrelix"})};
     Reject(()=>ReleaseNews.Accept(Signed(altered,key),publicKey,snapshot,DateTime.UtcNow),"Same-sequence scope/history rewrite rejected");
     // The sequence moves forward, but the old content releases stay listed under a new
     // fingerprint. That would redefine content already published, so it must be refused. The
