@@ -28,6 +28,9 @@ public class ResourceTests {
   public void DataResourcesLoadIntoTheirReaders() {
     Assert.Contains("2.3", Assets.Text("Guide.txt"));
     Assert.Empty(DistributionProtocol.Json.Deserialize<DistributionProfileBaseline[]>(Assets.Text("LegacyProfiles.json")));
+    Assert.Equal(1, CatalogStore.Json().Deserialize<CatalogDocument>(Assets.Text("CharacterCatalog.json")).schema);
+    Assert.Empty(FileTransaction.Json.Deserialize<System.Collections.Generic.Dictionary<string, PreviewPart[]>>(Assets.Text("PreviewCatalog.json")));
+    Assert.NotNull(FileTransaction.Json.Deserialize<PreviewHealth>(Assets.Text("PreviewHealth.json")));
     using (var icon = Assets.Open("game.ico")) Assert.True(icon.Length > 1000);
     Assert.Throws<FileNotFoundException>(() => Assets.Text("hero.mp4"));
   }
