@@ -15,6 +15,9 @@ public class HarnessTests {
   [Fact] public void ProfileSelection() { string d = Fixture(); ProfileSelectionTests.Run(d); Assert.StartsWith("PASS", Read(d, "profile-selection-tests.txt").TrimStart('\uFEFF')); }
   [Fact] public void ProfileDeleteAndRestore() { ProfileArchiveTests.Run(Fixture()); }
   [Fact] public void ModOptionsPlannedCommittedRestored() { Assert.Equal(13, LockpickingPauseTests.Run(Fixture())); }
+  [Fact] public void AdultContentSwitch() { string d = Fixture(); ContentModeTests.Run(d); Assert.StartsWith("PASS", Read(d, "_CodexNotes/content-mode-tests.txt")); }
+  [Fact] public void SeparatorsAndPostSetupJournal() { Assert.Equal(26, IxleZo.Updater.InternalRevisionTests.Run(Fixture())); }
+  [Fact] public void SeranaVoiceOption() { Assert.Equal(5, SeranaVoiceTests.Run(Fixture())); }
   [Fact] public void PeerIceGrants() { string d = Fixture(); PeerIceTests.Run(d); Assert.StartsWith("PASS", Read(d, "peer-ice-tests.txt")); }
   [Fact] public void PeerSessionsAndDiagnostics() { string d = Fixture(); PeerRuntimeTests.Run(d); Assert.Contains("ALL PASS", Read(d, "_CodexNotes/peer-runtime-tests.txt")); }
   [Fact] public void PeerServesOnlyPublicSources() { Assert.Equal(5, PeerDuplicateSourceTests.Run(Fixture())); }
