@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 public class EntryTests {
@@ -39,5 +42,33 @@ public class EntryTests {
     Assert.Equal(LauncherHostAction.Stay, LauncherHost.Plan(root, download, r => false, validate).Action);
     Assert.Equal(LauncherHostAction.Stay, LauncherHost.Plan(root, download, r => true, p => { if (p == installed) throw new BadImageFormatException(); return hash; }).Action);
     Assert.Throws<IOException>(() => LauncherHost.Plan(root, installed, r => false, p => "BAD"));
+  }
+
+  sealed class Transport : ILauncherUpdateTransport {
+    public byte[] Envelope, Payload; public int Downloads;
+    public byte[] ReadDescriptor(Uri uri, CancellationToken stop) { return Envelope; }
+    public void Download(Uri uri, string path, long bytes, CancellationToken stop) { Downloads++; File.WriteAllBytes(path, Payload); }
+  }
+
+  [Fact]
+  public void SelfUpdatePreparesOnlyTheSignedLauncher() {
+    string exe = typeof(LauncherSelfUpdate).Assembly.Location; byte[] bytes = File.ReadAllBytes(exe);
+    Version current = LauncherSelfUpdate.FileVersion(exe);
+    var key = new RSACryptoServiceProvider(2048);
+    Func<LauncherUpdateDescriptor, RSACryptoServiceProvider, byte[]> sign = (d, k) => {
+      byte[] payload = Encoding.UTF8.GetBytes(DistributionProtocol.Json.Serialize(d));
+      return Encoding.UTF8.GetBytes(DistributionProtocol.Json.Serialize(new LauncherUpdateEnvelope { Payload = Convert.ToBase64String(payload), Signature = Convert.ToBase64String(k.SignData(payload, CryptoConfig.MapNameToOID("SHA256"))) }));
+    };
+    var descriptor = new LauncherUpdateDescriptor { Format = 1, Product = LauncherSelfUpdate.Product, Purpose = LauncherSelfUpdate.Purpose, Channel = LauncherSelfUpdate.Channel,
+      Version = current.ToString(4), Sequence = 101, Bytes = bytes.LongLength, Sha256 = DistributionProtocol.Hash(bytes), Url = LauncherSelfUpdate.PayloadUrl(current) };
+    Func<byte[], Transport> transport = e => new Transport { Envelope = e, Payload = bytes };
+    Func<Transport, LauncherUpdateEnvironment> env = t => new LauncherUpdateEnvironment { CurrentExecutable = exe, CacheRoot = Fixture(), PublicKey = key.ToXmlString(false),
+      Endpoint = new Uri(LauncherSelfUpdate.LauncherMetadataUrl), Transport = t, StartProcess = p => false, CurrentVersionOverride = new Version(0, 0, 0, 1) };
+    var good = transport(sign(descriptor, key));
+    Assert.NotNull(LauncherSelfUpdate.Prepare(env(good), Fixture()).Plan);
+    Assert.Equal(1, good.Downloads);
+    Assert.Throws<IOException>(() => LauncherSelfUpdate.Prepare(env(transport(sign(descriptor, new RSACryptoServiceProvider(2048)))), Fixture()));
+    descriptor.Sha256 = new string('0', 64);
+    Assert.Throws<IOException>(() => LauncherSelfUpdate.Prepare(env(transport(sign(descriptor, key))), Fixture()));
   }
 }
