@@ -83,17 +83,19 @@ sealed class PeerChunks {
   /// Limits: a compressed body holds at most 4259840 bytes and a chunk at most 4194304 (4 MiB).
   /// Anything outside these limits throws InvalidDataException.
   /// </summary>
-  internal static byte[] Decode(byte[] body, DistributionChunk chunk) {
+  internal static byte[] Decode(byte[] body, DistributionChunk chunk) { return Inflate(body, chunk.Hash, chunk.Size, DistributionProtocol.Hash, "обновления"); }
+  // Shared with RfadPeerChunks, which checks its chunks with the RFAD codec's hash.
+  internal static byte[] Inflate(byte[] body, string hash, int size, Func<byte[], string> digest, string what) {
     if (body == null || body.Length < 1 || body.Length > 4259840 ||
-        !DistributionProtocol.Digest(chunk.Hash) || chunk.Size < 1 || chunk.Size > 4194304)
-      throw new InvalidDataException("Некорректная часть обновления от игрока.");
-    var output = new byte[chunk.Size]; int read = 0, got;
+        !DistributionProtocol.Digest(hash) || size < 1 || size > 4194304)
+      throw new InvalidDataException("Некорректная часть " + what + " от игрока.");
+    var output = new byte[size]; int read = 0, got;
     using (var source = new MemoryStream(body))
     using (var gzip = new GZipStream(source, CompressionMode.Decompress)) {
       while (read < output.Length && (got = gzip.Read(output, read, output.Length - read)) > 0) read += got;
-      // The stream must end exactly at chunk.Size, so trailing data is rejected, and the output
-      // hash must equal the chunk hash.
-      if (read != output.Length || gzip.ReadByte() != -1 || DistributionProtocol.Hash(output) != chunk.Hash) throw new InvalidDataException("Часть обновления от игрока не прошла проверку.");
+      // The stream must end exactly at size, so trailing data is rejected, and the output hash
+      // must equal the chunk hash.
+      if (read != output.Length || gzip.ReadByte() != -1 || digest(output) != hash) throw new InvalidDataException("Часть " + what + " от игрока не прошла проверку.");
     }
     return output;
   }

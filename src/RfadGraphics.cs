@@ -158,10 +158,7 @@ internal sealed class RfadGraphics {
     static bool Equal(byte[] a, byte[] b) { return FileTransaction.Equal(a, b); }
 
     /// <summary>Lowercase SHA-256; an absent file (null) hashes to "".</summary>
-    public static string Hash(byte[] bytes) {
-        if (bytes == null) return "";
-        using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
-    }
+    public static string Hash(byte[] bytes) { return bytes == null ? "" : Maintenance.Hash(bytes); }
 
     static string Decode(byte[] b, out Encoding encoding, out int preamble) {
         preamble = 0;

@@ -81,18 +81,5 @@ sealed class RfadPeerChunks {
   /// Limits: a compressed body holds at most 4259840 bytes and a chunk at most 4194304 (4 MiB).
   /// Anything outside these limits throws InvalidDataException.
   /// </summary>
-  internal static byte[] Decode(byte[] body, RfadChunk chunk) {
-    if (body == null || body.Length < 1 || body.Length > 4259840 ||
-        !DistributionProtocol.Digest(chunk.Hash) || chunk.Size < 1 || chunk.Size > 4194304)
-      throw new InvalidDataException("Некорректная часть RFAD от игрока.");
-    var output = new byte[chunk.Size]; int read = 0, got;
-    using (var source = new MemoryStream(body))
-    using (var gzip = new GZipStream(source, CompressionMode.Decompress)) {
-      while (read < output.Length && (got = gzip.Read(output, read, output.Length - read)) > 0) read += got;
-      // The stream must end exactly at chunk.Size, so trailing data is rejected, and the output
-      // hash must equal the chunk hash.
-      if (read != output.Length || gzip.ReadByte() != -1 || RfadCodec.Hash(output) != chunk.Hash) throw new InvalidDataException("Часть RFAD от игрока не прошла проверку.");
-    }
-    return output;
-  }
+  internal static byte[] Decode(byte[] body, RfadChunk chunk) { return PeerChunks.Inflate(body, chunk.Hash, chunk.Size, RfadCodec.Hash, "RFAD"); }
 }
