@@ -15,7 +15,7 @@ internal static class DistributionInstallation {
     string rollback = DistributionUpdate.Apply(plan, guard, null, report, repairStaged);
     // Without a new payload journal, setup.json belongs to the previous attempt; a completed one is
     // final and is not restored on behalf of this attempt.
-    bool ownSetup = rollback != "" || !SetupComplete(root);
+    bool ownSetup = rollback != "" || !DistributionSetupJournal.IsComplete(root);
     string marker = DistributionProtocol.SafePath(root, ".velrelix-update/setup-pending.json", true);
     try {
       FileTransaction.Write(marker, FileTransaction.Bytes(DistributionProtocol.Json.Serialize(rollback)));
@@ -42,13 +42,6 @@ internal static class DistributionInstallation {
     // Commit keeps only files still matching their verified stamps and ignores a failed save.
     if (plan.ScanIndex != null) plan.ScanIndex.Commit();
     return rollback;
-  }
-
-  static bool SetupComplete(string root) {
-    string path = DistributionProtocol.SafePath(root, (DistributionUpdate.Latest(root) ?? ".velrelix-update") + "/setup.json", true);
-    if (!File.Exists(path)) return false;
-    DistributionSetupLog log = DistributionProtocol.Json.Deserialize<DistributionSetupLog>(File.ReadAllText(path));
-    return log != null && log.State == "complete";
   }
 
   /// <summary>

@@ -12,6 +12,14 @@ static class DistributionSetupJournal
         return DistributionProtocol.SafePath(root,
             (latest ?? ".velrelix-update") + "/setup.json", true);
     }
+    // True when the latest update's setup journal exists and finished.
+    internal static bool IsComplete(string root)
+    {
+        string file = At(root);
+        if (!File.Exists(file)) return false;
+        DistributionSetupLog log = DistributionProtocol.Json.Deserialize<DistributionSetupLog>(File.ReadAllText(file));
+        return log != null && log.State == "complete";
+    }
     static FileChange[] Pending(DistributionSetupEntry[] entries,
             string journal = null)
     {
