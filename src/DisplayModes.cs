@@ -15,7 +15,7 @@ internal sealed class DisplayMode
     /// The "WxH" text written to SSEDisplayTweaks and SkyrimPrefs.
     /// </summary>
     public string Value { get { return Width + "x" + Height; } }
-    public string Label { get { return Width + " × " + Height + (Height > 0 && (double)Width / Height > 2.05 ? " · 21:9" : "") + (Desktop ? " · как на рабочем столе" : ""); } }
+    public string Label { get { return Width + " × " + Height + (Height > 0 && (double)Width / Height > DisplayModes.WideRatio ? " · 21:9" : "") + (Desktop ? " · как на рабочем столе" : ""); } }
     public override string ToString() { return Label; }
 }
 
@@ -25,6 +25,8 @@ internal sealed class DisplayMode
 internal static class DisplayModes
 {
     const string Standard = "NordenUI 16x9", Wide = "NordenUI 21x9", LegacyHud = "Smaller HUD with Dot Aim";
+    // Screens wider than this take the 21:9 interface.
+    internal const double WideRatio = 2.05;
     /// <summary>
     /// Exact "WxH" with ASCII digits and nothing around it; \z rather than $ so a trailing newline
     /// is refused. The bounds take 1280x720 up to 8K and the 32:9 monitors.
@@ -49,7 +51,7 @@ internal static class DisplayModes
     /// </summary>
     public static string InterfaceFor(string resolution, string modlist)
     {
-        bool wide = Ratio(resolution) > 2.05;
+        bool wide = Ratio(resolution) > WideRatio;
         string text = SettingsStore.Mod(SettingsStore.Mod(modlist, Standard, !wide), Wide, wide);
         return wide && SettingsStore.Active(text, LegacyHud) ? SettingsStore.Mod(text, LegacyHud, false) : text;
     }

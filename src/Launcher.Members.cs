@@ -274,7 +274,7 @@ internal sealed partial class Launcher
     {
         DisplayMode mode = resolution.SelectedItem as DisplayMode;
         resolution.ToolTip = mode == null ? "Выбери разрешение игры или нажми «Как на рабочем столе»." :
-            (DisplayModes.Ratio(mode.Value) > 2.05 ? "Широкий экран: интерфейс переключится на раскладку 21:9." : "Интерфейс в раскладке 16:9.") +
+            (DisplayModes.Ratio(mode.Value) > DisplayModes.WideRatio ? "Широкий экран: интерфейс переключится на раскладку 21:9." : "Интерфейс в раскладке 16:9.") +
             (mode.Desktop ? " Совпадает с рабочим столом." : " Не совпадает с разрешением рабочего стола.");
     }
 
