@@ -5,6 +5,9 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
+// Mono's runtime can crash when test classes load the program's types in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class EntryTests {
   static string Fixture() { string d = Path.Combine(Path.GetTempPath(), "welbelio-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
 
