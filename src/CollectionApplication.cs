@@ -734,7 +734,7 @@ internal sealed class CollectionApplication {
             return currentRoot;
         }
     }
-    void ReturnFromVasyan(string acceptedRoot) {
+    void ReturnFromVasyan(string acceptedRoot, bool restart) {
         if (closing) return;
         Exception rememberError;
         vasyanRoot = AcceptVelrelixRestart(vasyanRoot, acceptedRoot, rfadRoot,
@@ -745,6 +745,8 @@ internal sealed class CollectionApplication {
         Attempt(hub, delegate { Refresh(); });
         if (rememberError != null)
             Error(hub, new IOException("Не удалось запомнить новую папку VASYAN. Файлы установленной сборки сохранены; в выборе сборок пока оставлена прежняя папка. Выбери новую папку ещё раз. " + rememberError.Message, rememberError));
+        // A window that asked for a restart reopens the launcher for the accepted, ready folder.
+        else if (restart && LauncherHost.IsReady(vasyanRoot)) Attempt(hub, OpenVasyan);
     }
     void OpenVasyan() {
         if (closing) return;
@@ -773,7 +775,7 @@ internal sealed class CollectionApplication {
                 var acceptedRoot = launcher.RestartRoot;
                 child = null;
                 if (ownsMutex) { mutex.ReleaseMutex(); mutex.Dispose(); ownsMutex = false; }
-                ReturnFromVasyan(acceptedRoot);
+                ReturnFromVasyan(acceptedRoot, acceptedRoot != null);
                 // Keeps the Launcher object alive as long as its window.
                 GC.KeepAlive(launcher);
             };
@@ -797,7 +799,7 @@ internal sealed class CollectionApplication {
         if (closing) return;
         var window = CreateVelrelixInstaller(vasyanRoot, hub, resumeBootstrap);
         child = window;
-        window.Closed += delegate { child = null; ReturnFromVasyan(window.CompletedRoot); };
+        window.Closed += delegate { child = null; ReturnFromVasyan(window.CompletedRoot, window.RestartRoot != null); };
         hub.Hide();
         window.Show();
     }

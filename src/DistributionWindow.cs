@@ -147,6 +147,7 @@ internal sealed class DistributionWindow : Window
     CancellationTokenSource cancellation;
     DistributionPlan plan;
     string lastIssue, targetIssue = "";
+    DistributionFailure lastFailure;
 
     public DistributionWindow(string root)
     {
@@ -430,7 +431,7 @@ internal sealed class DistributionWindow : Window
     void ResetSelection()
     {
         if (CompletedRoot != null) return;
-        plan = null; targetIssue = ""; lastIssue = null;
+        plan = null; targetIssue = ""; lastIssue = null; lastFailure = null;
         status.Text = details.Text = "";
         factsPanel.Visibility = profileTransition.Visibility = diagnostic.Visibility = Visibility.Collapsed;
         apply.Content = "Начать";
@@ -559,6 +560,7 @@ internal sealed class DistributionWindow : Window
         if (failure != null)
         {
             lastIssue = failure.Message;
+            lastFailure = DistributionDiagnostics.Failure(plan != null ? plan.Root : folder.Text.Trim(), phase, failure);
             // A failed commit has been rolled back, so its plan no longer describes the disk.
             if (commit) plan = null;
             progressView.Finish("Не удалось завершить операцию", failure.Message, false);
@@ -607,6 +609,7 @@ internal sealed class DistributionWindow : Window
                 update = LauncherSelfUpdate.Prepare(target, stop, note).Plan;
                 if (update != null) return;
                 DistributionRelease release = DistributionChannel.Fetch(target, stop);
+                DistributionSetup.ValidateRelease(release);
                 scanned = source.Length == 0 ? DistributionUpdate.Scan(target, release, stop, report, full)
                     : DistributionUpdate.ScanWithSource(target, release, source, stop, report, full);
                 DistributionInstallation.CaptureProfile(scanned);
@@ -650,7 +653,7 @@ internal sealed class DistributionWindow : Window
             }
             try { DistributionLocation.Remember(chosen.Root); }
             catch (Exception error) { if (!Unavailable(error)) throw; warning = (warning + " Папка установки не запомнена: " + error.Message).Trim(); }
-        }, delegate { Complete(chosen.Root, warning, false); });
+        }, delegate { Complete(chosen.Root, (warning + " " + LauncherShortcuts.Ensure(chosen.Root)).Trim(), false); });
     }
 
     /// <summary>
@@ -740,7 +743,7 @@ internal sealed class DistributionWindow : Window
         using (SaveFileDialog dialog = new SaveFileDialog { FileName = "WELBELIO-diagnostic.zip", Filter = "ZIP (*.zip)|*.zip" })
         {
             if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-            DistributionDiagnostics.Export(plan != null ? plan.Root : Root(), plan, lastIssue ?? "", dialog.FileName);
+            DistributionDiagnostics.Export(plan != null ? plan.Root : Root(), plan, lastIssue ?? "", dialog.FileName, lastFailure);
             status.Text = "Сведения сохранены: " + dialog.FileName;
         }
     }

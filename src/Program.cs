@@ -21,6 +21,11 @@ internal static class Program {
     }
     // The bootstrap probe must run before the strict bootstrap parse, which would refuse it.
     if (args.Length > 0 && args[0] == "--launcher-bootstrap-probe") { LauncherSelfUpdateTests.ProcessProbe(args); return; }
+    RunApplication(args);
+  }
+
+  // Kept out of Main so that the worker modes above start without loading WPF.
+  static void RunApplication(string[] args) {
     try {
       // The process fixture must be active before the hub decides whether it handles the arguments.
       if (args.Length == 2 && args[0] == LauncherEntryProcessContext.Flag) LauncherEntryProcessContext.Initialize(args[1]);
