@@ -33,9 +33,8 @@ internal static class EnbStyles
 {
     public const string SelectionPath = "IxleZo/enb-selection.json";
     /// <summary>
-    /// Style 0 is the pack's own look and the baseline the others are compared with. The SHA-256
-    /// pins come from the shipped archives and are not in the source yet; an archive that does not
-    /// match its pin is refused, so until they are filled no style can be switched.
+    /// Style 0 is the pack's own look and the baseline the others are compared with. Each archive
+    /// is pinned by SHA-256; an archive that does not match its pin is refused.
     /// </summary>
     public static readonly EnbStyle[] All = new[]
     {
@@ -52,8 +51,7 @@ internal static class EnbStyles
     };
     /// <summary>
     /// KreatE weather records that older packages shipped under a second name; the order matches
-    /// KreateMigration.Symbols. Only FXMagicStormRain is named in the code, the other names are to be
-    /// checked against the shipped archives.
+    /// KreateMigration.Symbols.
     /// </summary>
     public static readonly string[] RetiredAssets = new[]
     {

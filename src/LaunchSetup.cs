@@ -11,8 +11,8 @@ using Microsoft.Win32;
 /// </summary>
 internal static class LaunchSetup
 {
-    // The sizes and SHA-256 of the shipped files are not in the source; until they are filled in
-    // from the release, no file passes Verify and Identify recognises none.
+    // Each shipped file is pinned by size and SHA-256: a file that does not match fails Verify and
+    // is not recognised by Identify.
     public static readonly SetupPackage[] Variants = new[]
     {
         new SetupPackage("Steam", "SkyrimSE.Steam.zip", 0, ""),

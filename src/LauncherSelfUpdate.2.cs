@@ -111,8 +111,8 @@ internal static class LauncherSelfUpdate {
             LauncherUpdateDescriptor descriptor = Json.Deserialize<LauncherUpdateDescriptor>(Encoding.UTF8.GetString(payload));
             // Every field is checked only after the signature passes, so unsigned bytes are never
             // treated as a release.
-            if (descriptor == null || descriptor.Format != 1 || descriptor.Product != "WELBELIO" ||
-                descriptor.Purpose != "launcher" || descriptor.Channel != "preview" || descriptor.Sequence < 1 ||
+            if (descriptor == null || descriptor.Format != 1 || descriptor.Product != Product ||
+                descriptor.Purpose != Purpose || descriptor.Channel != Channel || descriptor.Sequence < 1 ||
                 descriptor.Bytes < 1024 || descriptor.Bytes > MaximumExecutable || !DistributionProtocol.Digest(descriptor.Sha256)) {
                 throw new IOException("Неверные сведения об обновлении лаунчера.");
             }
@@ -492,7 +492,7 @@ internal sealed class LauncherUpdateHttp : ILauncherUpdateTransport {
         // Only the exact HTTPS host on the default port is allowed, with no credentials, query or
         // fragment; redirects and proxies are turned off below so the response comes from that
         // address.
-        if (uri.Scheme != "https" || uri.Host != "updates.example" || uri.Port != 443 ||
+        if (uri.Scheme != "https" || uri.Host != new Uri(LauncherSelfUpdate.EndpointAddress).Host || uri.Port != 443 ||
             uri.UserInfo != "" || uri.Fragment != "" || uri.Query != "") {
             throw new IOException("Обновление лаунчера требует проверенного HTTPS-адреса.");
         }

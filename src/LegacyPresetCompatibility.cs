@@ -15,9 +15,8 @@ internal static class LegacyPresetCompatibility {
     internal const string Anchor = "VELRELIX - Anita and Misti Presets";
     const string Folder = "MO2/mods/" + Mod;
     /// <summary>
-    /// The 13 shipped files as { path below Folder, size, SHA-256 }. The values come from the
-    /// released package and are not in the source yet; while the list is incomplete Available is
-    /// false, so nothing is ever activated.
+    /// The 13 shipped files as { path below Folder, size, SHA-256 }. Available is true only when all
+    /// 13 are listed and the folder holds exactly them; otherwise nothing is activated.
     /// </summary>
     static readonly string[][] Pins = new string[0][];
     static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);

@@ -93,7 +93,11 @@ internal sealed class RfadGraphicsView : ScrollViewer
         enbFields.ColumnDefinitions.Add(new ColumnDefinition());
         body.Children.Add(enbFields);
         enbStyle = Field(enbFields, 0, 0, "Пресет ENB");
-        for (int index = 0; index < RfadEnbStyles.Ids.Length; index++) Add(enbStyle, RfadEnbStyles.Ids[index], RfadEnbStyles.Labels[index]);
+        for (int index = 0; index < RfadEnbStyles.Ids.Length; index++)
+        {
+            Add(enbStyle, RfadEnbStyles.Ids[index], RfadEnbStyles.Labels[index]);
+            ((ComboBoxItem)enbStyle.Items[index]).ToolTip = RfadEnbStyles.Descriptions[index];
+        }
         enbStyle.SelectionChanged += delegate { Edit(delegate { draft.EnbStyle = Value(enbStyle); }); };
         brightNights = new CheckBox { Content = "Светлые ночи", Foreground = CollectionUi.Ink(CollectionUi.Foreground), FontSize = 14,
             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 22) };
@@ -111,7 +115,7 @@ internal sealed class RfadGraphicsView : ScrollViewer
         // The checks repeat at click time, since a raised Click reaches a disabled button too.
         apply.Click += delegate { if (!blocked && snapshot != null && apply.IsEnabled && ApplyRequested != null) ApplyRequested(draft.Clone()); };
         actions.Children.Add(apply);
-        restore = CollectionUi.Button("Вернуть прежние", CollectionUi.Ice, false);
+        restore = CollectionUi.Button("Вернуть предыдущие", CollectionUi.Ice, false);
         restore.Height = 46;
         restore.Margin = new Thickness(10, 0, 0, 0);
         AutomationProperties.SetName(restore, "Вернуть предыдущие настройки графики RFAD");

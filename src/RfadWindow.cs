@@ -242,7 +242,7 @@ internal sealed class RfadWindow : Window
         guarded.Add(ServiceItem(items, "Mod Organizer", "Открыть профиль RFAD - Pelvarix pack для ручной настройки модов.", delegate { Raise(OrganizerRequested); }));
         ServiceItem(items, "Папка сборки", "Открыть папку RFAD в проводнике.", delegate { Raise(OpenFolderRequested); });
         guarded.Add(ServiceItem(items, "Сменить папку", "Выбрать другую установленную RFAD или пустую папку для новой установки.", delegate { Raise(ChooseFolderRequested); }));
-        guarded.Add(ServiceItem(items, "Восстановить список плагинов", "Вернуть последний проверенный список плагинов, если профиль был сброшен.", delegate { Raise(RecoverProfileRequested); }));
+        guarded.Add(ServiceItem(items, "Восстановить рабочий список плагинов", "Вернуть последний проверенный список плагинов, если профиль был сброшен.", delegate { Raise(RecoverProfileRequested); }));
         ServiceItem(items, "Отчёт для автора", "Сохранить сведения об установке и последних действиях в файл.", delegate { Raise(ReportRequested); });
         ServiceItem(items, "Гайд по сборке", "Открыть руководство по RFAD в браузере.", delegate { Raise(KnowledgeRequested); });
         return page;
@@ -277,7 +277,7 @@ internal sealed class RfadWindow : Window
         Grid.SetColumn(errorActions, 1);
         body.Children.Add(errorActions);
         // The recovery button joins the panel only for a reset profile; see ShowError.
-        recover = On(CollectionUi.Button("Восстановить список плагинов", CollectionUi.Ice, false), delegate { Raise(RecoverProfileRequested); });
+        recover = On(CollectionUi.Button("Восстановить рабочий список плагинов", CollectionUi.Ice, false), delegate { Raise(RecoverProfileRequested); });
         recover.Height = 34;
         recover.Margin = new Thickness(0, 0, 8, 0);
         errorActions.Children.Add(On(CollectionUi.Link("Закрыть", CollectionUi.Muted), ClearError));
@@ -509,9 +509,11 @@ internal sealed class RfadWindow : Window
         // Snapshots and news read for another folder must not be applied to this one.
         if (!string.Equals(this.root ?? "", root ?? "", StringComparison.OrdinalIgnoreCase))
         {
+            Graphics.Invalidate();
             LaunchMode.Invalidate();
             Appearance.Invalidate();
             Experience.Invalidate();
+            SetGraphicsSummary(null);
             news = null;
             ApplyNews();
         }
