@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -15,7 +16,8 @@ public class EntryTests {
   public void CatalogWorkerRefusesAJobOutsideItsRoot() {
     string job = Path.Combine(Fixture(), "job.json");
     File.WriteAllText(job, "{\"root\":\"" + Fixture().Replace("\\", "\\\\") + "\",\"profile\":\"P\"}");
-    CatalogRefresh.Run(job);
+    // Through Main, which must reach the worker without loading WPF.
+    typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--catalog-worker", job } });
     Assert.Equal(1, Environment.ExitCode);
     Assert.Equal("Неверный путь задания каталога.", File.ReadAllText(job + ".error"));
     Environment.ExitCode = 0;
