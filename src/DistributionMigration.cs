@@ -48,7 +48,7 @@ static class DistributionMigration {
       int slash = entry.Key.IndexOf('/'); string section = entry.Key.Substring(0, slash), key = entry.Key.Substring(slash + 1);
       // The match runs from the header line up to the next "[" at a line start or to the end of
       // the text. Its Index and Length splice the edited section back into the text.
-      var sectionRx = new Regex(@"(?ms)^\[" + Regex.Escape(section) + @"\][^\r\n]*\r?\n.*?(?=^\[|\z)");
+      var sectionRx = new Regex(section.Length == 0 ? @"(?ms)\A.*?(?=^\[|\z)" : @"(?ms)^\[" + Regex.Escape(section) + @"\][^\r\n]*\r?\n.*?(?=^\[|\z)");
       var m = sectionRx.Match(next);
       if (!m.Success) {
         // Добавляем недостающие секцию и параметр в конец обновлённого u14.

@@ -80,6 +80,10 @@ public class DistributionEngineTests {
   }
 
   [Fact]
+  public void SettingsMergeKeepsKeysBeforeAnySection() =>
+    Assert.Equal("a=2\r\n[S]\r\nb=1\r\n", DistributionMigration.MergeIni("a=1\r\n[S]\r\nb=1\r\n", "a=2\r\n[S]\r\nb=1\r\n", "a=1\r\n[S]\r\nb=1\r\n"));
+
+  [Fact]
   public void ConfigureSelectsManagedProfileAndRestores() {
     DistributionPlan plan; string root = Captured(out plan), ini = root + "/MO2/ModOrganizer.ini", before = File.ReadAllText(ini), work = root + "/.velrelix-update/";
     string hero = root + "/MO2/profiles/" + plan.ProfileAtCheck + "/modlist.txt", listed = File.ReadAllText(hero);
