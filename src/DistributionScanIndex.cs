@@ -95,6 +95,7 @@ internal sealed class DistributionScanIndex
             }
         }
         catch (IOException) { previous.Clear(); }
+        catch (InvalidDataException) { previous.Clear(); }
         catch (UnauthorizedAccessException) { previous.Clear(); }
         catch (CryptographicException) { previous.Clear(); }
         catch (ArgumentException) { previous.Clear(); }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 using Server = DistributionTests.RangeServer;
@@ -77,6 +78,13 @@ public class DistributionEngineTests {
     File.WriteAllText(ini, text.Replace("Official", "X"));
     Assert.Contains("профиль изменился", Assert.Throws<IOException>(() => DistributionInstallation.ApplyAndConfigure(plan, null, null, null, null)).Message);
     Assert.False(Directory.Exists(root + "/.velrelix-update"));
+  }
+
+  [Fact]
+  public void UnreadableScanIndexIsDropped() {
+    string root = Dir(), index = root + "/" + DistributionScanIndex.Relative; Directory.CreateDirectory(Path.GetDirectoryName(index));
+    File.WriteAllBytes(index, ProtectedData.Protect(PeerChunks.Compress(new byte[4]), U("VELRELIX scan index v1\n" + root.ToUpperInvariant()), DataProtectionScope.CurrentUser));
+    Assert.False(new DistributionScanIndex(root, false).Loaded);
   }
 
   [Fact]
