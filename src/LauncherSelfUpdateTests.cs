@@ -113,18 +113,18 @@ internal static class LauncherSelfUpdateTests {
                 // Windows may keep prefixed 245 characters inside the user cache. Failure wording:
                 // "Слишком длинный путь к лаунчеру. Распакуйте сборку в короткую папку."
                 // This guards publication/verification, while the unchanged running source remains validated.
-                string longExe = Path.Combine(fixture, new string('m', 245 - fixture.Length - 1 - 18), "WelbeLio.exe");
+                string longExe = Path.Combine(fixture, new string('m', 245 - fixture.Length - 1 - 1 - 12), "WelbeLio.exe");
                 Check(longExe.Length == 245, "Long-path metadata fixture is not the intended length");
                 // Writes go through the native-prefixed form so the fixture can be created even
                 // where the plain path would exceed the legacy limit.
                 Directory.CreateDirectory(FileTransaction.NativePath(Path.GetDirectoryName(longExe)));
                 File.WriteAllBytes(FileTransaction.NativePath(longExe), exeBytes);
                 LauncherSelfUpdate.VerifyExecutable(FileTransaction.NativePath(longExe), descriptor);
-                // Target length 275: 275 minus the fixture length, minus one separator, minus the
-                // 18 characters of "\WelbeLio.exe" and its folder separator... the helper directory
-                // is sized so the full path is exactly 275 characters, which must be refused with
-                // the controlled message rather than an unhandled path error.
-                string tooLongExe = Path.Combine(fixture, new string('n', 275 - fixture.Length - 1 - 18), "WelbeLio.exe");
+                // Target length 275: 275 minus the fixture length, minus the two separators, minus
+                // the 12 characters of "WelbeLio.exe"; the helper directory is sized so the full
+                // path is exactly 275 characters, which must be refused with the controlled message
+                // rather than an unhandled path error.
+                string tooLongExe = Path.Combine(fixture, new string('n', 275 - fixture.Length - 1 - 1 - 12), "WelbeLio.exe");
                 Directory.CreateDirectory(FileTransaction.NativePath(Path.GetDirectoryName(tooLongExe)));
                 File.WriteAllBytes(FileTransaction.NativePath(tooLongExe), exeBytes);
                 bool pathRejected = false;
