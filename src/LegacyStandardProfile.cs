@@ -380,7 +380,7 @@ internal static class LegacyStandardProfile {
     /// </summary>
     internal static LegacyStandardProfilePlan Capture(string root, string source) {
         LegacyStandardProfilePlan plan = new LegacyStandardProfilePlan { Source = source, Name = NameFor(source), Selection = SourceProfile(root) };
-        if (DistributionProfiles.ValidName(source) && !DistributionSetup.UsableProfile(root, source))
+        if (DistributionProfiles.ValidName(source))
             foreach (string file in SourceFiles) plan.Sources.Add("MO2/profiles/" + source + "/" + file, ReadSmall(root, "MO2/profiles/" + source + "/" + file));
         plan.Sources["_CodexNotes/launcher-profile.txt"] = ReadSmall(root, "_CodexNotes/launcher-profile.txt");
         plan.Sources["MO2/ModOrganizer.ini"] = ReadSmall(root, "MO2/ModOrganizer.ini");

@@ -75,6 +75,8 @@ public class DistributionEngineTests {
     DistributionPlan plan; string root = Captured(out plan), ini = root + "/MO2/ModOrganizer.ini", text = File.ReadAllText(ini);
     File.AppendAllText(ini, "x=1\r\n"); Assert.Throws<IOException>(() => DistributionInstallation.VerifyProfile(plan));
     File.WriteAllText(ini, text); DistributionInstallation.VerifyProfile(plan);
+    string list = root + "/MO2/profiles/" + plan.ProfileAtCheck + "/modlist.txt", mods = File.ReadAllText(list);
+    File.AppendAllText(list, "-Later\r\n"); Assert.Throws<IOException>(() => DistributionInstallation.VerifyProfile(plan)); File.WriteAllText(list, mods);
     File.WriteAllText(ini, text.Replace("Official", "X"));
     Assert.Contains("профиль изменился", Assert.Throws<IOException>(() => DistributionInstallation.ApplyAndConfigure(plan, null, null, null, null)).Message);
     Assert.False(Directory.Exists(root + "/.velrelix-update"));
