@@ -352,8 +352,8 @@ public string Queue(PlayerCard c,LookRecipe recipe,FacePreset face,bool outfit,b
  string path=Base+"requests/"+c.id+".json", request="r"+Guid.NewGuid().ToString("N");
  string[] armors=outfit && !undo?recipe.armors:new string[0];
  // Items[k] cannot throw here for applies, because ValidateItems has already checked every key.
- var refs=armors.Select(k=>new{plugin=Items[k].plugin,id=Items[k].id}).ToArray(); WardrobeItem hair=appearance && !String.IsNullOrEmpty(recipe.hair)?Items[recipe.hair]:null;
- var q=new{schema=1,profile=Token,character=c.id,request=request,action=undo?"undo":"apply",outfit=outfit?1:0,appearance=appearance?1:0,mode=recipe.mode,armors=refs,hairPlugin=hair==null?"":hair.plugin,hairId=hair==null?0:hair.id,face=appearance && face!=null?face.logical:"",sex=c.sex,race=c.race,name=recipe.name??"Свой образ"};
+ var refs=armors.Select(k=>new{plugin=Items[k].plugin,id=Items[k].id}).ToArray(); WardrobeItem hair=appearance && !undo && !String.IsNullOrEmpty(recipe.hair)?Items[recipe.hair]:null;
+ var q=new{schema=1,profile=Token,character=c.id,request=request,action=undo?"undo":"apply",outfit=outfit?1:0,appearance=appearance?1:0,mode=recipe.mode,armors=refs,hairPlugin=hair==null?"":hair.plugin,hairId=hair==null?0:hair.id,face=appearance && !undo && face!=null?face.logical:"",sex=c.sex,race=c.race,name=recipe.name??"Свой образ"};
  FileTransaction.Commit(Root,new[]{new FileChange(path,FileTransaction.Read(At(path)),FileTransaction.Bytes(FileTransaction.Json.Serialize(q)))},"character",guard);
  return request;
 }
