@@ -260,7 +260,7 @@ internal static class Playthroughs {
     // The guard runs before any planning and again just before publishing, so a state change in
     // between aborts creation.
     if (guard != null) guard();
-    if (!List(root, true).Any(p => p.Name == sourceProfile)) throw new IOException("Неизвестный исходный профиль.");
+    if (!List(root, true).Any(x => x.Name == sourceProfile)) throw new IOException("Неизвестный исходный профиль.");
     var source = NewCharacterSource(root, sourceProfile);
     var sourceGraphics = FreshGraphicsDefaults.CaptureCharacter(root, sourceProfile);
     var p = Plan(
