@@ -112,7 +112,7 @@ if(progress!=null)progress(0,total);
 Action complete=delegate(){processed++;if(progress!=null)progress(processed,total);};
 // An unreadable or unknown profile set skips the cleanup entirely and reports progress as finished
 // instead of failing the install.
-Profile[] profiles;try{profiles=Profiles(root);}catch(IOException e){report.Notice="Очистка пропущена: "+e.Message;
+Profile[] profiles;try{profiles=Profiles(root);}catch(Exception e){if(!(e is IOException||e is UnauthorizedAccessException||e is DecoderFallbackException))throw;report.Notice="Очистка пропущена: "+e.Message;
 if(progress!=null)progress(total,total);return report;}
 foreach(RfadCleanupFile file in policy.Files){ if(idle!=null)idle();string path=Safe(root,file.Path);
 // Files that the current release ships itself are always kept.
