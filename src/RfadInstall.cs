@@ -1169,7 +1169,7 @@ internal static class RfadInstall
                 PeerFetch = peerFetch,
                 Chunks = chunks,
                 Receipts = updated,
-                DownloadTotal = requiredChunks.Sum(h => chunks[h].StoredSize),
+                DownloadTotal = requiredChunks.Sum(h => (long)chunks[h].StoredSize),
                 PrepareTotal = prepareTotal
             };
             string cacheRoot = Safe(root, ".rfad-update/cache");
