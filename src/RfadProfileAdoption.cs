@@ -33,7 +33,7 @@ internal static class RfadProfileAdoptionTests {
     /// settings or uses the global ones.
     /// </summary>
     private static string Fixture(string area, string name, bool local = true) {
-        string root = Path.Combine(area, name); Directory.CreateDirectory(Path.Combine(root, @"MO2\mods"));
+        string root = Path.Combine(area, name); if (Directory.Exists(root)) Directory.Delete(root, true); Directory.CreateDirectory(Path.Combine(root, @"MO2\mods"));
         foreach (string p in new[] { "SkyrimSE.exe", "skse64_loader.exe", @"MO2/ModOrganizer.exe" }) Write(root, p, "fixture only");
         Write(root, @"MO2/ModOrganizer.ini", "[General]\ngameName=Skyrim Special Edition\ngamePath=@ByteArray(..\\\\)\nselected_profile=@ByteArray(RFAD_SE)\n[customExecutables]\nsize=1\n1\\title=SKSE\n1\\binary=../skse64_loader.exe\n1\\workingDirectory=..\\\\\n");
         Write(root, @"MO2/profiles/RFAD_SE/settings.ini", "[General]\nLocalSaves=" + (local ? "true" : "false") + "\nLocalSettings=" + (local ? "true" : "false") + "\nPersonal=keep\n");
