@@ -498,7 +498,7 @@ internal static class DistributionUpdate {
       packs.Remove(group.Key);
     }
     done = 0;
-    long downloaded = 0, networkBytes = 0, downloadTotal = packs.Sum(pack => p.FullPacks[pack]) + missing.Where(id => !packs.Contains(chunks[id].Pack)).Sum(id => chunks[id].StoredSize);
+    long downloaded = 0, networkBytes = 0, downloadTotal = packs.Sum(pack => p.FullPacks[pack]) + missing.Where(id => !packs.Contains(chunks[id].Pack)).Sum(id => (long)chunks[id].StoredSize);
     object reportGate = new object();
     Action<string, bool> publish = (label, background) => {
       if (report == null) return;
