@@ -1,456 +1,233 @@
-using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
+using System.Media;
+using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Threading;
-using System.Web.Script.Serialization;
+using System.Security.Cryptography;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
-using System.Windows.Shapes;
+using System.Windows.Media.TextFormatting;
+using System.Windows.Interop;
+using System.Web.Script.Serialization;
 using System.Windows.Threading;
-using WelbeLio;
+using Forms = System.Windows.Forms;
+using WpfBrushes = System.Windows.Media.Brushes;
+using WpfBrush = System.Windows.Media.Brush;
 
 internal sealed partial class Launcher {
-    const int ArmorPageSize = 60;
-    readonly Window window;
-    SettingsStore store;
-    readonly ComboBox resolution, fps, textures, sharpness, cinema, enbStyle, depthOfField;
-    readonly ToggleButton generation, brightNights, neuralRendering;
-    bool savedNeuralRendering;
-    int savedNeuralLevel;
-    readonly RadioButton[] neuralLevels;
-    string neuralUnavailable;
-    readonly RadioButton[] quality;
-    bool loading, dirty, ready, busy;
-    int savedResolution, savedFps, savedQuality, savedTexture, savedSharpness, savedCinema,
-        savedEnbStyle, savedDepthOfField;
-    bool savedGeneration, savedBrightNights;
-    string savedResolutionValue;
-    bool lifecycleReady, lifecycleClosed, activationQueued;
-    bool refreshChecking;
-    int refreshEpoch;
-    string refreshStamp;
-    ComboBox lodDistance, fullGrass;
-    bool loadingLod, maintenanceWorking, maintenanceReady;
-    bool catalogChecking, catalogUpdating, catalogStale, catalogMonitorStarted;
-    long catalogChangeRevision;
-    string catalogJob, catalogCheckedProfile;
-    DispatcherTimer previewDelay;
-    volatile bool previewWorking;
-    bool previewClosed, previewDragging, previewAppearance, previewPanOnly, previewCameraUpdating;
-    int previewRevision;
-    Action previewDeferredResult;
-    string previewFailure;
-    Point previewPointer;
-    int previewUnsupported;
-    bool previewHairHidden;
-    ModelVisual3D previewVisual;
-    Process previewProcess;
-    ReleaseNewsSnapshot releaseNews;
-    bool releaseChecking, releaseOnline, releaseClosed, releaseStarted;
-    string releaseError;
-    CancellationTokenSource releaseCancellation;
-    byte[] setupSnapshot;
-    bool setupReady;
-    Process componentInstaller;
-    MediaElement heroVideo;
-    CinematicPlayer cinematic;
-    bool videoFailed, videoPaused;
-    string videoPath;
-    PlayerData playerData;
-    ControlSettings controlSettings;
-    BridgePreferences bridgePreferences;
-    byte[] preferenceBytes;
-    string selectedHair, characterProfile;
-    bool characterLoading, extrasReady, wardrobeLoaded;
-    byte[] contentModeSnapshot;
-    bool contentModeLoading;
-    Panel previewOriginalParent;
-    int previewOriginalIndex;
-    bool previewCurrent;
-    string wardrobeProfile;
-    byte[] wardrobePreferenceBytes;
-    int armorPage;
-    bool wardrobeReady;
-    ModSettings mods;
-    bool modLoading, animationRunning, animated, integratedReady;
-    string editingProfile;
-    byte[] editingProfileMetadata;
+    private readonly DispatcherTimer catalogTimer = new DispatcherTimer();
+    private volatile bool catalogNeedsCheck = true, catalogResourceChange = true;
+    private readonly object catalogChangeGate = new object();
+    private readonly Dictionary<string, int> pendingControls = new Dictionary<string, int>(), pendingPreferences = new Dictionary<string, int>();
+    private readonly List<string> outfitPieces = new List<string>();
+    private bool extrasStale = true;
+    private readonly Dictionary<string, int> pendingMods = new Dictionary<string, int>();
+    private string currentPage = "Home";
+    private readonly DispatcherTimer timer = new DispatcherTimer(), noticeTimer = new DispatcherTimer(), releaseTimer = new DispatcherTimer();
+    private DateTime launchingUntil = DateTime.MinValue, nextExternalCheck = DateTime.MinValue;
+    private string[] refreshPaths = new string[0];
+    private LodPreferences lodDraft = new LodPreferences(), lodSaved = new LodPreferences();
+    private readonly Dictionary<string, string> previewFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private readonly List<string> previewUnavailable = new List<string>();
+    private readonly Dictionary<string, uint> previewModelSlots = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
+    private int previewCompletedRevision = -1;
+    private readonly object previewProcessLock = new object();
+    private double previewAngle = 180.0;
+    private readonly PreviewCameraRig previewRig = new PreviewCameraRig();
+    private string[] previewModels = new string[0], mannequinModels = new string[0];
+    private readonly AxisAngleRotation3D previewRotation = new AxisAngleRotation3D(new Vector3D(0, 0, 1), 180.0);
+    private readonly Model3DGroup previewScene = new Model3DGroup();
+    private int installedVariant = -1;
+    private WardrobePreferences wardrobePreferences = new WardrobePreferences();
+    private void RefreshAnimation() {
+        bool show = animated && !busy && currentPage == "Home" && window.WindowState != WindowState.Minimized && window.IsVisible;
+        // When minimized on the Home page the video is only paused, so it can resume; in every
+        // other hidden case it is closed to free it.
+        if (!show) { animationRunning = false; if (animated && !busy && currentPage == "Home" && window.WindowState == WindowState.Minimized) PauseVideo(); else CloseVideo(); return; }
+        if (!animationRunning) { animationRunning = true; StartVideo(); }
+    }
+    private void StopAnimation() { animationRunning = false; CloseVideo(); }
+    /// <summary>
+    /// With no level button checked, level 1 is assumed so the description lookup always has a
+    /// valid index.
+    /// </summary>
+    private int NeuralLevel() { int level = Array.FindIndex(neuralLevels, q => q.IsChecked == true); return level < 0 ? 1 : level; }
+    private void DescribeNeural() { C<TextBlock>("NeuralPresetDescription").Text = NeuralRendering.LevelDescriptions[NeuralLevel()]; }
+    /// <summary>
+    /// True only when neural rendering stays enabled and the neural level is the single difference
+    /// from the saved state, so a level switch can be handled without reapplying the whole graphics
+    /// profile.
+    /// </summary>
+    private bool OnlyNeuralLevelChanged { get { return savedNeuralRendering && neuralRendering.IsChecked == true && NeuralLevel() != savedNeuralLevel && ChosenResolution() == savedResolutionValue && fps.SelectedIndex == savedFps && Preset() == savedQuality && (generation.IsChecked == true) == savedGeneration && textures.SelectedIndex == savedTexture && sharpness.SelectedIndex == savedSharpness && cinema.SelectedIndex == savedCinema && enbStyle.SelectedIndex == savedEnbStyle && depthOfField.SelectedIndex == savedDepthOfField && (brightNights.IsChecked == true) == savedBrightNights && !HasLodChanges; } }
+    private readonly List<FileSystemWatcher> catalogWatchers = new List<FileSystemWatcher>();
+    private readonly Dictionary<string, bool> controlGroupsExpanded = new Dictionary<string, bool>();
+    private readonly Dictionary<string, TextBlock> controlRowWarnings = new Dictionary<string, TextBlock>();
 
-    void InitCatalogService() {
-        Click("CharacterCatalog", delegate {
-            ShowMaintenance(false);
-            CheckCatalog(true);
-        });
-        Click("RefreshCatalog", delegate { RefreshCatalog(); });
-        Click("FullCatalog", delegate { RefreshCatalog(true); });
-        Click("CheckCatalog", delegate { CheckCatalog(true); });
-        Click("CancelCatalog", delegate {
-            if (catalogUpdating && catalogJob != null) {
-                // Cancellation goes through a file next to the job, because the rebuild runs in a
-                // separate process. The waiting loop in RefreshCatalog also checks for this file.
-                CatalogStore.Atomic(catalogJob + ".cancel", "cancel");
-                C<Button>("CancelCatalog").IsEnabled = false;
-                C<TextBlock>("CatalogDetail").Text = "Отменяем проверку. Прежний каталог остаётся на месте…";
-            }
-        });
-        catalogTimer.Interval = TimeSpan.FromSeconds(3);
-        catalogTimer.Tick += delegate { CatalogTimerTick(); };
-        window.Closed += delegate {
-            catalogTimer.Stop();
-            foreach (FileSystemWatcher watcher in catalogWatchers) watcher.Dispose();
+    public Launcher(Window w, string root) {
+        window = w; store = new SettingsStore(root, Playthroughs.Current(root));
+        resolution = C<ComboBox>("Resolution"); fps = C<ComboBox>("Fps"); generation = C<ToggleButton>("Generation");
+        neuralRendering = C<ToggleButton>("NeuralRendering");
+        textures = C<ComboBox>("TextureQuality"); sharpness = C<ComboBox>("ImageSharpness"); cinema = C<ComboBox>("ImageStyle");
+        depthOfField = C<ComboBox>("DepthOfField");
+        enbStyle = C<ComboBox>("EnbStyle"); enbStyle.ItemsSource = EnbStyles.All; brightNights = C<ToggleButton>("BrightNights"); quality = Enumerable.Range(0, 4).Select(i => C<RadioButton>("Quality" + i)).ToArray();
+        neuralLevels = Enumerable.Range(0, 4).Select(i => C<RadioButton>("NeuralPreset" + i)).ToArray();
+        C<Image>("HeroArt").Source = Assets.Picture("hero.png"); C<Image>("BrandMark").Source = Assets.Picture("mark.png"); w.Icon = Assets.Picture("mark.png");
+        // The window fits the work area with a 40-pixel margin, up to 1160 by 780.
+        w.Width = Math.Min(1160, SystemParameters.WorkArea.Width - 40); w.Height = Math.Min(780, SystemParameters.WorkArea.Height - 40);
+        // Dragging starts only from the bar itself, its text or images, so buttons on the bar keep
+        // their clicks; DragMove throws if the mouse button is already released.
+        C<Border>("TitleBar").MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs e) { if ((e.OriginalSource is TextBlock || e.OriginalSource is Image || e.OriginalSource == sender)) try { window.DragMove(); } catch (InvalidOperationException) { } };
+        Click("Close", delegate { window.Close(); }); Click("Minimize", delegate { window.WindowState = WindowState.Minimized; });
+        Click("NavHome", delegate { Page("Home"); }); Click("NavSettings", delegate { Page("Settings"); }); Click("NavAbout", delegate { Page("About"); }); Click("SummarySettings", delegate { Page("Settings"); });
+        Click("Play", Play); Click("Apply", Apply); Click("Discard", delegate { Reload(); Notice("Изменения отменены. Показаны сохранённые настройки."); }); Click("Restore", Restore); Click("Guide", Guide);
+        InitIntegrated(); InitSetup(); InitMaintenance(); InitSaveImport(); InitCinematic(); InitCharacter(); InitLifecycle(); InitTools(); InitLod(); InitReleaseNews(); InitLauncherEntry(); InitHomeVisual();
+        resolution.SelectionChanged += delegate { Changed(); }; fps.SelectionChanged += delegate { Changed(); }; textures.SelectionChanged += delegate { Changed(); }; sharpness.SelectionChanged += delegate { Changed(); }; cinema.SelectionChanged += delegate { Changed(); }; depthOfField.SelectionChanged += delegate { Changed(); }; enbStyle.SelectionChanged += delegate { Changed(); }; brightNights.Checked += delegate { Changed(); }; brightNights.Unchecked += delegate { Changed(); };
+        // LOD is selected only for user clicks; during Reload the saved LOD comes from LoadLod
+        // instead.
+        foreach (RadioButton q in quality) q.Checked += delegate { if (!loading) SelectLod(); Changed(); };
+        generation.Checked += delegate { Changed(); }; generation.Unchecked += delegate { Changed(); };
+        // Turning on neural rendering clears separate frame generation, since the note says ENB
+        // frame generation is disabled with it; during Reload both saved states are kept as found.
+        neuralRendering.Checked += delegate { if (!loading) generation.IsChecked = false; Changed(); }; neuralRendering.Unchecked += delegate { Changed(); };
+        foreach (RadioButton level in neuralLevels) level.Checked += delegate { DescribeNeural(); Changed(); };
+        noticeTimer.Interval = TimeSpan.FromSeconds(9);
+        noticeTimer.Tick += delegate { C<Border>("Notice").Visibility = Visibility.Collapsed; noticeTimer.Stop(); };
+        timer.Interval = TimeSpan.FromSeconds(2); timer.Tick += delegate { RefreshRunState(); if (DateTime.UtcNow >= nextExternalCheck) CheckExternalChanges(); };
+        window.ContentRendered += delegate {
+            // ContentRendered can fire more than once; the first load and activation run only
+            // once.
+            if (lifecycleReady) return;
+            Attempt(delegate { Reload(); });
+            Page("Home");
+            lifecycleReady = true; QueueActivation();
         };
-    }
-
-    void CatalogTimerTick() {
-        if (previewClosed || lifecycleClosed) return;
-        // During a rebuild the tick only mirrors the worker's progress file. Read errors are
-        // ignored because the worker may be rewriting the file at that moment.
-        if (catalogUpdating) {
-            try {
-                if (File.Exists(catalogJob + ".progress"))
-                    C<TextBlock>("CatalogDetail").Text = File.ReadAllText(catalogJob + ".progress");
-            } catch (IOException) { } catch (UnauthorizedAccessException) { }
-            return;
-        }
-        // Switching profile makes the last check stale even without any file events.
-        if (!catalogChecking && catalogCheckedProfile != store.ProfileName) RequestCatalogCheck(true);
-        if (catalogNeedsCheck && !maintenanceWorking && !catalogChecking && window.IsVisible && PreviewCanWork)
-            CheckCatalog(catalogResourceChange);
-    }
-
-    void EnsureCatalogMonitor() {
-        // Watchers are created once per window. They are disposed when the window closes.
-        if (catalogMonitorStarted) return;
-        catalogMonitorStarted = true;
-        // The root is watched without subfolders. Every other folder is watched recursively.
-        foreach (string subfolder in new[] { ".", "Data", "MO2/mods", "MO2/overwrite", "MO2/profiles", "IxleZo/Tools" }) {
-            string folder = subfolder == "." ? store.Root : store.At(subfolder);
-            // Without a Tools folder the parent is watched instead, so Tools appearing later is
-            // still noticed.
-            if (subfolder == "IxleZo/Tools" && !Directory.Exists(folder)) folder = store.At("IxleZo");
-            if (!Directory.Exists(folder)) continue;
-            FileSystemWatcher watcher = new FileSystemWatcher(folder) {
-                IncludeSubdirectories = subfolder != ".",
-                NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite
-            };
-            FileSystemEventHandler changed = delegate(object s, FileSystemEventArgs e) {
-                if (CatalogChangeRelevant(e.FullPath)) RequestCatalogCheck(true);
-            };
-            watcher.Changed += changed;
-            watcher.Created += changed;
-            watcher.Deleted += changed;
-            watcher.Renamed += delegate(object s, RenamedEventArgs e) {
-                if (CatalogChangeRelevant(e.FullPath) || CatalogChangeRelevant(e.OldFullPath)) RequestCatalogCheck(true);
-            };
-            // A watcher error can mean events were lost, so it always forces a full recheck.
-            watcher.Error += delegate { RequestCatalogCheck(true); };
-            watcher.EnableRaisingEvents = true;
-            catalogWatchers.Add(watcher);
-        }
-        // The timer is not started while the window is minimized.
-        if (window.WindowState != WindowState.Minimized) catalogTimer.Start();
-    }
-
-    /// <summary>
-    /// Called from FileSystemWatcher threads as well as the UI thread, so every field it touches is
-    /// changed only under catalogChangeGate. A full request stays set until the next
-    /// BeginCatalogCheck consumes it.
-    /// </summary>
-    void RequestCatalogCheck(bool full) {
-        bool locked = false;
-        try {
-            Monitor.Enter(catalogChangeGate, ref locked);
-            catalogChangeRevision++;
-            catalogNeedsCheck = true;
-            catalogResourceChange = catalogResourceChange || full;
-        } finally {
-            if (locked) Monitor.Exit(catalogChangeGate);
-        }
-    }
-
-    /// <summary>
-    /// Takes a snapshot of the change counter and clears the pending flags under the same lock that
-    /// watcher threads use. A later CatalogChangedSince call with this revision then shows whether
-    /// anything arrived while the check or rebuild ran. A caller's full request is widened, never
-    /// narrowed, by a pending resource change.
-    /// </summary>
-    long BeginCatalogCheck(ref bool full) {
-        bool locked = false;
-        long revision;
-        try {
-            Monitor.Enter(catalogChangeGate, ref locked);
-            full = full || catalogResourceChange;
-            catalogNeedsCheck = false;
-            catalogResourceChange = false;
-            revision = catalogChangeRevision;
-        } finally {
-            if (locked) Monitor.Exit(catalogChangeGate);
-        }
-        return revision;
-    }
-
-    /// <summary>
-    /// True when a change arrived after BeginCatalogCheck. Either the flag was set again or the
-    /// counter moved, so a result computed from older files must not be shown as current.
-    /// </summary>
-    bool CatalogChangedSince(long revision) {
-        bool locked = false;
-        bool changed;
-        try {
-            Monitor.Enter(catalogChangeGate, ref locked);
-            changed = catalogNeedsCheck || revision != catalogChangeRevision;
-        } finally {
-            if (locked) Monitor.Exit(catalogChangeGate);
-        }
-        return changed;
-    }
-
-    bool CatalogContextCurrent(string root, string profile) {
-        return !previewClosed && !lifecycleClosed &&
-            string.Equals(root, store.Root, StringComparison.OrdinalIgnoreCase) && profile == store.ProfileName;
-    }
-
-    void ShowCatalogStatus(CatalogStatus state) {
-        catalogStale = state.stale;
-        C<TextBlock>("CatalogTitle").Text = state.title;
-        C<TextBlock>("CatalogDetail").Text = state.detail;
-        C<Button>("CharacterCatalog").Content = state.stale ? "Обновить каталог →" : "Каталог проверен →";
-        C<Button>("CharacterCatalog").ToolTip = state.detail;
-        RefreshDraftActions();
-    }
-
-    void ResumeCatalogCheck() {
-        if (!catalogNeedsCheck || previewClosed || lifecycleClosed || !window.IsVisible || maintenanceWorking) return;
-        // Deferred at background priority, and the conditions are tested again because state may
-        // change before the call runs.
-        window.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate {
-            if (catalogNeedsCheck && !catalogChecking && !catalogUpdating && !maintenanceWorking &&
-                !previewClosed && !lifecycleClosed && window.IsVisible)
-                CheckCatalog(catalogResourceChange);
-        }));
-    }
-
-    void CompleteCatalogCheck(string root, string profile, long revision, CatalogStatus state, Exception error) {
-        catalogChecking = false;
-        if (previewClosed || lifecycleClosed) return;
-        C<Button>("CheckCatalog").IsEnabled = true;
-        // The check ran against a root or profile that is no longer selected. Its status is
-        // discarded and the catalog is marked stale until the new context is checked.
-        if (!CatalogContextCurrent(root, profile)) {
-            RequestCatalogCheck(true);
-            catalogStale = true;
-            RefreshDraftActions();
-            ResumeCatalogCheck();
-            return;
-        }
-        // Files changed during the check, so this result may already be out of date. It is
-        // replaced by a stale notice and a new full check.
-        if (CatalogChangedSince(revision)) {
-            RequestCatalogCheck(true);
-            ShowCatalogStatus(new CatalogStatus {
-                stale = true,
-                title = "Каталог требует повторной проверки",
-                detail = "Во время проверки поступили изменения. Проверяем актуальные файлы перед применением образа."
-            });
-            ResumeCatalogCheck();
-            return;
-        }
-        catalogCheckedProfile = profile;
-        ShowCatalogStatus(error == null ? state : new CatalogStatus {
-            stale = true, title = "Не удалось проверить каталог", detail = error.Message
-        });
-    }
-
-    void CheckCatalog(bool full) {
-        if (previewClosed || lifecycleClosed) return;
-        EnsureCatalogMonitor();
-        // Only one check or rebuild runs at a time. A request that comes in meanwhile is recorded,
-        // and ResumeCatalogCheck picks it up when the current job finishes.
-        if (catalogChecking || catalogUpdating) {
-            RequestCatalogCheck(full);
-            return;
-        }
-        long revision = BeginCatalogCheck(ref full);
-        catalogChecking = true;
-        string profile = store.ProfileName;
-        string root = store.Root;
-        C<TextBlock>("CatalogTitle").Text = "Проверяем изменения модов…";
-        C<Button>("CheckCatalog").IsEnabled = false;
-        RefreshDraftActions();
-        BackgroundWorker worker = new BackgroundWorker();
-        worker.DoWork += delegate(object s, DoWorkEventArgs e) {
-            e.Result = CatalogStore.Inspect(root, profile, full);
+        window.Closing += delegate(object s, CancelEventArgs e) {
+            // Closing is blocked outright while maintenance work runs, without prompting, so the
+            // user cannot abandon a half-finished maintenance step by closing the window.
+            if (maintenanceWorking) { e.Cancel = true; return; }
+            if (!dirty && !HasPendingMods && !HasExtraChanges) return;
+            MessageBoxResult choice = MessageBox.Show(window, "Сохранить изменения настроек перед закрытием?", "WELBELIO", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+            if (choice == MessageBoxResult.Cancel) { e.Cancel = true; return; }
+            // Each pending group is saved in turn; if any save throws, closing is cancelled and
+            // the error is shown, so a failed save never silently loses the remaining changes.
+            if (choice == MessageBoxResult.Yes) try {
+                if (dirty) Apply();
+                if (HasPendingMods) ApplyMods();
+                if (HasExtraChanges) ApplyExtras();
+            } catch (Exception ex) { e.Cancel = true; Error(ex); }
         };
-        worker.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs e) {
-            // Each worker is used for one job and disposed when it completes.
-            worker.Dispose();
-            CompleteCatalogCheck(root, profile, revision,
-                e.Error == null ? (CatalogStatus)e.Result : null, e.Error);
-        };
-        worker.RunWorkerAsync();
+        // The peer runtime is shut down on close unless the collection application still uses it.
+        window.Closed += delegate { timer.Stop(); noticeTimer.Stop(); StopAnimation(); if (!CollectionApplication.Active) PeerRuntime.Shutdown(); };
+        Click("PeerSharing", delegate { PeerRuntime.Configure(store.Root, false); new PeerWindow(false) { Owner = window }.ShowDialog(); });
+        window.Loaded += delegate { PeerRuntime.Configure(store.Root, false); };
     }
-
     /// <summary>
-    /// Order matters here. Relevant plugin, archive, mesh and texture names are accepted before the
-    /// ignore list runs, so modlist.txt and plugins.txt pass even though .txt files are otherwise
-    /// ignored.
+    /// A missing named element throws at once, so layout and code name mismatches surface at
+    /// startup instead of as null references later.
     /// </summary>
-    internal static bool CatalogChangeRelevant(string path) {
-        string extension = System.IO.Path.GetExtension(path).ToLowerInvariant();
-        string name = System.IO.Path.GetFileName(path).ToLowerInvariant();
-        string normalized = path.Replace('\\', '/').ToLowerInvariant();
-        // The tools folder itself appearing or vanishing counts, because the preview tools can be
-        // installed or removed as a whole.
-        if (normalized.EndsWith("/ixlezo/tools") || normalized.EndsWith("/ixlezo/tools/preview"))
-            return true;
-        if (new[] { "liblz4.dll", "niflycpp.dll", "texconv.exe" }.Contains(name) &&
-            normalized.EndsWith("/ixlezo/tools/preview/" + name))
-            return true;
-        if (new[] { ".esm", ".esp", ".esl", ".bsa", ".nif", ".dds", ".mohidden" }.Contains(extension) ||
-            name == "skyrim.ccc" || name == "modlist.txt" || name == "plugins.txt")
-            return true;
-        if (normalized.Contains("/storageutildata/") ||
-            new[] { ".json", ".tmp", ".psc", ".pex", ".ini", ".log", ".txt", ".ess", ".skse" }.Contains(extension))
-            return false;
-        // Any path under meshes or textures counts, as does a direct child of MO2/mods, which
-        // covers a whole mod folder being added, removed or renamed.
-        return normalized.EndsWith("/meshes") || normalized.EndsWith("/textures") ||
-            normalized.Contains("/meshes/") || normalized.Contains("/textures/") ||
-            (System.IO.Path.GetDirectoryName(path) ?? "").Replace('\\', '/').EndsWith("/MO2/mods", StringComparison.OrdinalIgnoreCase);
-    }
-
-    void RefreshCatalog() { RefreshCatalog(false); }
-
-    void RefreshCatalog(bool full) {
-        if (catalogUpdating || catalogChecking || maintenanceWorking || previewClosed || lifecycleClosed) return;
-        NoPendingMaintenance();
-        if (InstallerRunning) throw new InvalidOperationException("Сначала закрой мастер установки компонентов.");
-        EnsureCatalogMonitor();
-        string profile = store.ProfileName, root = store.Root;
-        catalogJob = System.IO.Path.Combine(CatalogStore.Folder(root, profile),
-            "job-" + Guid.NewGuid().ToString("N") + ".json");
-        string job = catalogJob;
-        CatalogStore.Atomic(job, CatalogStore.Json().Serialize(new CatalogJob {
-            root = root, profile = profile, full = full
-        }));
-        // A rebuild reads the current files, so pending change flags are consumed here. The
-        // revision is kept so that changes arriving during the rebuild still force a recheck
-        // afterwards.
-        bool forceFull = false;
-        long revision = BeginCatalogCheck(ref forceFull);
-        catalogUpdating = true;
-        maintenanceWorking = true;
-        if (previewDelay != null) previewDelay.Stop();
-        C<TextBlock>("CatalogTitle").Text = full ? "Полная проверка каталога" : "Быстрое обновление каталога";
-        C<TextBlock>("CatalogDetail").Text = full
-            ? "Заново проверяем все модели. Это может занять несколько минут."
-            : "Читаем изменения. Прежние результаты используются для неизменённых моделей и текстур.";
-        C<Button>("RefreshCatalog").IsEnabled = false;
-        C<Button>("FullCatalog").IsEnabled = false;
-        C<Button>("CancelCatalog").Visibility = Visibility.Visible;
-        C<Button>("CancelCatalog").IsEnabled = true;
+    private T C<T>(string name) where T : class { T item = window.FindName(name) as T; if (item == null) throw new InvalidDataException("Элемент интерфейса не найден: " + name); return item; }
+    private void Click(string name, Action action) { C<Button>(name).Click += delegate { Attempt(action); }; }
+    private void Attempt(Action action) { try { action(); } catch (Exception ex) { Error(ex); } }
+    /// <summary>
+    /// Errors are shown and appended to a log; any failure while logging is swallowed so reporting
+    /// an error cannot itself throw.
+    /// </summary>
+    private void Error(Exception ex) { Notice(ex.Message); C<TextBlock>("SettingsStatus").Text = ex.Message; try { Directory.CreateDirectory(store.At("_CodexNotes")); File.AppendAllText(store.At("_CodexNotes/ixlezo-errors.log"), DateTime.Now.ToString("s") + " " + ex + Environment.NewLine); } catch { } }
+    /// <summary>
+    /// Restarting the timer gives each new notice the full nine seconds.
+    /// </summary>
+    private void Notice(string text) { C<TextBlock>("NoticeText").Text = text; C<Border>("Notice").Visibility = Visibility.Visible; noticeTimer.Stop(); noticeTimer.Start(); }
+    private void Page(string name) {
+        currentPage = name;
+        // Leaving the Character page closes the fitting studio and stops any pending preview
+        // delay.
+        if (name != "Character" && previewOriginalParent != null) CloseFittingStudio();
+        if (name != "Character" && previewDelay != null) previewDelay.Stop();
+        foreach (string p in new[] { "Home", "Settings", "About", "Mods", "Setup", "Maintenance", "Service", "Character", "Controls", "Gameplay" }) C<Grid>(p + "Page").Visibility = name == p ? Visibility.Visible : Visibility.Collapsed; RefreshNavigation();
+        // Character data is refreshed only when the extras were already built; a fresh build
+        // already loaded them.
+        if (ExtrasPage) { bool built = EnsureExtras(); if (name == "Character") { EnsureCatalogMonitor(); if (!built) RefreshCharacters(); } }
+        if (name == "Setup") LoadSetup(true);
+        if (name == "Maintenance" || name == "Service") RefreshRestorePoints();
         RefreshRunState();
-        BackgroundWorker worker = new BackgroundWorker();
-        // The worker process starts only after the preview has stopped. While waiting, a cancel
-        // file ends the job before any process exists, and the previous catalog is left untouched.
-        worker.DoWork += delegate(object s, DoWorkEventArgs e) {
-            while (previewWorking) {
-                if (File.Exists(job + ".cancel"))
-                    throw new OperationCanceledException("Обновление отменено. Прежний каталог сохранён.");
-                Thread.Sleep(50);
-            }
-            ProcessStartInfo startInfo = new ProcessStartInfo(
-                Assembly.GetExecutingAssembly().Location, "--catalog-worker \"" + job + "\"") {
-                UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = System.IO.Path.GetDirectoryName(job)
-            };
-            using (Process process = Process.Start(startInfo)) {
-                process.WaitForExit();
-                // Success needs both a zero exit code and the .done marker. A process that exits
-                // cleanly without writing the marker is still treated as an interrupted rebuild.
-                if (process.ExitCode != 0 || !File.Exists(job + ".done"))
-                    throw new IOException(File.Exists(job + ".error") ? File.ReadAllText(job + ".error")
-                        : "Обновление прервано. Прежний каталог сохранён.");
-            }
-        };
-        worker.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs e) {
-            worker.Dispose();
-            CompleteCatalogRefresh(root, profile, job, revision, e.Error);
-        };
-        worker.RunWorkerAsync();
     }
+    private int Preset() { return Array.FindIndex(quality, q => q.IsChecked == true); }
+    private void Describe() {
+        DescribeDisplay(); DescribeLod();
+        EnbStyle style = enbStyle.SelectedItem as EnbStyle;
+        C<TextBlock>("EnbStyleDescription").Text = (style == null ? "Выбери стиль картинки." : style.Description) + " Качество и текстуры выбираются отдельно. ENB сохраняется для выбранного профиля; смена действует после перезапуска игры.";
+        int p = Preset(); C<TextBlock>("PresetDescription").Text = p < 0 ? "Текущая графика настроена вручную. Выбери один из четырёх пресетов, чтобы изменить её." : SettingsStore.Descriptions[p];
+        // Index 0 means "texture follows preset", so the shown texture is the preset's default;
+        // with a manual preset (p = -1) no texture is shown. Other indices drop the leading slot,
+        // e.g. index 3 becomes hint 2.
+        int displayedTexture = textures.SelectedIndex == 0 ? (p < 0 ? -1 : SettingsStore.DefaultTexture(p)) : textures.SelectedIndex - 1;
+        string[] textureHints = { "Экономные: преимущественно 512, часть текстур персонажей и экипировки — до 1K.", "Сбалансированные: готовый пакет 512–2K с сохранением исключений.", "Детальные: готовый пакет 1K–2K с сохранением исключений.", "Исходные текстуры модов. Наибольший расход видеопамяти." };
+        C<TextBlock>("TextureHint").Text = (displayedTexture < 0 ? "Выбери пресет или качество текстур." : textureHints[displayedTexture]) + " " + (textures.SelectedIndex == 0 ? "Набор меняется вместе с пресетом." : "Этот набор сохраняется при смене пресета.") + " Текстуры влияют на чёткость и расход видеопамяти.";
+        string[] deviations = GraphicsOptions.Deviations(p, displayedTexture, lodDraft);
+        C<TextBlock>("GraphicsOverview").Text = p < 0 ? "Выбери базовый пресет. Текстуры и обработка изображения задаются отдельно; дальность и FullGrass запоминаются для каждого пресета." : GraphicsOptions.PresetLabel(p, displayedTexture, lodDraft) + (deviations.Length == 0 ? " · базовая дальность, FullGrass выключен" : " — " + string.Join(", ", deviations)) + ". Разрешение, генерация кадров и стиль картинки выбираются отдельно.";
+        C<TextBlock>("DepthOfFieldHint").Text = depthOfField.SelectedIndex == 0 ? "Глубина резкости следует авторской настройке выбранного ENB. Не зависит от пресета качества." : depthOfField.SelectedIndex == 2 ? "Размытие вне фокуса включено. Дополнительный эффект может увеличивать нагрузку." : "Размытие вне фокуса выключено. Выбор сохранится при смене пресета и ENB.";
+    }
+    private bool OtherGraphicsChanges { get { return ChosenResolution() != savedResolutionValue || fps.SelectedIndex != savedFps || Preset() != savedQuality || (neuralRendering.IsChecked == true) != savedNeuralRendering || NeuralLevel() != savedNeuralLevel || (generation.IsChecked == true) != savedGeneration || textures.SelectedIndex != savedTexture || sharpness.SelectedIndex != savedSharpness || cinema.SelectedIndex != savedCinema || enbStyle.SelectedIndex != savedEnbStyle || depthOfField.SelectedIndex != savedDepthOfField || HasLodChanges; } }
+    private bool OnlyNightChanged { get { return !OtherGraphicsChanges && (brightNights.IsChecked == true) != savedBrightNights; } }
+    /// <summary>
+    /// Bright nights counts toward dirty alongside everything else; OnlyNightChanged separates it
+    /// so night lighting alone can be handled differently.
+    /// </summary>
+    private void Changed() { Describe(); if (loading) return; dirty = OtherGraphicsChanges || (brightNights.IsChecked == true) != savedBrightNights; C<TextBlock>("SettingsStatus").Text = dirty ? "Есть несохранённые изменения. Примени их здесь или нажми «Играть»." : "Изменения применятся при следующем запуске."; RefreshRunState(); }
 
-    void CompleteCatalogRefresh(string root, string profile, string job, long revision, Exception error) {
-        // Busy flags are cleared and the cache is invalidated before the closed check, so state
-        // stays consistent even when the window is already gone.
-        catalogUpdating = false;
-        maintenanceWorking = false;
-        CatalogStore.Invalidate();
-        if (previewClosed || lifecycleClosed) return;
-        C<Button>("CancelCatalog").Visibility = Visibility.Collapsed;
-        C<Button>("RefreshCatalog").IsEnabled = true;
-        C<Button>("FullCatalog").IsEnabled = true;
-        // Root or profile changed while the job ran. The result belongs to the old context, so it
-        // is dropped and a full check of the new one is queued.
-        if (!CatalogContextCurrent(root, profile)) {
-            RequestCatalogCheck(true);
-            catalogStale = true;
-            RefreshRunState();
-            ResumeCatalogCheck();
-            return;
-        }
-        previewFiles.Clear();
-        catalogCheckedProfile = profile;
+    private void Reload() {
+        // While loading is set, programmatic control assignments below fire Changed without
+        // marking the page dirty, and quality and neural toggles skip their side effects (LOD
+        // selection, turning frame generation off).
+        loading = true;
         try {
-            if (error != null) {
-                ShowCatalogStatus(new CatalogStatus { stale = true, title = "Каталог не заменён", detail = error.Message });
-                return;
-            }
-            CatalogSnapshot snapshot = CatalogStore.Read(root, profile);
-            if (snapshot.manifest == null) throw new InvalidDataException(snapshot.warning ?? "Не удалось открыть обновлённый каталог.");
-            CatalogManifest done = CatalogStore.Json().Deserialize<CatalogManifest>(File.ReadAllText(job + ".done"));
-            // The .done manifest must name the same generation and profile as the catalog now on
-            // disk. If another rebuild replaced it in between, this result is rejected.
-            if (done == null || done.generation != snapshot.manifest.generation || done.profile != profile)
-                throw new InvalidDataException("Результат обновления не совпадает с текущим каталогом. Повтори проверку.");
-            ReloadExtras();
-            RenderArmor();
-            if (CatalogChangedSince(revision)) {
-                RequestCatalogCheck(true);
-                ShowCatalogStatus(new CatalogStatus {
-                    stale = true,
-                    title = "Каталог обновлён · проверяем изменения",
-                    detail = "После начала обновления поступили изменения файлов. Применение образа станет доступно после повторной проверки."
-                });
-            } else {
-                ShowCatalogStatus(new CatalogStatus {
-                    title = "Каталог обновлён",
-                    detail = "Предметов: " + snapshot.manifest.items + " · моделей: " + snapshot.manifest.models +
-                        ". Повторно использовано проверок: " + done.modelsReused + ". Недоступных вариантов: " +
-                        snapshot.manifest.unavailable + ". Прежняя версия сохранена."
-                });
-            }
-        } catch (Exception caught) {
-            ShowCatalogStatus(new CatalogStatus {
-                stale = true, title = "Не удалось открыть обновлённый каталог", detail = caught.Message
-            });
-            Error(caught);
-        } finally {
-            RefreshPreview();
-            RefreshRunState();
-            ResumeCatalogCheck();
-        }
+            store = new SettingsStore(store.Root, Playthroughs.Current(store.Root));
+            // The graphics profile is synced only when the game, its script loader and the mod
+            // manager are all closed, so files in use by a running game are not rewritten.
+            if (!Running("SkyrimSE") && !Running("skse64_loader") && !Running("ModOrganizer")) GraphicsProfileSync.Activate(store, SettingsStore.EnsureIdle);
+            string[] missing = GameLaunch.Missing(store.Root, store.ProfileName); if (missing.Length > 0) throw new FileNotFoundException("Помести лаунчер в папку установленной сборки Skyrim. Не найден: " + missing[0]);
+            savedResolutionValue = SettingsStore.SectionGet(store.Read(1), "Render", "Resolution"); LoadDisplay(savedResolutionValue);
+            string frames = SettingsStore.SectionGet(store.Read(1), "Render", "FramerateLimit"); fps.SelectedIndex = Array.FindIndex(SettingsStore.Limits, x => SettingsStore.SameValue(x, frames)); savedQuality = store.DetectPreset(); for (int i = 0; i < quality.Length; i++) quality[i].IsChecked = i == savedQuality; LoadLod();
+            // Combo boxes reserve index 0 for the "follow preset / default" choice, so detected
+            // choices are shifted by one; a detected value of -1 maps to index 0.
+            int detectedTexture = store.DetectTexture(); GraphicsOptions graphics = GraphicsOptions.Read(store); textures.SelectedIndex = graphics.TextureChoice + 1; depthOfField.SelectedIndex = graphics.DepthOfFieldChoice + 1; savedDepthOfField = depthOfField.SelectedIndex; sharpness.SelectedIndex = store.DetectSharpness() + 1; cinema.SelectedIndex = store.DetectCinema() + 1; savedTexture = textures.SelectedIndex; savedSharpness = sharpness.SelectedIndex; savedCinema = cinema.SelectedIndex; savedEnbStyle = EnbStyles.Selected(store.Root); enbStyle.SelectedIndex = savedEnbStyle;
+            savedBrightNights = NightLighting.Enabled(store.Root); brightNights.IsChecked = savedBrightNights;
+            generation.IsChecked = SettingsStore.Active(store.Read(0), "ENB Frame Generation");
+            savedNeuralRendering = NeuralRendering.Enabled(store); neuralRendering.IsChecked = savedNeuralRendering;
+            // Assumes SelectedLevel returns 0 to 3, matching the four NeuralPreset buttons;
+            // anything else would throw here.
+            savedNeuralLevel = NeuralRendering.SelectedLevel(store); neuralLevels[savedNeuralLevel].IsChecked = true; DescribeNeural();
+            neuralUnavailable = NeuralRendering.Availability(store);
+            C<TextBlock>("NeuralRenderingNote").Text = neuralUnavailable ?? "Нужно аппаратное планирование GPU в Windows и оконный режим без рамки. ENB-сглаживание и отдельная генерация кадров временно отключаются.";
+            // Saved baselines are captured only after every control is populated, so the change
+            // checks compare against what was actually loaded.
+            savedResolution = resolution.SelectedIndex; savedFps = fps.SelectedIndex; savedGeneration = generation.IsChecked == true; dirty = false; ready = true;
+            C<TextBlock>("SummaryQuality").Text = savedQuality < 0 ? "Своя" : new[] { "Низкая", "Средняя", "Высокая", "Ультра" }[savedQuality]; C<Button>("SummaryGraphics").ToolTip = GraphicsOptions.PresetLabel(savedQuality, detectedTexture, lodSaved); C<TextBlock>("SummaryResolution").Text = savedResolution < 0 ? "Свои настройки" : ChosenResolution().Replace("x", " × ");
+            // Fps index 2 is shown as unlimited, and a negative index (value not in Limits) as
+            // custom settings.
+            C<TextBlock>("SummaryFps").Text = savedFps < 0 ? "Свои настройки" : savedFps == 2 ? "Без лимита" : SettingsStore.Limits[savedFps] + " FPS"; C<TextBlock>("SummaryGeneration").Text = savedGeneration ? "Вкл." : "Выкл."; Describe();
+            C<TextBlock>("SettingsStatus").Text = "Изменения применятся при следующем запуске.";
+        } catch {
+            // On failure the launcher is marked not ready, but profiles and the refresh stamp are
+            // still updated before rethrowing, so the profile list stays usable and
+            // external-change polling does not immediately retrigger on the same state.
+            ready = false; ReloadProfiles(); RememberRefreshStamp(); throw;
+        } finally { loading = false; }
+        // Mod choices are reloaded only when none are pending, so a settings reload does not
+        // discard unsaved mod edits.
+        if (!HasPendingMods) ReloadMods();
+        ReloadProfiles(); ReloadExtras(); RefreshGraphicsBackups(); RememberRefreshStamp(); RefreshRunState();
     }
-
-    bool HasExtraChanges { get { return pendingControls.Count > 0 || pendingPreferences.Count > 0; } }
-    PlayerCard SelectedCharacter { get { return C<ComboBox>("CharacterChoice").SelectedItem as PlayerCard; } }
 }

@@ -6,7 +6,7 @@ using System.Xml.Linq;
 using Xunit;
 
 public class ResourceTests {
-  static string Source() { var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); while (!File.Exists(Path.Combine(d.FullName, "src", "Launcher.5.cs"))) d = d.Parent; return Path.Combine(d.FullName, "src"); }
+  static string Source() { var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); while (!File.Exists(Path.Combine(d.FullName, "src", "Launcher.cs"))) d = d.Parent; return Path.Combine(d.FullName, "src"); }
 
   [Fact]
   public void LauncherViewHoldsEveryControlTheLauncherLooksUp() {
