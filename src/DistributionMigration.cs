@@ -38,8 +38,8 @@ static class DistributionMigration {
     return r;
   }
   internal static string MergeIni(string original, string user, string next) {
-    var before = Ini(original); var user2 = Ini(user);
-    foreach (var entry in user2) {
+    var before = Ini(original); var userIni = Ini(user);
+    foreach (var entry in userIni) {
       string b;
       // Only keys whose value the user changed from the old default are carried over. For example,
       // if the old default has Display/iSize=1 and the user has 2, then iSize=2 is written into
@@ -51,7 +51,7 @@ static class DistributionMigration {
       var sectionRx = new Regex(section.Length == 0 ? @"(?ms)\A.*?(?=^\[|\z)" : @"(?ms)^\[" + Regex.Escape(section) + @"\][^\r\n]*\r?\n.*?(?=^\[|\z)");
       var m = sectionRx.Match(next);
       if (!m.Success) {
-        // Добавляем недостающие секцию и параметр в конец обновлённого u14.
+        // Добавляем недостающие секцию и параметр в конец обновлённого ini.
         next = next.TrimEnd() + "\r\n\r\n[" + section + "]\r\n" + key + "=" + entry.Value + "\r\n";
         continue;
       }
@@ -79,12 +79,12 @@ static class DistributionMigration {
     // plan, which keeps the user's own list.
     string profile = Legacy.Contains(legacy) ? legacy : DistributionProfiles.Baseline(root, legacy);
     if (profile == null) return PreserveProfilePlan(root, legacy);
-    string nri = "IxleZo/Defaults/Profile/";
+    string defaultProfile = "IxleZo/Defaults/Profile/";
     string defaults = "IxleZo/Defaults/Legacy224/" + profile + "/";
     string savedRoot = "MO2/profiles/" + legacy + "/";
-    string profileMods = Read(root, nri + "modlist.txt");
-    string profilePlugins = Read(root, nri + "plugins.txt");
-    string profileOrder = Read(root, nri + "loadorder.txt");
+    string profileMods = Read(root, defaultProfile + "modlist.txt");
+    string profilePlugins = Read(root, defaultProfile + "plugins.txt");
+    string profileOrder = Read(root, defaultProfile + "loadorder.txt");
     string userModlist = Read(root, savedRoot + "modlist.txt");
     // ToDictionary throws on a mod name that appears twice, compared without case, so a duplicated
     // entry in the old list makes the plan fail.
@@ -229,8 +229,8 @@ static class DistributionMigration {
     // The check requires the size of the saves plus a 256 MiB margin to be free on the drive that
     // holds root.
     if (new DriveInfo(Path.GetPathRoot(root)).AvailableFreeSpace < needed + 256L*1024*1024) throw new IOException("Недостаточно места для отдельной копии сохранений старого профиля.");
-    string stage=".velrelix-update/profile-stage/"+ImportName(legacy), sf=DistributionProtocol.SafePath(root,stage,true);
-    Directory.CreateDirectory(sf);
+    string stage=".velrelix-update/profile-stage/"+ImportName(legacy), stagePath=DistributionProtocol.SafePath(root,stage,true);
+    Directory.CreateDirectory(stagePath);
     string[] files=new[]{"modlist.txt","plugins.txt","loadorder.txt"};
     var plan=ProfilePlan(root,legacy);
     for(int i=0;i<3;i++) FileTransaction.Write(DistributionProtocol.SafePath(root,stage+"/"+files[i],true),FileTransaction.Bytes(plan[i]));
@@ -253,7 +253,7 @@ static class DistributionMigration {
     FileTransaction.Write(DistributionProtocol.SafePath(root,stage+"/ixlezo-profile.json",true),FileTransaction.Bytes("{\"format\":1,\"importedFrom\":"+DistributionProtocol.Json.Serialize(legacy)+",\"diagnostic\":false}"));
     // Everything is written to the stage folder first and only moved into place here. A failure
     // earlier leaves no partial profile folder.
-    LegacyStandardProfile.MoveStage(sf,full);
+    LegacyStandardProfile.MoveStage(stagePath,full);
   }
   internal static string FreshProfile(string root)
   {

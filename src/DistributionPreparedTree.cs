@@ -91,7 +91,7 @@ sealed class DistributionPreparedTree
     /// </summary>
     internal static string CacheRelative(DistributionRelease release)
     {
-        string root;
+        string hash;
         using (SHA256 digest = SHA256.Create())
         {
             foreach (DistributionFile file in release.Files)
@@ -100,9 +100,9 @@ sealed class DistributionPreparedTree
                 digest.TransformBlock(row, 0, row.Length, null, 0);
             }
             digest.TransformFinalBlock(new byte[0], 0, 0);
-            root = DistributionProtocol.Hex(digest.Hash);
+            hash = DistributionProtocol.Hex(digest.Hash);
         }
-        return ".velrelix-update/prepared-tree/" + root;
+        return ".velrelix-update/prepared-tree/" + hash;
     }
 
     private DistributionPreparedTree(DistributionPlan value)
@@ -391,7 +391,7 @@ sealed class DistributionPreparedTree
     internal void Cleanup()
     {
         var files = new HashSet<string>(plan.Release.Files.Select(f => f.Hash), StringComparer.Ordinal);
-        var tempChunks = new HashSet<string>(plan.Release.Chunks.Select(c => c.StoredHash), StringComparer.Ordinal);
+        var cachedChunks = new HashSet<string>(plan.Release.Chunks.Select(c => c.StoredHash), StringComparer.Ordinal);
         var packs = new HashSet<string>(plan.FullPacks.Keys.Select(Path.GetFileNameWithoutExtension), StringComparer.Ordinal);
         string[] kinds = new[] { "staged", "cache", "packs" };
         for (int i = 0; i < kinds.Length; i++)
@@ -406,7 +406,7 @@ sealed class DistributionPreparedTree
             {
                 string name = Path.GetFileName(entry);
                 string logical = name.EndsWith(".peer", StringComparison.Ordinal) ? name.Substring(0, name.Length - 5) : name;
-                bool owned = kinds[i] == "staged" ? files.Contains(name) : kinds[i] == "cache" ? tempChunks.Contains(logical) : packs.Contains(name);
+                bool owned = kinds[i] == "staged" ? files.Contains(name) : kinds[i] == "cache" ? cachedChunks.Contains(logical) : packs.Contains(name);
                 if (owned)
                 {
                     File.Delete(DistributionProtocol.SafePath(plan.Root, relative + "/" + name, true));

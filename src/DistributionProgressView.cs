@@ -209,16 +209,16 @@ internal sealed class DistributionProgressView : Border {
         bool complete = transfer && p.DownloadTotal >= 0 && p.DownloadDone >= p.DownloadTotal;
         // Step 2 phases (install, finishing, cleanup, restore and any unknown phase) have no
         // meaningful percentage, so the bar spins and the count reads as automatic.
-        bool determinate = Step(p.Phase) == 2;
+        bool indeterminate = Step(p.Phase) == 2;
         SelectStep(Step(p.Phase));
         if (complete) { Title.Text = "Подготавливаем файлы"; Hint.Text = "Скачивание завершено. Заканчиваем проверку и подготовку файлов на диске."; }
         Bar.Visibility = Percent.Visibility = transfer ? Visibility.Collapsed : Visibility.Visible;
-        Bar.IsIndeterminate = total <= 0 || determinate;
+        Bar.IsIndeterminate = total <= 0 || indeterminate;
         Bar.Value = total <= 0 ? 0 : Math.Max(0, Math.Min(100, 100.0 * done / total));
-        Percent.Text = determinate || transfer ? "" : Percentage(done, total);
+        Percent.Text = indeterminate || transfer ? "" : Percentage(done, total);
         // Speed and time left are only measured while bytes are still arriving; once the download
         // is complete, or in a step 2 phase, the rate stops being fed.
-        downloading = !determinate && !complete && (transfer || p.Phase == "Загрузка изменений");
+        downloading = !indeterminate && !complete && (transfer || p.Phase == "Загрузка изменений");
         // Clamped at zero so a done value past the total cannot give a negative time left.
         bytesRemaining = Math.Max(0, total - done);
         // Rate samples use the stopwatch rather than wall time, so Begin's restart sets the zero
@@ -226,10 +226,10 @@ internal sealed class DistributionProgressView : Border {
         if (downloading) rate.Observe(clock.Elapsed.TotalSeconds, p.NetworkBytes);
         speedStat.Visibility = timeStat.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed;
         // The stats row hides when there is no known total, because the count text is empty then.
-        stats.Visibility = determinate || complete || total <= 0 ? Visibility.Collapsed : Visibility.Visible;
+        stats.Visibility = indeterminate || complete || total <= 0 ? Visibility.Collapsed : Visibility.Visible;
         countLabel.Text = downloading ? "Скачано" : "Проверено";
         // When the unit is files, byte sizes would be wrong, so only a generic label is shown.
-        Count.Text = determinate ? "Завершим автоматически" : total <= 0 ? "" : (p.Unit == "files" ? "Проверяем файлы" : Size(done) + " из " + Size(total));
+        Count.Text = indeterminate ? "Завершим автоматически" : total <= 0 ? "" : (p.Unit == "files" ? "Проверяем файлы" : Size(done) + " из " + Size(total));
         // This uses the phase's own Done and Total, not the download pair, so the details always
         // show the current phase's real count.
         detailCount.Text = p.Phase + " · " + (p.Total <= 0 ? "определяем объём" : (p.Unit == "files" ? p.Done.ToString("N0") + " из " + p.Total.ToString("N0") + " файлов" : Size(p.Done) + " из " + Size(p.Total)));

@@ -35,16 +35,16 @@ internal static class DistributionProtocol {
         for(string current=inspectExisting?final:null;current!=null;current=Path.GetDirectoryName(current)) {
             // The target is handled apart from its ancestors: it is always inspected and never
             // added to the shared set.
-            bool stop=!current.Equals(final,StringComparison.OrdinalIgnoreCase);
+            bool isAncestor=!current.Equals(final,StringComparison.OrdinalIgnoreCase);
             // Ancestors that a previous call already checked are skipped, but the target itself is
             // always checked.
-            if(stop&&checkedAncestors!=null&&checkedAncestors.Contains(current)) break;
+            if(isAncestor&&checkedAncestors!=null&&checkedAncestors.Contains(current)) break;
             string native=FileTransaction.NativePath(current);
             if(File.Exists(native)||Directory.Exists(native)) {
                 FileAttributes attributes=File.GetAttributes(native);
                 if((attributes&FileAttributes.ReparsePoint)!=0) throw new IOException("Ссылка на другую папку в пути обновления: "+relative);
             }
-            if(stop&&checkedAncestors!=null) checkedAncestors.Add(current);
+            if(isAncestor&&checkedAncestors!=null) checkedAncestors.Add(current);
             if(current.Equals(rootFull,StringComparison.OrdinalIgnoreCase)) break;
         }
         // Paths of 240 characters or more get the extended-length prefix, and UNC paths get the

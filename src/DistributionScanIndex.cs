@@ -77,8 +77,8 @@ internal sealed class DistributionScanIndex
                     // The stored root identity must match this installation, so an index copied
                     // from another folder is never used, on top of the root-bound DPAPI entropy.
                     if (reader.ReadInt32() != 1 || reader.ReadString() != Identity(root)) throw new InvalidDataException("Scan index does not match installation.");
-                    int count2 = reader.ReadInt32(); if (count2 < 0 || count2 > 600000) throw new InvalidDataException("Invalid scan index count.");
-                    for (int i = 0; i < count2; i++)
+                    int entryCount = reader.ReadInt32(); if (entryCount < 0 || entryCount > 600000) throw new InvalidDataException("Invalid scan index count.");
+                    for (int i = 0; i < entryCount; i++)
                     {
                         string name = reader.ReadString(); string hash = reader.ReadString(); long length = reader.ReadInt64(); long ticks = reader.ReadInt64(); long created = reader.ReadInt64();
                         // A duplicate name, a bad digest or a negative size or time rejects the

@@ -649,7 +649,7 @@ internal static class DistributionUpdate {
     // The scan index is cleared before any file is touched, so an interrupted install cannot leave
     // fast-scan entries pointing to old content.
     DistributionScanIndex.Invalidate(p.Root);
-    List<CurrentTarget> restoredCurrent = new List<CurrentTarget>();
+    List<CurrentTarget> alreadyCurrent = new List<CurrentTarget>();
     try {
     int work = 0;
     HashSet<string> repairedFiles = new HashSet<string>(StringComparer.Ordinal);
@@ -665,7 +665,7 @@ internal static class DistributionUpdate {
       if (report != null) report(new DistributionProgress("Проверка подготовленных файлов", change.File.Path, work, p.Changes.Count) { Unit = "files" });
       CurrentTarget target = MatchBeforeOrHoldCurrent(p.Root, change);
       if (target != null) {
-        restoredCurrent.Add(target);
+        alreadyCurrent.Add(target);
         p.PreflightAlreadyCurrentFiles++;
         p.PreflightAlreadyCurrentBytes = checked(p.PreflightAlreadyCurrentBytes + change.File.Size);
         if (report != null) report(new DistributionProgress("Проверка подготовленных файлов", change.File.Path, ++work, p.Changes.Count) { Unit = "files" });
@@ -703,10 +703,10 @@ internal static class DistributionUpdate {
       }
       if (report != null) report(new DistributionProgress("Проверка подготовленных файлов", change.File.Path, ++work, p.Changes.Count) { Unit = "files" });
     }
-    HashSet<DistributionChange> retained = new HashSet<DistributionChange>(restoredCurrent.Select(x => x.Change));
+    HashSet<DistributionChange> retained = new HashSet<DistributionChange>(alreadyCurrent.Select(x => x.Change));
     DistributionChange[] changes = p.Changes.Where(c => !retained.Contains(c)).ToArray();
-    string attempts = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N");
-    string rollback = ".velrelix-update/rollback/" + attempts;
+    string attemptId = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N");
+    string rollback = ".velrelix-update/rollback/" + attemptId;
     DistributionJournal journal = new DistributionJournal {
       Version = p.Release.Version,
       Sequence = p.Release.Sequence,
@@ -767,26 +767,26 @@ internal static class DistributionUpdate {
       if (report != null) report(new DistributionProgress("Проверка установленных файлов", change.File.Path, ++work, p.Changes.Count) { Unit = "files" });
     }
     }
-    foreach (CurrentTarget restored in restoredCurrent) {
-      if (report != null) report(new DistributionProgress("Проверка установленных файлов", restored.Change.File.Path, work, p.Changes.Count) { Unit = "files" });
+    foreach (CurrentTarget held in alreadyCurrent) {
+      if (report != null) report(new DistributionProgress("Проверка установленных файлов", held.Change.File.Path, work, p.Changes.Count) { Unit = "files" });
       if (guard != null) guard();
-      DistributionScanStamp stamp = restored.Verify(p.Root);
-      if (p.ScanIndex != null) p.ScanIndex.Remember(restored.Change.File, stamp);
-      if (report != null) report(new DistributionProgress("Проверка установленных файлов", restored.Change.File.Path, ++work, p.Changes.Count) { Unit = "files" });
+      DistributionScanStamp stamp = held.Verify(p.Root);
+      if (p.ScanIndex != null) p.ScanIndex.Remember(held.Change.File, stamp);
+      if (report != null) report(new DistributionProgress("Проверка установленных файлов", held.Change.File.Path, ++work, p.Changes.Count) { Unit = "files" });
     }
     journal.State = "complete";
     Save(journalPath, journal);
     Save(At(p.Root, ".velrelix-update/latest.json"), rollback);
     File.Delete(pending);
     return rollback;
-    } catch (Exception restore_error) {
+    } catch (Exception applyError) {
       if (report != null) report(new DistributionProgress("Восстановление файлов", "", 0, 0));
       try { Recover(p.Root, guard); }
-      catch (Exception recovery_error) { throw new IOException(restore_error.Message + "\nНе удалось завершить восстановление: " + recovery_error.Message, restore_error); }
+      catch (Exception recoveryError) { throw new IOException(applyError.Message + "\nНе удалось завершить восстановление: " + recoveryError.Message, applyError); }
       throw;
     }
     } finally {
-      foreach (CurrentTarget target in restoredCurrent) target.Dispose();
+      foreach (CurrentTarget target in alreadyCurrent) target.Dispose();
     }
   }
 

@@ -105,8 +105,8 @@ internal static class LegacyStandardProfile {
             }
         }
         if (mods.TryGetValue("Experience", out value)) {
-            bool message;
-            if (active("Experience.esl") != value || (mods.TryGetValue("Experience - MCM", out message) && message != value)) return false;
+            bool mcmEnabled;
+            if (active("Experience.esl") != value || (mods.TryGetValue("Experience - MCM", out mcmEnabled) && mcmEnabled != value)) return false;
         }
         bool cult;
         if (mods.TryGetValue("Cult Combat MCO_BFCO", out cult)) {
@@ -287,16 +287,15 @@ internal static class LegacyStandardProfile {
             modList = modList.TrimEnd() + "\r\n-" + extra + "\r\n";
         HashSet<string> knownActive = new HashSet<string>(Plugins(pluginList), StringComparer.OrdinalIgnoreCase);
         HashSet<string> previousActive = new HashSet<string>(Plugins(before[1]), StringComparer.OrdinalIgnoreCase);
-        // "variable" here is the set of plugins active before, and each choice plugin's state must
-        // agree with it.
-        HashSet<string> variable = new HashSet<string>(Rows(before[1]).Where(s => s.StartsWith("*")).Select(s => s.Substring(1)),
+        // Each choice plugin's state must agree with the set of plugins active before.
+        HashSet<string> activeBefore = new HashSet<string>(Rows(before[1]).Where(s => s.StartsWith("*")).Select(s => s.Substring(1)),
             StringComparer.OrdinalIgnoreCase);
         HashSet<string> variablePlugins = new HashSet<string>(ChoicePlugins.Concat(CombatChoices.Plugins)
             .Distinct(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
         foreach (string plugin in variablePlugins) {
             bool active;
             if (!ChoicePluginState(current, plugin, out active)) continue;
-            if (variable.Contains(plugin) != active)
+            if (activeBefore.Contains(plugin) != active)
                 throw new IOException("Сохранённый выбор не совпал с состоянием плагина: " + plugin + ". Исходные настройки сохранены.");
             // A choice plugin absent from the defaults is inserted near its previous neighbours. A
             // plugin that already exists only has its marker toggled.
@@ -430,33 +429,33 @@ internal static class LegacyStandardProfile {
     internal static string[] Lists(string root, LegacyStandardProfilePlan plan) {
         plan.Verify(root, false);
         string defaults = "IxleZo/Defaults/Profile/";
-        string beginning = File.ReadAllText(DistributionProtocol.SafePath(root, defaults + "modlist.txt", true));
+        string modList = File.ReadAllText(DistributionProtocol.SafePath(root, defaults + "modlist.txt", true));
         string pluginList = File.ReadAllText(DistributionProtocol.SafePath(root, defaults + "plugins.txt", true));
         string loadOrder = File.ReadAllText(DistributionProtocol.SafePath(root, defaults + "loadorder.txt", true));
-        Dictionary<string, bool> known = Mods(beginning), old = RecoverMods(SourceText(plan, "modlist.txt"));
+        Dictionary<string, bool> known = Mods(modList), old = RecoverMods(SourceText(plan, "modlist.txt"));
         foreach (string n in GraphicsProfileSync.Mods) {
             bool enabled;
-            if (known.ContainsKey(n) && old.TryGetValue(n, out enabled)) beginning = SettingsStore.Mod(beginning, n, enabled);
+            if (known.ContainsKey(n) && old.TryGetValue(n, out enabled)) modList = SettingsStore.Mod(modList, n, enabled);
         }
         // An exclusive group copies the old pick only when exactly one member was enabled. Zero or
         // several picks fall back to the defaults.
         foreach (string[] choice in new[] { SettingsStore.TextureMods, new[] { "NordenUI 16x9", "NordenUI 21x9" } }) {
             string[] selected = choice.Where(n => old.ContainsKey(n) && old[n]).ToArray();
-            if (selected.Length == 1) foreach (string n in choice.Where(known.ContainsKey)) beginning = SettingsStore.Mod(beginning, n, n == selected[0]);
-            else foreach (string n in choice.Where(known.ContainsKey)) beginning = SettingsStore.Mod(beginning, n, known[n]);
+            if (selected.Length == 1) foreach (string n in choice.Where(known.ContainsKey)) modList = SettingsStore.Mod(modList, n, n == selected[0]);
+            else foreach (string n in choice.Where(known.ContainsKey)) modList = SettingsStore.Mod(modList, n, known[n]);
         }
         if (old.ContainsKey("IxleZo - FullGrass")) {
-            beginning = FullGrass.Select(beginning, old["IxleZo - FullGrass"]);
+            modList = FullGrass.Select(modList, old["IxleZo - FullGrass"]);
             // Disabled FullGrass is recorded explicitly even when absent from the defaults, and
             // known is updated so it is not added again as an extra.
             if (!old["IxleZo - FullGrass"] && !known.ContainsKey("IxleZo - FullGrass"))
-                beginning = beginning.TrimEnd() + "\r\n-IxleZo - FullGrass\r\n";
+                modList = modList.TrimEnd() + "\r\n-IxleZo - FullGrass\r\n";
             known["IxleZo - FullGrass"] = old["IxleZo - FullGrass"];
         }
         List<string> extras = old.Keys.Where(n => !known.ContainsKey(n)).ToList();
-        string outsideRoot = DistributionProtocol.SafePath(root, "MO2/mods", true);
-        if (Directory.Exists(outsideRoot)) {
-            foreach (string folder in Directory.GetDirectories(outsideRoot).OrderBy(p => p, StringComparer.OrdinalIgnoreCase)) {
+        string modsRoot = DistributionProtocol.SafePath(root, "MO2/mods", true);
+        if (Directory.Exists(modsRoot)) {
+            foreach (string folder in Directory.GetDirectories(modsRoot).OrderBy(p => p, StringComparer.OrdinalIgnoreCase)) {
                 // The SafePath call is made only for its check: it throws on a folder name that
                 // escapes the mods root.
                 string name = Path.GetFileName(folder); DistributionProtocol.SafePath(root, "MO2/mods/" + name, true);
@@ -465,7 +464,7 @@ internal static class LegacyStandardProfile {
         }
         // Caps of 10000 extra mods and 20000 plugins guard against runaway lists.
         if (extras.Count > 10000) throw new IOException("Слишком много дополнительных модов.");
-        if (extras.Count > 0) beginning = beginning.TrimEnd() + "\r\n" + String.Join("\r\n", extras.Select(n => "-" + n)) + "\r\n";
+        if (extras.Count > 0) modList = modList.TrimEnd() + "\r\n" + String.Join("\r\n", extras.Select(n => "-" + n)) + "\r\n";
         HashSet<string> active = new HashSet<string>(Plugins(pluginList), StringComparer.OrdinalIgnoreCase);
         HashSet<string> order = new HashSet<string>(Plugins(loadOrder), StringComparer.OrdinalIgnoreCase);
         var discovered = RecoverPlugins(SourceText(plan, "plugins.txt")).ToList();
@@ -484,8 +483,8 @@ internal static class LegacyStandardProfile {
             if (active.Add(plugin)) pluginList = pluginList.TrimEnd() + "\r\n" + plugin + "\r\n";
             if (order.Add(plugin)) loadOrder = loadOrder.TrimEnd() + "\r\n" + plugin + "\r\n";
         }
-        Playthroughs.Validate(root, beginning, pluginList);
-        return new[] { beginning, pluginList, loadOrder };
+        Playthroughs.Validate(root, modList, pluginList);
+        return new[] { modList, pluginList, loadOrder };
     }
     /// <summary>
     /// Copies the player's quality keys into a default ini. The index selects the

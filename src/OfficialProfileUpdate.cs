@@ -148,23 +148,23 @@ internal static class OfficialProfileUpdate
         var before = Unpack(evidence.PreviousDefaults);
         for (int i = 0; i < Files.Length; i++)
         {
-            string source1 = DistributionProtocol.Hash(before[i]);
-            string target1 = DistributionProtocol.Hash(currentDefaults[i]);
+            string previousHash = DistributionProtocol.Hash(before[i]);
+            string currentHash = DistributionProtocol.Hash(currentDefaults[i]);
             var entries = journal.Files.Where(f => f != null && f.Path == Defaults + Files[i]).ToArray();
             // Each default list must match the journal exactly once: with no entry its hash must
             // be unchanged, with one entry the entry's Before and After must equal the recorded
             // previous and current hashes. A duplicate entry is rejected outright.
-            if (entries.Length > 1 || (entries.Length == 0 && source1 != target1) ||
-                (entries.Length == 1 && (entries[0].Before != source1 || entries[0].After != target1)))
+            if (entries.Length > 1 || (entries.Length == 0 && previousHash != currentHash) ||
+                (entries.Length == 1 && (entries[0].Before != previousHash || entries[0].After != currentHash)))
                 throw new IOException("Списки профиля не соответствуют проверенному пакету обновления.");
-            if (entries.Length == 0 && DistributionProtocol.FileHash(At(root, Defaults + Files[i])) != source1)
+            if (entries.Length == 0 && DistributionProtocol.FileHash(At(root, Defaults + Files[i])) != previousHash)
                 throw new IOException("Неизменяемые официальные списки не совпадают с журналом обновления.");
             // A journaled default list may already be replaced on disk, so the previous content is
             // accepted either from the live file or from the journal's "before" backup beside it.
             // Either copy proves the recorded previous defaults.
-            if (entries.Length == 1 && DistributionProtocol.FileHash(At(root, Defaults + Files[i])) != source1 &&
+            if (entries.Length == 1 && DistributionProtocol.FileHash(At(root, Defaults + Files[i])) != previousHash &&
                 DistributionProtocol.FileHash(Path.Combine(Path.GetDirectoryName(journalFile), "before",
-                    Defaults.Replace('/', Path.DirectorySeparatorChar) + Files[i])) != source1)
+                    Defaults.Replace('/', Path.DirectorySeparatorChar) + Files[i])) != previousHash)
                 throw new IOException("Резервная копия официальных списков не подтверждает журнал обновления.");
         }
         // Profile names must be valid, follow the official naming, and be unique ignoring case,

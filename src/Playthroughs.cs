@@ -77,8 +77,8 @@ internal static class Playthroughs {
     graphics.Sources[Pointer] = oldPointer;
     var changes = graphics.Changes.Concat(new[] { new FileChange(Pointer, oldPointer, FileTransaction.Bytes(name)) }).ToList();
     const string orgPath = "MO2/ModOrganizer.ini";
-    var oldOrg = DistributionProtocol.SafePath(root, orgPath, true);
-    var org = FileTransaction.Read(oldOrg);
+    var orgFile = DistributionProtocol.SafePath(root, orgPath, true);
+    var org = FileTransaction.Read(orgFile);
     if (org != null) {
       DistributionProfiles.Selected(root);  // reject a broken existing key
       changes.Add(new FileChange(orgPath, org, FileTransaction.Bytes(
@@ -165,18 +165,18 @@ internal static class Playthroughs {
 
     // Preserve the user's order. Only newly enabled plugins are inserted:
     // light plugins before the first .esp, all others at the end.
-    var order2 = order.Replace("\r\n", "\n").Split('\n').ToList();
+    var loadOrder = order.Replace("\r\n", "\n").Split('\n').ToList();
     foreach (var enabled in plugins.Replace("\r\n", "\n").Split('\n').Where(l => l.StartsWith("*")).Select(l => l.Substring(1))) {
       // Plugins already present in the load order keep their position, including ones re-enabled
       // by this plan.
-      if (order2.Any(l => l.Equals(enabled, StringComparison.OrdinalIgnoreCase))) continue;
+      if (loadOrder.Any(l => l.Equals(enabled, StringComparison.OrdinalIgnoreCase))) continue;
       int insert = enabled.EndsWith(".esl", StringComparison.OrdinalIgnoreCase)
-        ? order2.FindIndex(l => l.EndsWith(".esp", StringComparison.OrdinalIgnoreCase))
+        ? loadOrder.FindIndex(l => l.EndsWith(".esp", StringComparison.OrdinalIgnoreCase))
         : -1;
-      if (insert < 0) insert = order2.Count;
-      order2.Insert(insert, enabled);
+      if (insert < 0) insert = loadOrder.Count;
+      loadOrder.Insert(insert, enabled);
     }
-    return new[] { modlist, plugins, string.Join("\r\n", order2) };
+    return new[] { modlist, plugins, string.Join("\r\n", loadOrder) };
   }
 
   static Tuple<int, List<string>> Header(string path) {

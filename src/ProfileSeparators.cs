@@ -92,18 +92,18 @@ internal static class ProfileSeparators
                 ||!DistributionProfiles.ValidName(parts[2]) || parts[3]!="modlist.txt"
                 ||before==null||after==null)
             return false;
-        string oldText,textValue;
+        string oldText,newText;
         try {
             // Decoding is strict and throws on invalid UTF-8, so malformed bytes reject the change
             // rather than becoming replacement characters.
             var utf8=new UTF8Encoding(false,true);
             oldText=utf8.GetString(before);
-            textValue=utf8.GetString(after);
+            newText=utf8.GetString(after);
         } catch(DecoderFallbackException){ return false; }
         // A change must do something, and it may touch separator rows only.
-        if(oldText==textValue||Strip(oldText)!=Strip(textValue)) return false;
+        if(oldText==newText||Strip(oldText)!=Strip(newText)) return false;
         var oldLines=Lines(oldText).Where(l=>Known(Name(l))).ToArray();
-        var newLines=Lines(textValue).Where(l=>Known(Name(l))).ToArray();
+        var newLines=Lines(newText).Where(l=>Known(Name(l))).ToArray();
         // No separator may appear twice after the change, whatever its case.
         if(newLines.Length!=newLines.Select(Name).Distinct(StringComparer.OrdinalIgnoreCase).Count())
             return false;
@@ -148,8 +148,8 @@ internal static class ProfileSeparators
             string text;
             try { text=new UTF8Encoding(false,true).GetString(old); }
             catch(DecoderFallbackException){ continue; }
-            var textValue=Merge(text,defaults);
-            var post=Encoding.UTF8.GetBytes(textValue);
+            var merged=Merge(text,defaults);
+            var post=Encoding.UTF8.GetBytes(merged);
             // Every planned edit goes through the same check that Allowed applies to the whole
             // change.
             if(!FileTransaction.Equal(old,post) && Allowed(relative,old,post))
