@@ -19,10 +19,10 @@ internal sealed class LauncherNetworkException : IOException {
             : "Не удалось связаться с сервером после " + attempts + " попыток. Скачанные файлы сохранены; повтори позже.", cause) {
         Operation = operation;
         Attempts = attempts;
-        var web = LauncherNetwork.Web(cause); var io = LauncherNetwork.Socket(cause);
+        var web = LauncherNetwork.Web(cause); var socket = LauncherNetwork.Socket(cause);
         // Falls back to "stream-interrupted" when no web or socket exception is found in the
         // chain.
-        Transport = web != null ? web.Status.ToString() : io != null ? io.SocketErrorCode.ToString() : "stream-interrupted";
+        Transport = web != null ? web.Status.ToString() : socket != null ? socket.SocketErrorCode.ToString() : "stream-interrupted";
         HttpStatus = LauncherNetwork.HttpStatusOf(cause);
     }
 }
@@ -37,7 +37,7 @@ internal static class LauncherNetwork {
     }
     internal static SocketException Socket(Exception error) {
         for (int depth = 0; error != null && depth < 8; depth++, error = error.InnerException) {
-            var io = error as SocketException; if (io != null) return io;
+            var socket = error as SocketException; if (socket != null) return socket;
         }
         return null;
     }
@@ -67,9 +67,9 @@ internal static class LauncherNetwork {
         if (status != 0) return false;
         var web = Web(error);
         if (web == null) {
-            var io = Socket(error);
-            if (io == null) return false;
-            switch (io.SocketErrorCode) {
+            var socket = Socket(error);
+            if (socket == null) return false;
+            switch (socket.SocketErrorCode) {
             case SocketError.NetworkDown: case SocketError.NetworkUnreachable:
             case SocketError.NetworkReset: case SocketError.ConnectionAborted:
             case SocketError.ConnectionReset: case SocketError.Shutdown:

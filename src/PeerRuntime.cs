@@ -79,8 +79,8 @@ internal static class PeerRuntime
  {
   get
   {
-   PeerPreferences bilateral=Preferences;
-   if(!bilateral.Download&&!bilateral.Share)return "Обмен выключен";
+   PeerPreferences policy=Preferences;
+   if(!policy.Download&&!policy.Share)return "Обмен выключен";
    PeerSession[] sessions=Sessions;
    if(sessions.Any(delegate(PeerSession s){return s.Connected>0;}))return "Игроки подключены · готовы к передаче";
    if(sessions.Any(delegate(PeerSession s){return s.Pending>0;}))return "Игроки найдены · устанавливаем соединение";
@@ -92,7 +92,7 @@ internal static class PeerRuntime
     if(sessions.Length==0){string problem=contexts.Values.Select(delegate(Context c){return c.Problem;}).FirstOrDefault(delegate(string x){return x!=null;});if(problem!=null)return problem;}
    }
    if(sessions.Length>0)return "Связь с обменом восстанавливается автоматически";
-   return bilateral.Share?"Готовим список файлов для обмена":"Скачивание у игроков включено · подключимся при загрузке";
+   return policy.Share?"Готовим список файлов для обмена":"Скачивание у игроков включено · подключимся при загрузке";
   }
  }
  internal static string Details

@@ -186,7 +186,7 @@ sealed class PeerSession:IDisposable
             // Relay retries that are reserved but not yet started count toward the 4 outgoing
             // links. Otherwise new direct offers could take the slots the retries were promised.
             if(member==null||!pref.Download||!member.share||!Id(member.id)||member.id==session||links.ContainsKey(member.id)||links.Count+relayPending.Reserved(Now)>=4)continue;
-            double gate;if(retry.TryGetValue(member.id,out gate)&&gate>Now)continue;
+            double retryAt;if(retry.TryGetValue(member.id,out retryAt)&&retryAt>Now)continue;
             Link link=Add(member.id);link.Wire.Offer();
         }
     }
@@ -283,8 +283,8 @@ sealed class PeerSession:IDisposable
                             nextPoll=Now+4;
                         }
                     }
-                    Link[] current2;lock(gate)current2=links.Values.ToArray();
-                    foreach(Link link in current2)
+                    Link[] linkSnapshot;lock(gate)linkSnapshot=links.Values.ToArray();
+                    foreach(Link link in linkSnapshot)
                     {
                         PeerWire wire=link.Wire;
                         if(wire.Failed||link.Until<Now||leaseUntil<Now)Drop(link,wire.Failed?"native_or_phase_timeout":"authorization_expired",wire.RelayRetryEligible);else if(wire.Ready&&!link.ReportedReady){link.ReportedReady=true;Trace("link_ready");}

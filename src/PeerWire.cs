@@ -151,7 +151,7 @@ internal sealed class PeerWire : IDisposable {
     IntPtr raw = IntPtr.Zero;
     IntPtr[] text = new IntPtr[2];
     string[] values = new string[] { stun, turnUri };
-    bool native = false;
+    bool created = false;
     try {
       PeerNative.Config config = new PeerNative.Config();
       config.MaxMessage = 32768;
@@ -167,12 +167,12 @@ internal sealed class PeerWire : IDisposable {
       }
       if (config.IceCount > 0) config.IceServers = raw;
       pc = PeerNative.Check(PeerNative.rtcCreatePeerConnection(ref config));
-      native = true;
+      created = true;
       PeerNative.Check(PeerNative.rtcSetGatheringStateChangeCallback(pc, gather));
       PeerNative.Check(PeerNative.rtcSetStateChangeCallback(pc, state));
       PeerNative.Check(PeerNative.rtcSetDataChannelCallback(pc, incoming));
     } catch {
-      if (native) { disposed = true; PeerNative.rtcClosePeerConnection(pc); PeerNative.rtcDeletePeerConnection(pc); }
+      if (created) { disposed = true; PeerNative.rtcClosePeerConnection(pc); PeerNative.rtcDeletePeerConnection(pc); }
       throw;
     } finally {
       if (raw != IntPtr.Zero) Marshal.FreeHGlobal(raw);
