@@ -186,20 +186,20 @@ internal static class RfadAppearance {
         if (HashFile(full) != wanted.Sha256) throw Invalid("не удалось восстановить файл эффекта меню. Проверь файлы сборки.");
     }
     private static Dictionary<string, long[]> Verify(string root, RfadAppearanceManifest m, byte[] desc, bool force = false) {
-        Dictionary<string, long[]> stamps = Scan(root, m, desc); string manifest = Hash(desc); byte[] cache = Read(root, CachePath, 16 * 1024 * 1024);
+        Dictionary<string, long[]> stamps = Scan(root, m, desc); string manifestHash = Hash(desc); byte[] cache = Read(root, CachePath, 16 * 1024 * 1024);
         // The cache is trusted only if it decrypts for this root, names the same manifest hash and
         // has exactly the same stamps. Any IOException, including a failed Unprotect or a bad
         // decode turned into IOException by Invalid, falls through to full hashing.
-        if (!force && cache != null) { try { RfadAppearanceCache data = Decode<RfadAppearanceCache>(Unprotect(root, "cache", cache), "неверная проверка файлов."); if (data != null && data.Format == 1 && data.Root == root && data.ManifestHash == manifest && SameStamps(data.Stamps, stamps)) return stamps; } catch (IOException) { } }
+        if (!force && cache != null) { try { RfadAppearanceCache data = Decode<RfadAppearanceCache>(Unprotect(root, "cache", cache), "неверная проверка файлов."); if (data != null && data.Format == 1 && data.Root == root && data.ManifestHash == manifestHash && SameStamps(data.Stamps, stamps)) return stamps; } catch (IOException) { } }
         var expected = Payload(m).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase); foreach (var f in m.DonorFiles) if (!Inert(f.Path)) expected.Add("MO2/mods/" + f.Mod + "/" + f.Path, f);
         // Full hashing. The stamp is compared again after hashing, so a file changed while it was
         // being read is caught. The description is skipped because Scan already compared its
         // bytes.
-        foreach (var kind in stamps) { if (kind.Key == Description) continue; var f = expected[kind.Key]; if (HashFile(Safe(root, kind.Key)) != f.Sha256 || !kind.Value.SequenceEqual(Stamp(root, kind.Key))) throw Invalid("файл «" + kind.Key + "» изменён. Сохрани свои правки отдельно и проверь сборку."); }
+        foreach (var entry in stamps) { if (entry.Key == Description) continue; var f = expected[entry.Key]; if (HashFile(Safe(root, entry.Key)) != f.Sha256 || !entry.Value.SequenceEqual(Stamp(root, entry.Key))) throw Invalid("файл «" + entry.Key + "» изменён. Сохрани свои правки отдельно и проверь сборку."); }
         // A second scan must match the first; otherwise something changed during verification and
         // no cache is written.
         if (!SameStamps(stamps, Scan(root, m, desc))) throw Invalid("файлы менялись во время проверки.");
-        Atomic(root, CachePath, Protect(root, "cache", Encode(new RfadAppearanceCache { Root = root, ManifestHash = manifest, Stamps = stamps })), true);
+        Atomic(root, CachePath, Protect(root, "cache", Encode(new RfadAppearanceCache { Root = root, ManifestHash = manifestHash, Stamps = stamps })), true);
         return stamps;
     }
     internal static byte[] Plan(byte[] before, string mode) { return PlanFor(before, mode, Manifest(Embedded("RfadAppearance.json"))); }
@@ -291,8 +291,8 @@ internal static class RfadAppearance {
         // Source keeps the encrypted bytes so later steps can confirm the pending file is
         // unchanged.
         byte[] raw = Read(root, PendingPath, 16 * 1024 * 1024); if (raw == null) return false; var journal = Decode<RfadAppearanceJournal>(Unprotect(root, "journal", raw), "повреждена запись незавершённого переключения."); if (journal == null) throw Invalid("пустая запись восстановления."); journal.Source = raw;
-        string manifest = Hash(desc);
-        if (journal.ManifestHash == manifest) { ValidateJournal(root, journal, manifest, spec); RepairMenuFog(root, spec, desc, idle, assets); }
+        string manifestHash = Hash(desc);
+        if (journal.ManifestHash == manifestHash) { ValidateJournal(root, journal, manifestHash, spec); RepairMenuFog(root, spec, desc, idle, assets); }
         else {
             // A journal for another description is migrated only from a known prior hash.
             if (!HasSupport(spec) || !PriorHash(journal.ManifestHash)) throw Invalid("неизвестная предыдущая версия незавершённого переключения.");
@@ -304,7 +304,7 @@ internal static class RfadAppearance {
             Dictionary<string, long[]> observed = Verify(root, spec, desc, false);
             // The journal is rebuilt from the live profile against the current manifest while
             // keeping the interrupted mode.
-            var current = new RfadAppearanceJournal { Root = root, ManifestHash = manifest, Mode = journal.Mode, BeforeModlist = currentList, AfterModlist = PlanFor(currentList, journal.Mode, spec), BeforeChoice = currentChoice, AfterChoice = Encode(new RfadAppearanceChoice { Product = Product, Mode = journal.Mode, ManifestHash = manifest, Profile = "RFAD - Pelvarix pack" }) };
+            var current = new RfadAppearanceJournal { Root = root, ManifestHash = manifestHash, Mode = journal.Mode, BeforeModlist = currentList, AfterModlist = PlanFor(currentList, journal.Mode, spec), BeforeChoice = currentChoice, AfterChoice = Encode(new RfadAppearanceChoice { Product = Product, Mode = journal.Mode, ManifestHash = manifestHash, Profile = "RFAD - Pelvarix pack" }) };
             RfadWorldPlugins.Prepare(root, spec, current); Backup(root, "world-plugins", current.BeforePlugins); Backup(root, "world-order", current.BeforeOrder); Backup(root, "r1-journal", raw); Backup(root, "modlist", currentList); Backup(root, "choice", currentChoice);
             if (idle != null) idle();
             JournalInputs(root, journal, Read(root, ModlistPath, 4 * 1024 * 1024), Read(root, ChoicePath, 4 * 1024 * 1024));

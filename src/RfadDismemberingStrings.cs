@@ -261,15 +261,15 @@ internal static class RfadDismemberingStrings
         rows.RemoveAll(delegate(string row) { return names.Contains(Entry(row) ?? ""); });
         if (selected != null)
         {
-            int separator = rows.FindIndex(delegate(string row) { return Entry(row) != null; });
-            if (separator < 0) separator = rows.Count;
+            int insertAt = rows.FindIndex(delegate(string row) { return Entry(row) != null; });
+            if (insertAt < 0) insertAt = rows.Count;
             // The new row goes right below a leading "Vorlen - RFAD Visual Pack" entry, otherwise
             // above the first entry row.
-            if (separator < rows.Count && string.Equals(Entry(rows[separator]), "Vorlen - RFAD Visual Pack", StringComparison.OrdinalIgnoreCase)) separator++;
+            if (insertAt < rows.Count && string.Equals(Entry(rows[insertAt]), "Vorlen - RFAD Visual Pack", StringComparison.OrdinalIgnoreCase)) insertAt++;
             // When appending at the end, the previous last row gets a terminator first so two
             // entries are not joined on one line.
-            if (separator == rows.Count && separator > 0 && !rows[separator - 1].EndsWith("\n")) rows[separator - 1] += newLine;
-            rows.Insert(separator, "+" + selected + newLine);
+            if (insertAt == rows.Count && insertAt > 0 && !rows[insertAt - 1].EndsWith("\n")) rows[insertAt - 1] += newLine;
+            rows.Insert(insertAt, "+" + selected + newLine);
         }
         foreach (string name in names.Where(delegate(string n) { return !string.Equals(n, selected, StringComparison.OrdinalIgnoreCase); }).OrderBy(delegate(string n) { return n; }, StringComparer.OrdinalIgnoreCase))
         {
@@ -302,7 +302,7 @@ internal static class RfadDismemberingStrings
         if (modlistBefore == null || pluginsBefore == null) throw Invalid("сначала заверши настройку профиля RFAD.");
         string[] active = Active(modlistBefore);
         RfadStringsState priorState = Load(root);
-        string priorState0 = new JavaScriptSerializer().Serialize(priorState);
+        string priorStateJson = new JavaScriptSerializer().Serialize(priorState);
         HashSet<string> owned = new HashSet<string>(priorState.Owned, StringComparer.OrdinalIgnoreCase);
         List<string> exact = new List<string>();
         foreach (string folder in Directory.EnumerateDirectories(plan.ModsDirectory))
@@ -361,7 +361,7 @@ internal static class RfadDismemberingStrings
             priorState.Owned = owned.OrderBy(delegate(string n) { return n; }, StringComparer.OrdinalIgnoreCase).ToArray();
             // The record is written only when its serialized form changed from the one captured at
             // load, so a run that adopts nothing leaves the encrypted file untouched.
-            if (priorState0 != new JavaScriptSerializer().Serialize(priorState)) Save(root, priorState);
+            if (priorStateJson != new JavaScriptSerializer().Serialize(priorState)) Save(root, priorState);
             if (!modlistBefore.SequenceEqual(modlistAfter))
             {
                 // The backup name is the hash of the pre-edit list, so repeated runs from the same

@@ -278,7 +278,7 @@ internal static class RfadEnbStyles {
             if (now != null && Number(now) == Number(value.Applied))
                 service.Put(plan, value.Path, Exposure(bytes, value.Original));
         }
-        byte[] next3 = null;
+        byte[] nightRecord = null;
         if (light) {
             // The night key is only known to be valid for the bundled shader, so the lift needs
             // that exact enbeffect.fx after the planned writes.
@@ -310,10 +310,10 @@ internal static class RfadEnbStyles {
             }
             // The main effect ini must carry the key, matching the check in Nights.
             if (values.Count > 2000 || !values.Any((v) => v.Path == Effect)) throw Invalid("не найдена настройка ночной экспозиции.");
-            next3 = Encode(new RfadEnbNight { Values = values.ToArray() });
+            nightRecord = Encode(new RfadEnbNight { Values = values.ToArray() });
         }
         // A null write when light is false removes the night record.
-        service.Put(plan, NightPath, next3);
+        service.Put(plan, NightPath, nightRecord);
     }
     internal static void RequireSettled(string root, string except = null) {
         string store = RfadInstall.Safe(root, ".rfad-graphics");

@@ -691,11 +691,11 @@ internal static class RfadInstall
         // After the first refused cache write, all further cache writes are skipped, and the
         // notice at 635 is shown only once thanks to the Exchange.
         if (Volatile.Read(ref context.CacheWritesBlocked) != 0) return;
-        bool stored_chunk = RfadChunkCache.Store(path, stored, context.Stop, () =>
+        bool cachedChunk = RfadChunkCache.Store(path, stored, context.Stop, () =>
         {
             context.Progress("Ожидаем освобождения кэша RFAD", "", true);
         });
-        if (stored_chunk)
+        if (cachedChunk)
         {
             TrimCache(context, stored.Length);
         }

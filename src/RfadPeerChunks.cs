@@ -69,11 +69,11 @@ sealed class RfadPeerChunks {
         var value = RfadCodec.Decode(stored, chunk.Size); if (RfadCodec.Hash(value) == hash) return PeerChunks.Compress(value);
       }
     } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    byte[] body2;
+    byte[] peerBody;
     foreach (var source in files) {
-      try { body2 = ReadPart(source.Path, source.Offset, chunk); if (body2 != null) return body2; } catch (IOException) { } catch (UnauthorizedAccessException) { }
+      try { peerBody = ReadPart(source.Path, source.Offset, chunk); if (peerBody != null) return peerBody; } catch (IOException) { } catch (UnauthorizedAccessException) { }
       // Staged partial downloads are named by the hash of the lower-cased relative path.
-      try { var id = RfadCodec.Hash(Encoding.UTF8.GetBytes(source.Path.ToLowerInvariant())); body2 = ReadPart(".rfad-update/stage/" + id + ".part", source.Offset, chunk); if (body2 != null) return body2; } catch (IOException) { } catch (UnauthorizedAccessException) { }
+      try { var id = RfadCodec.Hash(Encoding.UTF8.GetBytes(source.Path.ToLowerInvariant())); peerBody = ReadPart(".rfad-update/stage/" + id + ".part", source.Offset, chunk); if (peerBody != null) return peerBody; } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
     return null;
   }

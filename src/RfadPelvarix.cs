@@ -456,8 +456,8 @@ static class RfadPelvarix {
             if (header.Length != 24) throw Invalid("повреждён заголовок RFTI.");
             uint size = BitConverter.ToUInt32(header, 4);
             if (size > 1048576 || (long)24 + size > stream.Length) throw Invalid("повреждён заголовок RFTI.");
-            string[] which = ParsePlugin(header.Concat(reader.ReadBytes((int)size)).ToArray(), MasterRequiredByCourier, false).Masters;
-            if (!which.Contains(Courier, StringComparer.OrdinalIgnoreCase)) { p.Report.CourierStatus = "NoDependency"; return; }
+            string[] masters = ParsePlugin(header.Concat(reader.ReadBytes((int)size)).ToArray(), MasterRequiredByCourier, false).Masters;
+            if (!masters.Contains(Courier, StringComparer.OrdinalIgnoreCase)) { p.Report.CourierStatus = "NoDependency"; return; }
         }
         bool moved = false;
         foreach (string file in new[] { "plugins.txt", "loadorder.txt" }) {
@@ -633,9 +633,9 @@ static class RfadPelvarix {
             // Backup files are named by their position in Changes, and RollbackAt rebuilds the
             // same name from the manifest index. The manifest order and the file numbering must
             // therefore stay in step.
-            string suffix = backup + "/" + count.ToString("D2") + ".bin";
-            Atomic(RfadInstall.Safe(root, suffix), change.Before);
-            if (!Equal(Read(root, suffix, 67108864), change.Before)) throw Invalid("не проверена резервная копия.");
+            string copyPath = backup + "/" + count.ToString("D2") + ".bin";
+            Atomic(RfadInstall.Safe(root, copyPath), change.Before);
+            if (!Equal(Read(root, copyPath, 67108864), change.Before)) throw Invalid("не проверена резервная копия.");
         }
         Atomic(RfadInstall.Safe(root, backup + "/manifest.json"), Utf8.GetBytes(Json().Serialize(manifest)));
         List<FileChange> written = new List<FileChange>();

@@ -24,8 +24,8 @@ static internal T WithIdleLock<T>(string root,Action idle,Func<T> action)
 {
 root=CollectionLocations.ValidateRoot(root);
 if(idle!=null)idle();
-string marker=RfadInstall.Safe(root,".rfad-update");
-Directory.CreateDirectory(marker);CollectionLocations.NoLinks(marker);
+string stateDirectory=RfadInstall.Safe(root,".rfad-update");
+Directory.CreateDirectory(stateDirectory);CollectionLocations.NoLinks(stateDirectory);
 using(var gate=new FileStream(RfadInstall.Safe(root,".rfad-update/install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
 {
 if(File.Exists(RfadInstall.Safe(root,".rfad-update/pending.json")))throw new IOException("Сначала заверши установку RFAD.");
@@ -167,15 +167,15 @@ string text=File.Exists(Native(settings))?File.ReadAllText(Native(settings)):"[G
 // pull in global settings and saves.
 if(plan.Profile.Equals(Original,StringComparison.OrdinalIgnoreCase)&&File.Exists(Native(RfadInstall.Safe(root,@".rfad-update/pending.json")))&&!File.Exists(Native(RfadInstall.Safe(root,@".rfad-update/installed.json"))))
 {if(new[]{"LocalSaves","LocalSettings"}.Any(key=>!Regex.IsMatch(text,@"(?im)^\s*"+key+@"\s*=\s*(true|false)\s*$")))throw new IOException("Не удалось подтвердить незавершённый профиль RFAD. Настройки и сохранения оставлены без изменений; сохрани отчёт в разделе «Обслуживание».");}
-var plan2=new RfadProfileAdoption{Root=root,SourceDirectory=source,TargetDirectory=main,ConfigPath=config,ConfigHash=Hash(config),
+var adoption=new RfadProfileAdoption{Root=root,SourceDirectory=source,TargetDirectory=main,ConfigPath=config,ConfigHash=Hash(config),
 LocalSaves=Local(text,"LocalSaves"),LocalSettings=Local(text,"LocalSettings"),GlobalDirectory=Path.GetFullPath(globalDirectory)};
-Capture(plan2,source,"");
+Capture(adoption,source,"");
 // With global settings the profile copies of the ini files are replaced by the ones from the
 // Documents folder, so the new local profile starts with what the game actually used.
-if(!plan2.LocalSettings)foreach(string n in new[]{"Skyrim.ini","SkyrimPrefs.ini","SkyrimCustom.ini"}){plan2.Files.Remove(n);plan2.Hashes.Remove(n);string file=Path.Combine(plan2.GlobalDirectory,n);CollectionLocations.NoLinks(file);if(File.Exists(Native(file)))CaptureFile(plan2,n,file);}
+if(!adoption.LocalSettings)foreach(string n in new[]{"Skyrim.ini","SkyrimPrefs.ini","SkyrimCustom.ini"}){adoption.Files.Remove(n);adoption.Hashes.Remove(n);string file=Path.Combine(adoption.GlobalDirectory,n);CollectionLocations.NoLinks(file);if(File.Exists(Native(file)))CaptureFile(adoption,n,file);}
 // Likewise profile saves are dropped and the global Saves folder is captured under "saves/".
-if(!plan2.LocalSaves){foreach(string n in plan2.Files.Keys.Where(n=>n.StartsWith("saves/",StringComparison.OrdinalIgnoreCase)).ToArray()){plan2.Files.Remove(n);plan2.Hashes.Remove(n);}string directory=Path.Combine(plan2.GlobalDirectory,"Saves");CollectionLocations.NoLinks(directory);if(Directory.Exists(Native(directory)))Capture(plan2,directory,"saves/");}
-return plan2;
+if(!adoption.LocalSaves){foreach(string n in adoption.Files.Keys.Where(n=>n.StartsWith("saves/",StringComparison.OrdinalIgnoreCase)).ToArray()){adoption.Files.Remove(n);adoption.Hashes.Remove(n);}string directory=Path.Combine(adoption.GlobalDirectory,"Saves");CollectionLocations.NoLinks(directory);if(Directory.Exists(Native(directory)))Capture(adoption,directory,"saves/");}
+return adoption;
 }
 static bool Local(string text,string key)
 {

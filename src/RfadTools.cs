@@ -156,7 +156,7 @@ internal static class RfadTools {
         // absolute paths elsewhere are refused.
         oldRoot = oldRoot.EndsWith("\\Data", StringComparison.OrdinalIgnoreCase) ? oldRoot.Substring(0, oldRoot.Length - 5) : null;
         data.InnerText = Bound(plan.Root, "Data") + "\\";
-        var data4 = One(doc, "/Config/GameDataPaths/SkyrimSpecialEdition", true); data4.InnerText = data.InnerText;
+        var specialEditionNode = One(doc, "/Config/GameDataPaths/SkyrimSpecialEdition", true); specialEditionNode.InnerText = data.InnerText;
         foreach (var name in new[] { "OutputDataPath", "ProjectPath" }) {
             var node = One(doc, "/Config/" + name, false);
             if (node == null) continue;

@@ -94,9 +94,9 @@ internal static class RfadVisuals
         // Counts this mod's lines, with or without a leading + or -, matched case-insensitively. A
         // line already marked + or - is left as it is, so a mod the user switched off stays off
         // and the call can repeat without changing anything.
-        string text=Text(before); var count=Regex.Matches(text,@"(?im)^[ \t]*[+-]?"+Regex.Escape(Mod)+@"[ \t]*\r?(?:\n|\z)");
-        if(count.Count>1) throw Invalid("повторяется запись мода в профиле. Удали дубликат в Mod Organizer.");
-        if(count.Count==1){ string v=count[0].Value.Trim(); if(v.Equals("+"+Mod,StringComparison.OrdinalIgnoreCase)||v.Equals("-"+Mod,StringComparison.OrdinalIgnoreCase)) return before; throw Invalid("неверная запись мода в профиле."); }
+        string text=Text(before); var matches=Regex.Matches(text,@"(?im)^[ \t]*[+-]?"+Regex.Escape(Mod)+@"[ \t]*\r?(?:\n|\z)");
+        if(matches.Count>1) throw Invalid("повторяется запись мода в профиле. Удали дубликат в Mod Organizer.");
+        if(matches.Count==1){ string v=matches[0].Value.Trim(); if(v.Equals("+"+Mod,StringComparison.OrdinalIgnoreCase)||v.Equals("-"+Mod,StringComparison.OrdinalIgnoreCase)) return before; throw Invalid("неверная запись мода в профиле."); }
         var entries=Regex.Matches(text,@"(?m)^[ \t]*[+-]([^\r\n]+)\r?(?:\n|\z)");
         // The new line goes above the first entry whose name is one of the anchors. If several
         // anchors appear, the earliest line in the file wins, not the first anchor in the array.
