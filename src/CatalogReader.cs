@@ -122,7 +122,7 @@ internal static class CatalogReader {
             if(progress!=null) progress("Читаем моды: "+(++used)+" / "+source.names.Length+" · "+name);
             // Hashing before and after reading lets a file that changed mid-read be refused
             // instead of catalogued.
-            string path=FileTransaction.Within(root,source.paths[name]); string before=Maintenance.HashFile(path); string[] masters=new string[0]; bool FO76=false;
+            string path=FileTransaction.Within(root,source.paths[name]); string before=Maintenance.HashFile(path); string[] masters=new string[0]; bool localized=false;
             Func<byte[],string> form=null;
             using(var file=File.OpenRead(path)) using(var r=new BinaryReader(file)) foreach(var rec in Records(r,file.Length,0,cancel)) {
                 var fields=Fields(rec.bytes).ToArray();
@@ -131,7 +131,7 @@ internal static class CatalogReader {
                     // matching the index used by Key.
                     masters=fields.Where(f=>f.type=="MAST").Select(f=>Text(f.bytes)).Concat(new[]{name}).ToArray();
                     foreach(var m in masters) if(!source.paths.ContainsKey(m)) throw new InvalidDataException(name+": отсутствует активная зависимость "+m);
-                    FO76=(rec.flags&0x80)!=0; continue;
+                    localized=(rec.flags&0x80)!=0; continue;
                 }
                 if(masters.Length==0) throw new InvalidDataException("Плагин без TES4: "+name);
                 string key=Key(rec.id,masters);
@@ -150,7 +150,7 @@ internal static class CatalogReader {
                     string editor=Text(Value(fields,"EDID")); byte[] full=Value(fields,"FULL");
                     // With header flag 0x80 set, the editor id is used as the display name;
                     // otherwise FULL, falling back to the editor id.
-                    string display=FO76?editor:Text(full); if(string.IsNullOrWhiteSpace(display)) display=editor;
+                    string display=localized?editor:Text(full); if(string.IsNullOrWhiteSpace(display)) display=editor;
                     if(string.IsNullOrWhiteSpace(display)) continue;
                     var it=new WardrobeItem{key=key,plugin=key.Substring(0,key.LastIndexOf('|')),id=(int)rec.id&0xffffff,name=display,editor=editor,kind=rec.type,source=name};
                     if(rec.type=="ARMO") {
@@ -186,9 +186,9 @@ internal static class CatalogReader {
                     ? referenced : new string[0];
                 if(hairRaces.TryGetValue(it.key,out race)&&race.Length>0&&!listItems.ContainsKey(race))
                     result.issues[it.key]="Не найден список рас причёски.";
-                var loaded=new HashSet<string>(StringComparer.OrdinalIgnoreCase); var models=HairModels(it.key,hairs,loaded);
+                var visited=new HashSet<string>(StringComparer.OrdinalIgnoreCase); var models=HairModels(it.key,hairs,visited);
                 // Any key visited but absent from hairs is an extra part nobody defined.
-                if(loaded.Any(k=>!hairs.ContainsKey(k))) result.issues[it.key]="Не найдена дополнительная часть причёски.";
+                if(visited.Any(k=>!hairs.ContainsKey(k))) result.issues[it.key]="Не найдена дополнительная часть причёски.";
                 if(models.Length>0) result.parts[it.key]=models.Select(m=>new PreviewPart{male=m,female=m,races=it.races}).ToArray();
             } else if(it.kind=="ARMO"&&armorAddons.TryGetValue(it.key,out var targets)) {
                 if(targets.Any(k=>!addons.ContainsKey(k))) result.issues[it.key]="Предмет ссылается на отсутствующую часть надетой модели.";

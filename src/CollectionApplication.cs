@@ -338,11 +338,11 @@ internal sealed class CollectionApplication {
         var status = "Ещё не установлена";
         if (!string.IsNullOrWhiteSpace(root)) {
             try {
-                var checked_ = CollectionLocations.ValidateRoot(root);
-                resumable = File.Exists(FileTransaction.NativePath(Path.Combine(checked_, ".rfad-update", "pending.json")));
-                installedVersion = RfadInstall.InstalledVersion(checked_);
-                installed = RfadInstall.IsReady(checked_);
-                if (!installed && installedVersion == null && CollectionLocations.NativeRfad(checked_)) status = "RFAD найдена · подключи Pelvarix pack";
+                var validRoot = CollectionLocations.ValidateRoot(root);
+                resumable = File.Exists(FileTransaction.NativePath(Path.Combine(validRoot, ".rfad-update", "pending.json")));
+                installedVersion = RfadInstall.InstalledVersion(validRoot);
+                installed = RfadInstall.IsReady(validRoot);
+                if (!installed && installedVersion == null && CollectionLocations.NativeRfad(validRoot)) status = "RFAD найдена · подключи Pelvarix pack";
             } catch (Exception error) {
                 // Only I/O, access and path errors turn into a "needs check" status; anything else
                 // propagates.

@@ -29,14 +29,14 @@ internal static class GameLaunch {
     GraphicsProfileSync.Activate(store,SettingsStore.EnsureIdle);
     // Collection fixes and validations run only for managed profiles; separators and portable
     // tools run for every profile.
-    bool remote=ProfilePolicy.IsManagedConfiguration(store.Root,store.ProfileName);
-    if(remote) CollectionFixes.ApplyInstalled(store.Root);
+    bool managed=ProfilePolicy.IsManagedConfiguration(store.Root,store.ProfileName);
+    if(managed) CollectionFixes.ApplyInstalled(store.Root);
     ProfileSeparators.Apply(store.Root,store.ProfileName);
-    if(remote) FullGrass.ValidateConfiguration(store,store.Read(0));
-    if(remote) CombatChoices.ValidateProfile(store.Root,store.ProfileName);
-    if(remote) ContentMode.Validate(store.Root,store.Read(0),File.ReadAllText(store.At("MO2/profiles/"+store.ProfileName+"/plugins.txt")));
+    if(managed) FullGrass.ValidateConfiguration(store,store.Read(0));
+    if(managed) CombatChoices.ValidateProfile(store.Root,store.ProfileName);
+    if(managed) ContentMode.Validate(store.Root,store.Read(0),File.ReadAllText(store.At("MO2/profiles/"+store.ProfileName+"/plugins.txt")));
     PortableTools.Prepare(store);
-    if(remote) CombatCompatibility.Synchronize(store.Root,store.ProfileName,SettingsStore.EnsureIdle);
+    if(managed) CombatCompatibility.Synchronize(store.Root,store.ProfileName,SettingsStore.EnsureIdle);
     if(game) PlayerData.PrepareLaunch(store.Root,store.ProfileName);
     if(game) ContentCatalogCompatibility.Prepare(store.Root);
     NeuralRendering.ValidateLaunch(store);

@@ -163,17 +163,17 @@ static class GraphicsBackups {
   return after == FileTransaction.Decode(current) ? current : FileTransaction.Bytes(after);
  }
  internal static FileChange[] RestorePlan(SettingsStore s, string point) {
-  GraphicsBackupManifest ignored;
-  var selected = Read(s, point, out ignored);
+  GraphicsBackupManifest manifest;
+  var selected = Read(s, point, out manifest);
   // The profile sync file is never written back from a backup.
   selected.Remove(GraphicsProfileSync.PathFor(s.ProfileName));
   Dictionary<string, byte[]> current = Capture(s);
   // For a full snapshot, ENB assets that exist now but are not in the snapshot become null,
   // meaning they are removed on restore.
-  if (ignored.Kind == "full") foreach (string p in current.Keys.Where(EnbStyles.Asset).ToArray()) if (!selected.ContainsKey(p)) selected[p] = null;
-  if (ignored.Kind == "full" && !selected.ContainsKey(LodSettings.PathFor(s.ProfileName))) selected[LodSettings.PathFor(s.ProfileName)] = null;
-  if (ignored.Kind == "full" && !selected.ContainsKey("IxleZo/graphics-options.json")) selected["IxleZo/graphics-options.json"] = null;
-  if (ignored.Kind == "full") foreach (string p in NeuralRendering.SharedPaths) if (!selected.ContainsKey(p)) selected[p] = null;
+  if (manifest.Kind == "full") foreach (string p in current.Keys.Where(EnbStyles.Asset).ToArray()) if (!selected.ContainsKey(p)) selected[p] = null;
+  if (manifest.Kind == "full" && !selected.ContainsKey(LodSettings.PathFor(s.ProfileName))) selected[LodSettings.PathFor(s.ProfileName)] = null;
+  if (manifest.Kind == "full" && !selected.ContainsKey("IxleZo/graphics-options.json")) selected["IxleZo/graphics-options.json"] = null;
+  if (manifest.Kind == "full") foreach (string p in NeuralRendering.SharedPaths) if (!selected.ContainsKey(p)) selected[p] = null;
   // The mod list is not replaced outright. Only the saved toggle lines and selections are carried
   // into the current text.
   if (selected.ContainsKey(s.Targets[0])) selected[s.Targets[0]] = MergeModlist(current[s.Targets[0]], selected[s.Targets[0]]);
@@ -187,7 +187,7 @@ static class GraphicsBackups {
  }
  public static string Commit(SettingsStore s, FileChange[] source, Action guard) {
   Warning = ""; FileChange[] changes = source.Where(c => !FileTransaction.Equal(c.Before, c.After)).ToArray(); if (changes.Length == 0) return "";
-  string version; using (Lock(s)) version = CommitInside(s, changes, guard); return version;
+  string backup; using (Lock(s)) backup = CommitInside(s, changes, guard); return backup;
  }
  static string CommitInside(SettingsStore s, FileChange[] changes, Action guard) {
   if (changes.Length == 0) return "";

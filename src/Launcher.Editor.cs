@@ -240,11 +240,11 @@ internal sealed partial class Launcher
         if (!changeOutfit) recipe.armors = null;
         if (!changeLook) recipe.hair = null;
         string blocker = playerData.RecipeProblem(recipe, target, apply && recipe.mode == 1); if (blocker != null) return blocker;
-        FacePreset brow = changeLook ? C<ComboBox>("FaceChoice").SelectedItem as FacePreset : null;
-        if (!apply && (recipe.armors == null || recipe.armors.Length == 0) && string.IsNullOrEmpty(recipe.hair) && brow == null)
+        FacePreset face = changeLook ? C<ComboBox>("FaceChoice").SelectedItem as FacePreset : null;
+        if (!apply && (recipe.armors == null || recipe.armors.Length == 0) && string.IsNullOrEmpty(recipe.hair) && face == null)
             return "Добавь одежду, причёску или пресет перед сохранением образа.";
-        if (changeLook && apply && brow == null && string.IsNullOrEmpty(recipe.hair)) return "Выбери причёску или пресет внешности.";
-        blocker = PlayerData.FaceProblem(brow, target); if (blocker != null) return blocker;
+        if (changeLook && apply && face == null && string.IsNullOrEmpty(recipe.hair)) return "Выбери причёску или пресет внешности.";
+        blocker = PlayerData.FaceProblem(face, target); if (blocker != null) return blocker;
         // Applying waits until the preview has finished for the current revision.
         if (apply && previewCompletedRevision != previewRevision) return "Подготавливается примерка. Дождись загрузки моделей.";
         if (apply && !string.IsNullOrEmpty(previewFailure)) return previewFailure;

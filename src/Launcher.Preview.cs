@@ -312,7 +312,7 @@ internal sealed partial class Launcher
         }
         Mannequin(previewScene, PreviewSex() == 1, occupied | covered);
         var pending = new List<GeometryModel3D>();
-        long triangles = 0;
+        long totalVertices = 0;
         string cacheRoot = Path.GetFullPath(Path.Combine(store.Root, "IxleZo/Cache/Preview")) + Path.DirectorySeparatorChar;
         foreach (string file in files)
         {
@@ -333,7 +333,7 @@ internal sealed partial class Launcher
                     // file in this render, so the 650000 budget caps total vertices for the whole
                     // outfit. Any shape that pushes it over aborts the render through the
                     // exception path in ShowPreviewResult.
-                    triangles += vertices; if (vertices < 1 || vertices > 200000 || faces < 1 || faces > 400000 || triangles > 650000) throw new InvalidDataException("Preview mesh exceeds bounds");
+                    totalVertices += vertices; if (vertices < 1 || vertices > 200000 || faces < 1 || faces > 400000 || totalVertices > 650000) throw new InvalidDataException("Preview mesh exceeds bounds");
                     var mesh = new MeshGeometry3D();
                     for (int v = 0; v < vertices; v++) { mesh.Positions.Add(new Point3D(br.ReadSingle(), br.ReadSingle(), br.ReadSingle())); mesh.TextureCoordinates.Add(new Point(br.ReadSingle(), br.ReadSingle())); }
                     // Every index must point inside this shape's own vertex list, otherwise the

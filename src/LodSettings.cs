@@ -63,8 +63,8 @@ internal static class LodSettings {
         if (!File.Exists(path)) return new LodPreferences();
         // Files over 16 KB are refused before parsing.
         if (new FileInfo(path).Length > 16384) throw new InvalidDataException("Слишком большой файл настроек DynDOLOD.");
-        var y = FileTransaction.Json.Deserialize<LodPreferences>(File.ReadAllText(path)); Validate(y);
-        return y;
+        var preferences = FileTransaction.Json.Deserialize<LodPreferences>(File.ReadAllText(path)); Validate(preferences);
+        return preferences;
     }
     public static string[] Effective(LodPreferences p, int quality) {
         Validate(p);

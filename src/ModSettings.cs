@@ -39,8 +39,8 @@ internal sealed class ModSettings
     private static void AddExpandedOptions(List<ModOption> r)
     {
         r.Add(new ModOption("pause-lockpicking", "Пауза в меню", "Взлом замков", "Полная пауза нужна для перка Ordinator «Gone in 15». Его ограничение в 15 секунд сохраняется.", Souls, "Skyrim Souls RE - Updated (Anniversary Edition)", new[] { "Полная пауза · рекомендуется", "Время идёт" }, new[] { Menus("LockpickingMenu", 0), Menus("LockpickingMenu", 2) }));
-        foreach (var omenu in new[] { new[] { "pause-map", "Карта", "MapMenu" }, new[] { "pause-journal", "Журнал заданий", "JournalMenu" } })
-            r.Add(new ModOption(omenu[0], "Пауза в меню", omenu[1], "Skyrim Souls · время при открытии этого меню.", Souls, "Skyrim Souls RE - Updated (Anniversary Edition)", new[] { "Полная пауза", "Замедление", "Время идёт" }, new[] { Menus(omenu[2], 0), Menus(omenu[2], 1), Menus(omenu[2], 2) }));
+        foreach (var menu in new[] { new[] { "pause-map", "Карта", "MapMenu" }, new[] { "pause-journal", "Журнал заданий", "JournalMenu" } })
+            r.Add(new ModOption(menu[0], "Пауза в меню", menu[1], "Skyrim Souls · время при открытии этого меню.", Souls, "Skyrim Souls RE - Updated (Anniversary Edition)", new[] { "Полная пауза", "Замедление", "Время идёт" }, new[] { Menus(menu[2], 0), Menus(menu[2], 1), Menus(menu[2], 2) }));
         r.Add(new ModOption("crosshair-mode", "Прицел и компас", "Когда показывать прицел", "Contextual Crosshair · видимость прицела зависит от оружия и действия.", Crosshair, "Contextual Crosshair", new[] { "По действию", "Для подходящего оружия", "При любом оружии" }, new[] { D("Crosshair/Mode", "0"), D("Crosshair/Mode", "1"), D("Crosshair/Mode", "2") }));
         r.Add(new ModOption("crosshair-spells", "Прицел и компас", "Прицел для заклинаний", "Показывать для всех заклинаний или только тех, которым нужно прицеливание.", Crosshair, "Contextual Crosshair", new[] { "Только для прицеливания", "Для всех заклинаний" }, new[] { D("Spells/Mode", "0"), D("Spells/Mode", "1") }));
         // The stored flag is a hide flag, so "on" writes 0.
@@ -231,8 +231,8 @@ internal sealed class ModSettings
     public static string IniUpsert(string text, string path, string value)
     {
         string section = path.Split('/')[0];
-        var unique = Regex.Matches(text, @"(?m)^\[" + Regex.Escape(section) + @"\][^\r\n]*");
-        if (unique.Count == 0) return text.TrimEnd() + "\r\n\r\n[" + section + "]\r\n" + path.Split('/')[1] + "=" + value + "\r\n";
+        var headers = Regex.Matches(text, @"(?m)^\[" + Regex.Escape(section) + @"\][^\r\n]*");
+        if (headers.Count == 0) return text.TrimEnd() + "\r\n\r\n[" + section + "]\r\n" + path.Split('/')[1] + "=" + value + "\r\n";
         return IniSet(text, path, value);
     }
     /// <summary>
@@ -453,13 +453,13 @@ internal sealed class ModSettings
     }
     private static ModOption[] CreateOptions()
     {
-        string pause = "Skyrim Souls RE - Updated (Anniversary Edition)";
+        string soulsMod = "Skyrim Souls RE - Updated (Anniversary Edition)";
         var list = new List<ModOption> { };
         foreach (string[] g in new[] { new[] {
             "inventory","Инвентарь и магия","InventoryMenu","MagicMenu"}, new[] {
             "trade","Контейнеры и торговля","ContainerMenu","BarterMenu","GiftMenu"}, new[] {
             "favorites","Избранное","FavoritesMenu"}})
-            list.Add(new ModOption(g[0], "Пауза в меню", g[1], "Skyrim Souls · замедление оставляет 30% обычной скорости времени.", Souls, pause, new[] { "Полная пауза", "Замедление", "Время идёт" }, new[] { Menus(String.Join(" ", g.Skip(2).ToArray()), 0), Menus(String.Join(" ", g.Skip(2).ToArray()), 1), Menus(String.Join(" ", g.Skip(2).ToArray()), 2) }));
+            list.Add(new ModOption(g[0], "Пауза в меню", g[1], "Skyrim Souls · замедление оставляет 30% обычной скорости времени.", Souls, soulsMod, new[] { "Полная пауза", "Замедление", "Время идёт" }, new[] { Menus(String.Join(" ", g.Skip(2).ToArray()), 0), Menus(String.Join(" ", g.Skip(2).ToArray()), 1), Menus(String.Join(" ", g.Skip(2).ToArray()), 2) }));
         list.Add(new ModOption("smoothing", "Камера", "Плавное следование", "SmoothCam · сглаживание движения камеры от третьего лица.", Camera, "SmoothCam", new[] { "Выключено", "Включено" }, new[] { D("enableInterp", "false"), D("enableInterp", "true") }));
         list.Add(new ModOption("camera-side", "Камера", "Положение камеры", "SmoothCam · стоя, при ходьбе и беге вне боя. Боевые ракурсы сохраняются.", Camera, "SmoothCam", new[] { "По центру", "За левым плечом", "За правым плечом" }, new[] { Motion("sideOffset", "0"), Motion("sideOffset", "-25"), Motion("sideOffset", "25") }));
         list.Add(new ModOption("camera-distance", "Камера", "Смещение по дальности", "SmoothCam · дополнительное расстояние вне боя; обычный зум колёсиком сохраняется.", Camera, "SmoothCam", new[] { "−20", "0 · без смещения", "+35" }, new[] { Motion("zoomOffset", "-20"), Motion("zoomOffset", "0"), Motion("zoomOffset", "35") }));

@@ -196,11 +196,11 @@ internal static class ModexCompatibility {
 	/// </summary>
 	private static byte[] Read(string root, string path, Dictionary<string, FileChange> overlay, int maximum) {
 		FileChange change;
-		byte[] select;
-		if (overlay != null && overlay.TryGetValue(path, out change)) select = change.After;
-		else { string full = At(root, path); if (File.Exists(full) && new FileInfo(full).Length > maximum) throw new IOException("Слишком большой файл настроек Modex: " + path); select = FileTransaction.Read(full); }
-		if (select != null && select.Length > maximum) throw new IOException("Слишком большой файл настроек Modex: " + path);
-		return select;
+		byte[] bytes;
+		if (overlay != null && overlay.TryGetValue(path, out change)) bytes = change.After;
+		else { string full = At(root, path); if (File.Exists(full) && new FileInfo(full).Length > maximum) throw new IOException("Слишком большой файл настроек Modex: " + path); bytes = FileTransaction.Read(full); }
+		if (bytes != null && bytes.Length > maximum) throw new IOException("Слишком большой файл настроек Modex: " + path);
+		return bytes;
 	}
 	private static Layout Paths(string root, Dictionary<string, FileChange> overlay = null) {
 		byte[] configuration = Read(root, "MO2/ModOrganizer.ini", overlay, 1048576);
@@ -343,8 +343,8 @@ internal static class ModexCompatibility {
 		if (!path.StartsWith(mods, StringComparison.OrdinalIgnoreCase)) return false;
 		// Takes the segment between the mods directory and the suffix. The segment must be a
 		// single valid mod name.
-		string profile = path.Substring(mods.Length, path.Length - mods.Length - suffix.Length);
-		return DistributionProfiles.ValidName(profile) && profile.IndexOf('/') < 0;
+		string modFolder = path.Substring(mods.Length, path.Length - mods.Length - suffix.Length);
+		return DistributionProfiles.ValidName(modFolder) && modFolder.IndexOf('/') < 0;
 	}
 	/// <summary>
 	/// Re-plans using only the changes that are not repairs, then requires every pending repair to

@@ -39,7 +39,7 @@ internal static class NightLighting
     /// </summary>
     private static readonly decimal Lift = new decimal(75, 0, 0, false, 2);
 
-    private static bool Config(string p){return p.StartsWith("enbseries/", StringComparison.OrdinalIgnoreCase) && p.EndsWith(".ini", StringComparison.OrdinalIgnoreCase) && EnbStyles.Asset(p);}
+    private static bool IsEnbIni(string p){return p.StartsWith("enbseries/", StringComparison.OrdinalIgnoreCase) && p.EndsWith(".ini", StringComparison.OrdinalIgnoreCase) && EnbStyles.Asset(p);}
     /// <summary>
     /// Accepts only invariant-culture decimals within plus or minus 16 and at most 48 characters;
     /// anything else counts as a read failure.
@@ -67,7 +67,7 @@ internal static class NightLighting
         HashSet<string> paths=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach(NightValue v in state.Values)
         {
-            if(v==null || v.Path==null || !Config(v.Path) || !paths.Add(v.Path))
+            if(v==null || v.Path==null || !IsEnbIni(v.Path) || !paths.Add(v.Path))
                 throw new IOException("Некорректные файлы настройки ночи.");
             Maintenance.SafePath(root, v.Path);
             // Each record must show exactly the 0.75 lift. For example, an original of -1.5 must
@@ -103,7 +103,7 @@ internal static class NightLighting
             foreach(string file in Directory.GetFiles(path,"*.ini"))
             {
                 string p=relative+"/"+Path.GetFileName(file);
-                Maintenance.SafePath(root,p); if(Config(p)) yield return p;
+                Maintenance.SafePath(root,p); if(IsEnbIni(p)) yield return p;
             }
             foreach(string child in Directory.GetDirectories(path))
                 foreach(string p in Walk(root,relative+"/"+Path.GetFileName(child))) yield return p;
@@ -171,7 +171,7 @@ internal static class NightLighting
             // The lift is only allowed when the shader matches the known hash.
             byte[] shader=current("enbseries/enbeffect.fx");
             if(shader==null || Maintenance.Hash(shader)!=ShaderHash) throw new IOException("Светлые ночи доступны для пяти ENB из сборки. Выбери один из них.");
-            string[] files=Walk(s.Root,"enbseries").Concat(changes.Keys.Where(Config)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(p=>p,StringComparer.OrdinalIgnoreCase).ToArray();
+            string[] files=Walk(s.Root,"enbseries").Concat(changes.Keys.Where(IsEnbIni)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(p=>p,StringComparer.OrdinalIgnoreCase).ToArray();
             if(files.Length>6000) throw new IOException("Слишком много файлов ENB.");
             List<NightValue> values=new List<NightValue>();
             foreach(string p in files)

@@ -352,14 +352,14 @@ internal static class PandoraPaths
     {
         // A null before means there was no settings file, and in that case a fresh object is
         // built.
-        var root_object = before == null ? new System.Collections.Generic.Dictionary<string, object>()
+        var settings = before == null ? new System.Collections.Generic.Dictionary<string, object>()
             : FileTransaction.Json.DeserializeObject(FileTransaction.Decode(before))
                 as System.Collections.Generic.Dictionary<string, object>;
-        if (root_object == null)
+        if (settings == null)
         {
             throw new System.IO.InvalidDataException("Не удалось прочитать настройки Pandora.");
         }
-        var games = Object(root_object, "games");
+        var games = Object(settings, "games");
         var skyrim = Object(games, "SkyrimSE");
         var data = FileTransaction.Within(root, "Data");
         var output = FileTransaction.Within(root, OutputRelative);
@@ -375,7 +375,7 @@ internal static class PandoraPaths
         }
         skyrim["gameDataPath"] = data;
         skyrim["outputPath"] = output;
-        return FileTransaction.Bytes(FileTransaction.Json.Serialize(root_object));
+        return FileTransaction.Bytes(FileTransaction.Json.Serialize(settings));
     }
 
     internal static bool Save(string root, string configPath, System.Action guard)

@@ -40,8 +40,8 @@ public static string ProfileToken(string profile){
 }
 private static string embeddedCatalog;
 private static string loadedCatalog;
-private static Dictionary<string,WardrobeItem> embeddedItems;
-private static Dictionary<string,string> embeddedHashes;
+private static Dictionary<string,WardrobeItem> loadedItems;
+private static Dictionary<string,string> loadedHashes;
 private static string Catalog(){ return embeddedCatalog ?? (embeddedCatalog=Assets.Text("CharacterCatalog.json")); }
 private static string Catalog(string root,string profile){
  CatalogSnapshot s=CatalogStore.Read(root,profile);
@@ -70,11 +70,11 @@ internal PlayerData(string root,string profile,string catalog){
  // Only the exact same catalog string instance reuses the parsed cache, because ReferenceEquals is
  // used. An equal string loaded again is parsed a second time and replaces the static cache, which
  // all instances share.
- if(object.ReferenceEquals(catalog,loadedCatalog) && embeddedItems!=null){ Items=embeddedItems;CatalogHashes=embeddedHashes;return; }
+ if(object.ReferenceEquals(catalog,loadedCatalog) && loadedItems!=null){ Items=loadedItems;CatalogHashes=loadedHashes;return; }
  Dictionary<string,object> snapshot=FileTransaction.Json.Deserialize<Dictionary<string,object>>(catalog);
  Items=FileTransaction.Json.ConvertToType<List<WardrobeItem>>(snapshot["items"]).ToDictionary(x=>x.key,StringComparer.OrdinalIgnoreCase);
  CatalogHashes=new Dictionary<string,string>(FileTransaction.Json.ConvertToType<Dictionary<string,string>>(snapshot["plugins"]),StringComparer.OrdinalIgnoreCase);
- loadedCatalog=catalog;embeddedItems=Items;embeddedHashes=CatalogHashes;
+ loadedCatalog=catalog;loadedItems=Items;loadedHashes=CatalogHashes;
 }
 private string At(string p){ return FileTransaction.Within(Root,p); }
 public bool Connected { get { return Plugins.Contains(Plugin) && SettingsStore.Active(modlist,Mod); } }

@@ -111,8 +111,8 @@ sealed class PreviewAssets {
 			if((entry.flags&0x100)!=0){if(raw.Length<1)throw new InvalidDataException("Пустой ресурс.");header=raw[0]+1;if(header>raw.Length)throw new InvalidDataException("Повреждён заголовок ресурса.");}
 			// Bit 0x4 of the archive flags sets the default compression, and bit 30 of an entry's
 			// size inverts it for that entry only, so the two are combined with XOR.
-			bool raw17=((entry.flags&0x4)!=0)^((entry.size&0x40000000)!=0);
-			if(!raw17)return raw.Skip(header).ToArray();
+			bool compressed=((entry.flags&0x4)!=0)^((entry.size&0x40000000)!=0);
+			if(!compressed)return raw.Skip(header).ToArray();
 			if(raw.Length-header<4)throw new InvalidDataException("Неполный сжатый ресурс.");
 			var expected=BitConverter.ToInt32(raw,header);header+=4;
 			if(expected<0 || expected>128*1024*1024) throw new InvalidDataException("Ресурс слишком велик.");

@@ -52,7 +52,7 @@ internal static class PreviewMaterials
         var pixels = System.Windows.Media.Imaging.BitmapSource.Create(source.PixelWidth, source.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, p, source.PixelWidth * 4);
         var png = new System.Windows.Media.Imaging.PngBitmapEncoder();
         png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(pixels));
-        using (var file_stream = File.Create(key)) png.Save(file_stream);
+        using (var stream = File.Create(key)) png.Save(stream);
         return key;
     }
 }

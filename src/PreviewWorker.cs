@@ -42,7 +42,7 @@ internal static class PreviewWorker {
             // folder that shares the same prefix from matching.
             if (!Path.GetFullPath(job).StartsWith(cacheRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) { throw new InvalidDataException("Invalid audit job path"); }
             string tools = PreviewRuntime.Ensure(request.root);
-            PreviewAssets vanillaAssets = new PreviewAssets(request.root, request.profile, false);
+            PreviewAssets modAssets = new PreviewAssets(request.root, request.profile, false);
             int index = 0;
             using (StreamWriter results = new StreamWriter(job + ".jsonl", false)) {
                 results.AutoFlush = true;
@@ -51,7 +51,7 @@ internal static class PreviewWorker {
                 foreach (string logical in (request.models ?? new string[0]).Distinct(StringComparer.OrdinalIgnoreCase)) {
                     // Starts a fresh dependency record so the line written below lists only the
                     // assets this model read.
-                    vanillaAssets.BeginTracking();
+                    modAssets.BeginTracking();
                     textureWarnings = new List<string>();
                     string file = "", error = null;
                     long vertexCount = 0, triangleCount = 0;
@@ -64,7 +64,7 @@ internal static class PreviewWorker {
                     // was last started.
                     File.WriteAllText(job + ".current", logical);
                     try {
-                        file = Export(logical, vanillaAssets, cacheRoot, tools);
+                        file = Export(logical, modAssets, cacheRoot, tools);
                         if (file.Length > 0) {
                             using (BinaryReader reader = new BinaryReader(File.OpenRead(file))) {
                                 // The same magic number Export writes at the start of a package;
@@ -129,7 +129,7 @@ internal static class PreviewWorker {
                     index++;
                     // Status "invisible" means Export found every shape hidden or see-through and
                     // returned no file.
-                    results.WriteLine(FileTransaction.Json.Serialize(new { model = logical, status = error != null ? "error" : file.Length == 0 ? "invisible" : "ok", error = error, file = file, vertices = vertexCount, triangles = triangleCount, shapes = shapeCount, min = vertexCount > 0 ? min : null, max = vertexCount > 0 ? max : null, textures = textureWarnings.Distinct().ToArray(), dependencies = vanillaAssets.Dependencies() }));
+                    results.WriteLine(FileTransaction.Json.Serialize(new { model = logical, status = error != null ? "error" : file.Length == 0 ? "invisible" : "ok", error = error, file = file, vertices = vertexCount, triangles = triangleCount, shapes = shapeCount, min = vertexCount > 0 ? min : null, max = vertexCount > 0 ? max : null, textures = textureWarnings.Distinct().ToArray(), dependencies = modAssets.Dependencies() }));
                     // Every 20 models the progress count is replaced atomically and a collection
                     // is forced to free the meshes built for the audit.
                     if (index % 20 == 0) { CatalogStore.Atomic(job + ".progress", index.ToString()); GC.Collect(); }
@@ -150,10 +150,10 @@ internal static class PreviewWorker {
             string cacheRoot = FileTransaction.Within(request.root, "IxleZo/Cache/Preview");
             if (!Path.GetFullPath(job).StartsWith(cacheRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) { throw new InvalidDataException("Invalid preview job path"); }
             string tools = PreviewRuntime.Ensure(request.root);
-            PreviewAssets vanillaAssets = new PreviewAssets(request.root, request.profile, false);
-            // Models prefixed @mannequin/ are read with the material scope; all others with the
-            // vanilla scope.
-            PreviewAssets materialAssets = new PreviewAssets(request.root, request.profile, true);
+            PreviewAssets modAssets = new PreviewAssets(request.root, request.profile, false);
+            // Models prefixed @mannequin/ are read from the vanilla (Data-only) scope; all others
+            // from the mod scope.
+            PreviewAssets vanillaAssets = new PreviewAssets(request.root, request.profile, true);
             List<string> files = new List<string>(), missing = new List<string>();
             foreach (string m in (request.models ?? new string[0]).Distinct(StringComparer.OrdinalIgnoreCase).Take(128)) {
                 try {
@@ -169,7 +169,7 @@ internal static class PreviewWorker {
                         // keeps only hair or only non-hair shapes.
                         logical = "actors/character/FaceGenData/FaceGeom/Skyrim.esm/" + (m.StartsWith("@portrait/female-") ? "000A2C8E" : "000B9980") + ".NIF";
                     }
-                    files.Add(Export(logical, mannequin ? materialAssets : vanillaAssets, cacheRoot, tools, portrait ? m : null, materialAssets));
+                    files.Add(Export(logical, mannequin ? vanillaAssets : modAssets, cacheRoot, tools, portrait ? m : null, vanillaAssets));
                 } catch (Exception ex) { missing.Add(m + ": " + ex.Message); }
             }
             File.WriteAllText(job + ".result", FileTransaction.Json.Serialize(new PreviewResult { files = files.ToArray(), missing = missing.ToArray() }));
@@ -281,12 +281,12 @@ internal static class PreviewWorker {
                         if (NifNative.NiShape_IsSkinned(shape) && NifNative.NifFile_GetShapeTransformGlobalToSkin(file, shape, m)) { IntPtr inverse = NifNative.MatTransform_InverseTransform(m); NifNative.delete_MatTransform(m); m = inverse; } else { NifNative.delete_MatTransform(m); m = NifNative.NiAVObject_GetTransformToParent(shape); ownsTransform = false; }
                         if (portrait != null) {
                             IntPtr offset = NifNative.MatTransform_translation_get(m);
-                            float y = NifNative.Vector3_z_get(offset);
+                            float offsetZ = NifNative.Vector3_z_get(offset);
                             float highest = float.MinValue;
                             for (int v = 0; v < vertexCount; v++) { highest = Math.Max(highest, NifNative.Vector3_z_get(NifNative.vectorVector3_getitem(vertices, v))); }
                             // A portrait shape with almost no z offset and no vertex above 60 is
                             // taken to sit at the origin, so it gets the default head's transform.
-                            if (Math.Abs(y) < 1 && highest < 60) {
+                            if (Math.Abs(offsetZ) < 1 && highest < 60) {
                                 if (ownsTransform) { NifNative.delete_MatTransform(m); }
                                 // Cleared first, so if OriginalHeadTransform throws, the finally
                                 // does not delete m a second time.

@@ -177,7 +177,7 @@ internal static class SaveImport {
         public SaveImportEntry Entry; public FileStream Ess, Cosave; public string Destination; public bool Skip, Renamed;
         public void Dispose() { if (Ess != null) Ess.Dispose(); if (Cosave != null) Cosave.Dispose(); }
     }
-    private static FileStream LockFile(string path, long length, long ticks, string hash) { Safe(path); FileStream stream = new FileStream(Io(path), FileMode.Open, FileAccess.Read, FileShare.Read); try { FileInfo now = new FileInfo(Io(path)); if (stream.Length != length || now.LastWriteTimeUtc.Ticks != ticks || Digest(stream) != hash) throw new IOException("Сохранение изменилось после поиска. Повтори поиск и выбор файлов."); return stream; } catch { stream.Dispose(); throw; } }
+    private static FileStream LockFile(string path, long length, long ticks, string hash) { Safe(path); FileStream stream = new FileStream(Io(path), FileMode.Open, FileAccess.Read, FileShare.Read); try { FileInfo info = new FileInfo(Io(path)); if (stream.Length != length || info.LastWriteTimeUtc.Ticks != ticks || Digest(stream) != hash) throw new IOException("Сохранение изменилось после поиска. Повтори поиск и выбор файлов."); return stream; } catch { stream.Dispose(); throw; } }
     private static LockedSave LockSave(SaveImportScan scan, SaveImportEntry entry) {
         // Only entry objects from this exact scan are accepted, compared by reference, so an entry
         // built or edited by the caller cannot point the import at another path.
@@ -214,13 +214,13 @@ internal static class SaveImport {
     /// </summary>
     private static void PlanTargets(string destination, List<LockedSave> saves) {
         HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase), pairs = new HashSet<string>(StringComparer.Ordinal);
-        HashSet<long> totals = new HashSet<long>(saves.Select(delegate(LockedSave s) { return s.Entry.EssBytes; }));
+        HashSet<long> essSizes = new HashSet<long>(saves.Select(delegate(LockedSave s) { return s.Entry.EssBytes; }));
         if (Directory.Exists(Io(destination))) {
             Safe(destination);
             foreach (string path in Files(destination)) names.Add(Path.GetFileName(path));
             foreach (string ess in Files(destination).Where(delegate(string p) { return Path.GetExtension(p).Equals(".ess", StringComparison.OrdinalIgnoreCase); })) {
                 Safe(ess);
-                if (!totals.Contains(new FileInfo(Io(ess)).Length)) continue;
+                if (!essSizes.Contains(new FileInfo(Io(ess)).Length)) continue;
                 string cosave = Path.ChangeExtension(ess, ".skse");
                 Safe(cosave);
                 pairs.Add(PairKey(Digest(ess), File.Exists(Io(cosave)) ? Digest(cosave) : null));

@@ -203,12 +203,12 @@ public sealed class SettingsStore
             // matches is returned. Because values are compared numerically, "0.30" matches "0.3".
             for(int p=0;p<4;p++)
             {
-                bool s=true;
+                bool matches=true;
                 // Settings that LodSettings.IsDistance flags are left out of the comparison, so
                 // detection rests only on the remaining quality keys. A missing or duplicated key
                 // throws InvalidDataException, which makes the result -1.
-                foreach(var k in Quality.Where(k=>!LodSettings.IsDistance(k)))s&=SameValue(SectionGet(t[k.File],k.Section,k.Key),k.Values[p]);
-                if(s)return p;
+                foreach(var k in Quality.Where(k=>!LodSettings.IsDistance(k)))matches&=SameValue(SectionGet(t[k.File],k.Section,k.Key),k.Values[p]);
+                if(matches)return p;
             }
         }
         catch(InvalidDataException)
@@ -299,10 +299,10 @@ public sealed class SettingsStore
     public string Commit(byte[][] before,byte[][] after)
     {
         if(before.Length!=Targets.Length||after.Length!=Targets.Length)throw new ArgumentException("Неполный набор настроек");
-        string z=GraphicsBackups.Commit(this,Targets.Select((p,i)=>new FileChange(p,before[i],after[i])).ToArray(),EnsureIdle);
+        string backup=GraphicsBackups.Commit(this,Targets.Select((p,i)=>new FileChange(p,before[i],after[i])).ToArray(),EnsureIdle);
         // An empty name from GraphicsBackups means no backup was made, and it is passed back as an
         // empty string rather than as Root.
-        return z.Length==0?"":At(z);
+        return backup.Length==0?"":At(backup);
     }
     public string Apply(string resolution,string limit,int preset,bool generation){return ApplyAdvanced(resolution,limit,preset,generation,-1,-1,-1);}
     public string ApplyAdvanced(string resolution,string limit,int preset,bool generation,int texture,int sharpness,int cinema)
