@@ -60,7 +60,7 @@ internal static class CatalogRefresh {
         bool progressed=false;
         // The loop always runs at least once, even for an empty model list, because `progressed`
         // starts false. An empty batch still starts the worker, which checks that the preview
-        // runtime loads; line 116 then leaves the loop.
+        // runtime loads; the empty-batch check below then leaves the loop.
         while(completed.Count<wanted.Count||!progressed){
             cancel();
             var batch=wanted.Where(m=>!completed.ContainsKey(m)).ToArray();

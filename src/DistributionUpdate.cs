@@ -99,7 +99,7 @@ internal static class DistributionUpdate {
         continue;
       }
       // A seed file the player has changed is kept unless its current hash is listed in
-      // ReplaceHashes. The check at line 47 guarantees ReplaceHashes is non-empty here.
+      // ReplaceHashes. The seed check above guarantees ReplaceHashes is non-empty here.
       if (file.Policy == "seed" && before != null && before != file.Hash && !file.ReplaceHashes.Contains(before)) {
         plan.Personal++;
         done += file.Size;

@@ -238,7 +238,7 @@ internal static class FreshGraphicsDefaultsTests
             string readonlyPrefix = "MO2/profiles/" + profile + "/";
             string modlist = Read(root, readonlyPrefix + "modlist.txt");
             // The personal modlist enables 1K-2K textures and disables 512 and frame generation.
-            // The candidate at 235 does the opposite, so any leak of defaults into the profile is
+            // The candidate modlist below does the opposite, so any leak of defaults into the profile is
             // visible.
             modlist = SettingsStore.Mod(SettingsStore.Mod(SettingsStore.Mod(
                 modlist, "GRAPHICS_512", false), "GRAPHICS_1K-2K", true),
@@ -326,8 +326,8 @@ internal static class FreshGraphicsDefaultsTests
         string profile = "Velrelix 2.2 - Personal 18+";
         string root = LegacyStandardProfileTests.Fixture(work, "inherited-character", profile);
         string prefix = "MO2/profiles/" + profile + "/";
-        // Removing the options file makes character creation run without a global-sync opt-in; 337
-        // checks that it is not recreated.
+        // Removing the options file makes character creation run without a global-sync opt-in; a check
+        // below confirms that it is not recreated.
         File.Delete(At(root, "IxleZo/graphics-options.json"));
         string oldCatalog = Read(root, "IxleZo/Defaults/Profile/modlist.txt");
         string[] dependencies = { "Ordinator 9.35.0", "Apothecary - An Alchemy Overhaul", "Thaumaturgy - An Enchanting Overhaul", "Smithing Perk Overhaul", "Experience", "Experience - MCM" };
@@ -360,12 +360,12 @@ internal static class FreshGraphicsDefaultsTests
                 old232 = ModSettings.IniSet(old232, setting.Section + "/" + setting.Key, setting.Values[3]);
             if (i == 2)
                 old232 = ModSettings.IniSet(ModSettings.IniSet(old232, "Display/iSize W", "3440"), "Display/iSize H", "1440");
-            // The extra section must not reach the new character; 331 checks for it.
+            // The extra section must not reach the new character; a check below looks for it.
             Text(root, old.Targets[i], old232 + "\r\n[PersonalGameplay]\r\nDoNotImport=1\r\n");
             Text(root, "IxleZo/Defaults/Profile/" + Path.GetFileName(old.Targets[i]), low.Read(i));
         }
         LodPreferences lodOld = new LodPreferences();
-        // A custom LOD choice with explicit distances is stored so that 333 can confirm the new
+        // A custom LOD choice with explicit distances is stored so that a later check can confirm the new
         // character copies the same file.
         lodOld.Choices[3] = -2;
         lodOld.Custom[3] = new[] { "17000", "33000", "77000" };

@@ -46,7 +46,7 @@ internal static class GraphicsUiTests
             Check(Thread.CurrentThread.GetApartmentState()==ApartmentState.STA,"Graphics UI tests require an STA runner");
             var real=new SettingsStore(root,null); string source=root, partial="_CodexNotes/graphics-ui-";
             // A new GUID folder per run keeps runs apart and keeps the real install untouched.
-            // Line 38 then copies each real target into it.
+            // The loop below copies each real target into it.
             var test=new SettingsStore(Path.Combine(source,partial+Guid.NewGuid().ToString("N")),null);
             foreach(var path in test.Targets) FileTransaction.Write(test.At(path),File.ReadAllBytes(real.At(path)));
             // These executables only need to exist for the launcher to load; their contents are
@@ -101,7 +101,7 @@ internal static class GraphicsUiTests
             // navigation.
             Click(window,"NavHome"); Click(window,"NavSettings"); Check(lod.SelectedIndex==4 && grass.SelectedIndex==0 && Dirty(launcher),"Navigation lost per-tier extras");
             Click(window,"Discard"); for(int i=0;i<4;i++){ Control<RadioButton>(window,"Quality"+i).IsChecked=true; Check(lod.SelectedIndex==0 && grass.SelectedIndex==0,"Discard did not reset all tier drafts"); }
-            // The checking loop at line 70 leaves Quality3 selected, so a second discard is needed
+            // The checking loop above leaves Quality3 selected, so a second discard is needed
             // to return to the saved tier.
             Click(window,"Discard"); Check(!Dirty(launcher) && texture.SelectedIndex==3 && dof.SelectedIndex==1,"Final graphics state is not the saved state");
             // Compares every target byte for byte, plus the options file, against the copies taken

@@ -50,8 +50,8 @@ internal static class GraphicsUpdateMigration
         // Several successive graphics saves contain an identical before snapshot. Search the
         // whole completed journal chain instead of assuming the source version is only N-1.
         var previous=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase); string cursor=payload.Previous; var visited=new HashSet<string>(StringComparer.Ordinal); long bytes=0L;
-        // Walks from the newest journal backward. The first hash recorded for a path wins (line
-        // 129), so newer completed saves take priority.
+        // Walks from the newest journal backward. The first hash recorded for a path wins, so
+        // newer completed saves take priority.
         while(!string.IsNullOrEmpty(cursor))
         {
             // The strict name pattern keeps the cursor inside the rollback folder, and the visited

@@ -72,7 +72,7 @@ internal static class NightLightingTests
 			var real = new SettingsStore(root);
 			var originalFiles = GraphicsBackups.Capture(real);
 			// Every write goes to a fresh GUID folder under the notes tree, so the live files are
-			// only read; line 219 checks this against the first snapshot.
+			// only read; the final check compares this against the first snapshot.
 			var s = new SettingsStore(real.At("_CodexNotes/night-lighting-20261008/fixtures/" +
 				Guid.NewGuid().ToString("N")));
 			foreach (var p in s.Targets)

@@ -107,7 +107,7 @@ internal static class PeerAvailabilityTests
         string multiOffset = Path.Combine(fixture, "chunk-offsets");
         Directory.CreateDirectory(multiOffset);
         // 4 MiB plus 128 KiB yields at least two chunks, so the second chunk sits at a nonzero
-        // offset of 4 << 20 bytes; 109 expects exactly the bytes past that offset.
+        // offset of 4 << 20 bytes; `expected` holds exactly the bytes past that offset.
         byte[] multiCached, multiData = RandomData(315, (4 << 20) + (128 << 10));
         DistributionRelease multi = DistributionTests.Release(multiData, "Data/multi.bsa", out multiCached);
         DistributionChunk emitted = multi.Chunks[1];
@@ -241,7 +241,7 @@ internal static class PeerAvailabilityTests
                 contents.Add(path, raw);
                 files.Add(new DistributionFile { Path = path, Hash = hash, Size = raw.Length, Policy = "replace", Chunks = new[] { hash } });
                 // Offset is the position in the combined pack before this chunk is written, so
-                // stored chunks lie end to end; 237 slices each one back out with Offset and
+                // stored chunks lie end to end; the loop below slices each one back out with Offset and
                 // StoredSize.
                 chunks.Add(new DistributionChunk { Hash = hash, Size = raw.Length, StoredHash = DistributionProtocol.Hash(stored), StoredSize = stored.Length, Offset = combined.Position });
                 combined.Write(stored, 0, stored.Length);

@@ -689,7 +689,7 @@ internal static class RfadInstall
     {
         context.Stop.ThrowIfCancellationRequested();
         // After the first refused cache write, all further cache writes are skipped, and the
-        // notice at 635 is shown only once thanks to the Exchange.
+        // "continue without cache" notice is shown only once thanks to the Exchange.
         if (Volatile.Read(ref context.CacheWritesBlocked) != 0) return;
         bool cachedChunk = RfadChunkCache.Store(path, stored, context.Stop, () =>
         {
