@@ -70,7 +70,7 @@ internal static class DistributionChannel {
         if(!Configured) throw new IOException("Раздача ещё не подключена.");
         return Get(new Uri("https://updates.example/velrelix-news/preview-v2.json"),65536,stop,8000);
     }
-    static readonly DistributionManifestCache ManifestCache=new DistributionManifestCache(67108864);
+    static readonly DistributionManifestCache ManifestCache=new DistributionManifestCache(DistributionManifestCache.DefaultMaximumBytes);
     public static readonly string BaseAddress="https://updates.example/velrelix-release/";
     public static readonly string PublicKey="<RSAKeyValue><Modulus>qGzeqd0kicP/EWaDSk1yXRSDIaYrEti4Ru0NOzErVt3VP4vxyJ7skhVhR1gqTo//4M48mmgie9qBN5P8WHxu/F13YmHKN1QmcNzoGW7CmfSVXmWBcIbxfkVf49Xt7QP3/B+gqC7Wi/wEZlcVyZ+txgJJRdBXV7A6AKYmAL0KIW1LSx8/Q3lM3i3wOHTDCdwhlOl3uK62yQyUdsv7LKSmv7IT3PkQUYLWRGmKAtO//tCPeXR2c+cqJzNhB9yEitMmD7qnI7M4D/5R54aWd4DhiF8GFC80P9BudcefUVhs4HMAn57eHndACRwvO2Ut8BtgcRdsFCv9/NFK+wPF1tBmvf+pyHqFZOBqMhWGtJ4LxCIuxZIX+f8a7mXesLZNhO8qaHI/qcHxEtzNXI9sw8TwcJbQ3vVJeG9Udl+SMrS9fvvRkEHAv6l0RSyc3tW4Z2ztgdNFiFPK7AdWTL0/z2Ehs38Blbw4PpZkT9BgJL0JIUU/nQjPX9IfFJckU44D7wA7</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
@@ -115,7 +115,7 @@ internal static class DistributionChannel {
         }
         var index=DistributionProtocol.Json.Deserialize<DistributionIndex>(Encoding.UTF8.GetString(payload));
         if(index==null || index.Format!=1 || index.Product!="WELBELIO" || index.Channel!="preview" || index.Sequence<1 ||
-            index.CompressedBytes<1 || index.CompressedBytes>201326592L || index.PlainBytes<1 || index.PlainBytes>201326592 ||
+            index.CompressedBytes<1 || index.CompressedBytes>201326592L || index.PlainBytes<1 || index.PlainBytes>DistributionProtocol.MaxManifest ||
             !DistributionProtocol.Digest(index.ManifestHash) || !Regex.IsMatch(index.Manifest??"","^releases/[A-Za-z0-9._-]{1,64}/manifest\\.json\\.gz$"))
             throw new IOException("Неверный каталог тестовой версии.");
         ReleaseNews.Validate(index);

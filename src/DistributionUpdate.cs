@@ -29,7 +29,7 @@ internal static class DistributionUpdate {
     string phase = fullVerification ? "Полная проверка файлов" : plan.ScanIndex.Loaded ? "Быстрая проверка файлов" : "Первая проверка файлов";
     Dictionary<string, int> chunkSizes = release.Chunks.ToDictionary(c => c.Hash, c => c.Size);
     HashSet<string> neededHashes = new HashSet<string>(release.Chunks.Select(c => c.Hash));
-    byte[] block = new byte[4 * 1024 * 1024];
+    byte[] block = new byte[DistributionProtocol.BlockSize];
     long total = release.Files.Sum(f => f.Size), done = 0;
     foreach (DistributionFile file in release.Files) {
       stop.ThrowIfCancellationRequested();
@@ -175,7 +175,7 @@ internal static class DistributionUpdate {
     // not match "C:\AB".
     if (sourcePath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase) || rootPath.StartsWith(sourcePath, StringComparison.OrdinalIgnoreCase)) throw new IOException("Папки новой и старой сборки не должны находиться одна внутри другой.");
     if (!Directory.Exists(source)) throw new IOException("Папка старой сборки не найдена.");
-    byte[] block = new byte[4 * 1024 * 1024];
+    byte[] block = new byte[DistributionProtocol.BlockSize];
     long total = release.Files.Sum(f => f.Size), done = 0;
     foreach (DistributionFile file in release.Files) {
       stop.ThrowIfCancellationRequested();

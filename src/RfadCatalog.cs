@@ -184,8 +184,8 @@ internal static class RfadCatalog
             index.Sequence < 1 || !VersionPattern.IsMatch(index.Version ?? "") || index.Version.Length > 48 ||
             !DistributionProtocol.Digest(index.ManifestHash) || index.ManifestHash.Length != 64 ||
             (index.Manifest != "releases/" + index.Version + "/manifest.json.gz" && index.Manifest != "releases/" + index.Version + "/" + index.ManifestHash + "/manifest.json.gz") ||
-            String.IsNullOrEmpty(index.ManifestSignature) || index.CompressedBytes < 1 || index.CompressedBytes > 48L * 1048576 ||
-            index.PlainBytes < 1 || index.PlainBytes > 128L * 1048576)
+            String.IsNullOrEmpty(index.ManifestSignature) || index.CompressedBytes < 1 || index.CompressedBytes > MaxCompressed ||
+            index.PlainBytes < 1 || index.PlainBytes > MaxManifest)
             throw new System.IO.IOException("Каталог относится к другой сборке или повреждён.");
         ValidateProtocol(index.Format, index.MinimumLauncherVersion, index.RequiredFeatures);
         // From sequence 6 on, format 1 is refused so a newer catalog cannot drop its launcher
