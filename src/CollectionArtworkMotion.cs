@@ -431,7 +431,7 @@ internal static class CollectionArtworkMotionTests {
         offscreenSource.RootVisual = null;
       }
     } finally {
-      if (offscreenSource != null) ((IDisposable)offscreenSource).Dispose();
+      if (offscreenSource != null) offscreenSource.Dispose();
     }
     lines.Add("PASS photograph motion: offscreen non-activating HwndSource advances finite production animation clocks through intermediate frames, bounded 1.035/6px/8px motion and smooth return; no exposed edges in sampled frames, stationary shade/text; reduced-motion/hidden/minimized/tier policy and unload/reload cleanup. Environment policy is injected for clock QA; physical mouse/display appearance is not exercised.");
   }

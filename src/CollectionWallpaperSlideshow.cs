@@ -101,12 +101,12 @@ internal sealed class CollectionWallpaperSlideshow {
     /// Negative time counts as zero. Example: 200 s is slot 2 (200/90), and 2 % 4 gives index 2;
     /// 360 s wraps back to 0.
     /// </summary>
-    internal static int IndexAt(TimeSpan elapsed) { long ticks = SlideSeconds * (long)TimeSpan.TicksPerSecond; long value = Math.Max(0L, elapsed.Ticks); return (int)((value / ticks) % Resources.Length); }
+    internal static int IndexAt(TimeSpan elapsed) { long ticks = SlideSeconds * TimeSpan.TicksPerSecond; long value = Math.Max(0L, elapsed.Ticks); return (int)((value / ticks) % Resources.Length); }
     /// <summary>
     /// Always in (0, 90 s]. Exactly on a boundary it returns a full 90 s, one tick short of it
     /// returns one tick, and 200 s gives 70 s.
     /// </summary>
-    internal static TimeSpan DelayAt(TimeSpan elapsed) { long ticks = SlideSeconds * (long)TimeSpan.TicksPerSecond; return TimeSpan.FromTicks(ticks - (Math.Max(0L, elapsed.Ticks) % ticks)); }
+    internal static TimeSpan DelayAt(TimeSpan elapsed) { long ticks = SlideSeconds * TimeSpan.TicksPerSecond; return TimeSpan.FromTicks(ticks - (Math.Max(0L, elapsed.Ticks) % ticks)); }
     internal static bool Allowed(bool loaded, bool visible, bool minimized) { return loaded && visible && !minimized; }
     internal static bool FadeAllowed(bool clientAnimation, int renderingTier) { return clientAnimation && renderingTier >= 1; }
 

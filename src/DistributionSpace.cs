@@ -13,8 +13,8 @@ internal sealed class DistributionSpaceEstimate {
   internal static string Size(long bytes) {
     // Zero and negative values also print in GB so they show as "0.0 ГБ"; smaller positive sizes
     // round up, so 1 byte prints as "1 МБ".
-    if(bytes >= 1024L * 1024 * 1024 || bytes <= 0) return ((double)bytes / (1024.0 * 1024 * 1024)).ToString("0.0") + " ГБ";
-    return Math.Ceiling((double)bytes / (1024.0 * 1024)).ToString("0") + " МБ";
+    if(bytes >= 1024L * 1024 * 1024 || bytes <= 0) return (bytes / (1024.0 * 1024 * 1024)).ToString("0.0") + " ГБ";
+    return Math.Ceiling(bytes / (1024.0 * 1024)).ToString("0") + " МБ";
   }
   public string Description { get { return "Нужно свободно: " + Size(RequiredBytes) + " · доступно: " + Size(AvailableBytes) + ". Загрузка: " + Size(DownloadBytes) + " · подготовка: " + Size(PreparationBytes) + " · запас: " + Size(ReserveBytes) + "."; } }
   public string Error { get { return "Недостаточно места: не хватает " + Size(MissingBytes) + ". " + Description; } }
@@ -67,12 +67,11 @@ internal static class DistributionSpace {
     // Saves are reserved for only when an existing game is migrated, meaning not a new game and no
     // standard profile.
     long saveReserve = p.NewGame || p.StandardProfile != null ? 0 : DistributionMigration.SaveSpace(p.Root);
-    var result = new DistributionSpaceEstimate {
+    return new DistributionSpaceEstimate {
       DownloadBytes = download, PreparationBytes = Math.Max(0L, preparation),
       ReserveBytes = 512L * 1024 * 1024 + largest + saveReserve,
       AvailableBytes = available ?? new DriveInfo(Path.GetPathRoot(p.Root)).AvailableFreeSpace,
     };
-    return result;
   }
   /// <summary>
   /// Throws IOException, which stops the caller before anything is downloaded or changed.

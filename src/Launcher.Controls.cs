@@ -164,8 +164,8 @@ internal sealed partial class Launcher
         // is stable, so the other groups keep their order from Bindings.
         foreach(var section in ControlSettings.Bindings.GroupBy(b=>b.group).OrderBy(g=>g.Key=="Горячие клавиши"?0:g.Key=="Действия"?1:2)){
             var panel=AddControlGroup(host,section.Key,section.Count());
-            foreach(var item in section){
-                var binding=item;var original=controlSettings.Read(binding);var available=controlSettings.Available(binding);
+            foreach(var binding in section){
+                var original=controlSettings.Read(binding);var available=controlSettings.Available(binding);
                 int originalCurrent=pendingControls.ContainsKey(binding.id)?pendingControls[binding.id]:original;
                 var button=new Button{Content=available?controlSettings.KeyLabel(binding,originalCurrent):"Недоступно",Style=(Style)window.FindResource("Button"),Padding=new Thickness(13,12,13,12),MinHeight=44,IsEnabled=available,Tag=binding.id,ToolTip=available?"Нажми, чтобы назначить клавишу":controlSettings.UnavailableReason(binding)};
                 button.Click+=delegate{

@@ -235,8 +235,8 @@ internal sealed partial class Launcher
             if (lifecycleClosed || window.WindowState == WindowState.Minimized || epoch != refreshEpoch || e.Error != null || maintenanceWorking || dirty || HasPendingMods || HasExtraChanges) return;
             if ((string)e.Result != refreshStamp)
             {
-                Attempt(new Action(Reload));
-                if (currentPage == "Setup") { Action update = delegate { LoadSetup(false); }; Attempt(update); }
+                Attempt(Reload);
+                if (currentPage == "Setup") Attempt(delegate { LoadSetup(false); });
             }
         };
         worker.RunWorkerAsync();

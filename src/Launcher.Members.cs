@@ -367,10 +367,7 @@ internal sealed partial class Launcher
     {
         foreach (string location in ToolLocations)
             foreach (string tool in PortableToolNames)
-            {
-                string name = tool;
-                Click(location + "Tool" + name, delegate { PortableTools.Start(store, name); });
-            }
+                Click(location + "Tool" + tool, delegate { PortableTools.Start(store, tool); });
         Click("OpenModOrganizer", delegate { GameLaunch.Start(store, false); });
         Click("OpenSaves", delegate { OpenMaintenanceFolder("MO2/profiles/" + store.ProfileName + "/saves"); });
     }

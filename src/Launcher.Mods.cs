@@ -298,8 +298,8 @@ internal sealed partial class Launcher
 		if (dirty || HasPendingMods || HasExtraChanges) throw new InvalidOperationException("Сначала сохрани или отмени изменения настроек.");
 		// The UI values are captured before Create, which receives the current profile name and
 		// root.
-		string root = store.Root, currentProfile = store.ProfileName; bool rules = C<ListBox>("RulePerks").SelectedIndex == 1, progression = C<ComboBox>("RuleExperience").SelectedIndex == 1; Action ensureIdle = SettingsStore.EnsureIdle;
-		Playthroughs.Create(root, currentProfile, rules, progression, ensureIdle, C<CheckBox>("NewAdultContent").IsChecked == true, C<ToggleButton>("RuleCultCombat").IsChecked == true);
+		string root = store.Root, currentProfile = store.ProfileName; bool rules = C<ListBox>("RulePerks").SelectedIndex == 1, progression = C<ComboBox>("RuleExperience").SelectedIndex == 1;
+		Playthroughs.Create(root, currentProfile, rules, progression, SettingsStore.EnsureIdle, C<CheckBox>("NewAdultContent").IsChecked == true, C<ToggleButton>("RuleCultCombat").IsChecked == true);
 		Reload();
 		Notice("Всё готово для нового героя. Нажми «Играть» и выбери «Новая игра» в Skyrim.");
 	}

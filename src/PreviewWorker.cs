@@ -378,8 +378,7 @@ internal static class PreviewWorker {
             shapes = NifNative.NifFile_GetShapes(file);
             if (NifNative.vectorNiShape_size(shapes) == 0 || !NifNative.NifFile_GetShapeTransformGlobalToSkin(file, NifNative.vectorNiShape_getitem(shapes, 0), transform)) { throw new InvalidDataException("Missing mannequin head transform"); }
             NifNative.Check();
-            IntPtr inverse = NifNative.MatTransform_InverseTransform(transform);
-            return inverse;
+            return NifNative.MatTransform_InverseTransform(transform);
         } finally { NifNative.delete_MatTransform(transform); if (shapes != IntPtr.Zero) { NifNative.delete_vectorNiShape(shapes); } NifNative.delete_NifFile(file); File.Delete(header); }
     }
 }

@@ -91,7 +91,7 @@ internal static class RfadCodec {
                 while ((count = resource.Read(buffer, 0, buffer.Length)) != 0) {
                     // Caps the embedded resource at MaximumChunk (4 MiB) so a wrong resource
                     // cannot grow the buffer without bound.
-                    if (memory.Length + count > (long)MaximumChunk) throw new IOException("Неверный размер встроенного модуля RFAD.");
+                    if (memory.Length + count > MaximumChunk) throw new IOException("Неверный размер встроенного модуля RFAD.");
                     memory.Write(buffer, 0, count);
                 }
                 bytes = memory.ToArray();

@@ -86,7 +86,7 @@ internal static class RfadEnbStyles {
                 using (var stream = item.Open()) using (var copy = new System.IO.MemoryStream()) { stream.CopyTo(copy); bytes = copy.ToArray(); }
                 // Declared and real lengths must match, or the size limits above would mean
                 // nothing.
-                if (((long)bytes.Length) != item.Length) throw Invalid("неполный файл пресета.");
+                if (bytes.Length != item.Length) throw Invalid("неполный файл пресета.");
                 if (item.FullName == "manifest.json") {
                     if (manifest != null) throw Invalid("повтор описания пресетов.");
                     manifest = Decode<RfadEnbManifest>(bytes);

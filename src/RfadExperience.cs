@@ -389,7 +389,7 @@ internal static class RfadExperience
     private static RfadExperienceSnapshot InspectCore(string root, RfadExperienceSpec spec)
     {
         root = CollectionLocations.ValidateRoot(root);
-        byte[][] files = new[] { Paths[0], Paths[1], Paths[2], Paths[3] }.Select(delegate(string p) { return Read(root, p); }).ToArray();
+        byte[][] files = Paths.Select(delegate(string p) { return Read(root, p); }).ToArray();
         RfadExperienceChoice choice = Choice(root, files[3]);
         RfadExperienceSnapshot snapshot = new RfadExperienceSnapshot
         {

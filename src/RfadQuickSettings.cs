@@ -138,9 +138,7 @@ internal static class RfadQuickSettings
         System.Windows.FrameworkElement anchor, string key,
         RfadGraphicsSnapshot state, System.Action<string> apply)
     {
-        System.Windows.Controls.ContextMenu menu =
-            Create(anchor, key, state, apply);
-        menu.IsOpen = true;
+        Create(anchor, key, state, apply).IsOpen = true;
     }
 
     internal static System.Windows.Controls.ContextMenu Create(

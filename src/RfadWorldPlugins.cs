@@ -76,9 +76,9 @@ internal static class RfadWorldPlugins
         // The plugin names must be exactly the plugin files in the manifest, compared
         // case-insensitively as sorted sets.
         if (items.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() != items.Length
-            || !items.Select(x => x.Name).OrderBy(x => x, (IComparer<string>)StringComparer.OrdinalIgnoreCase)
+            || !items.Select(x => x.Name).OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
                .SequenceEqual(m.Files.Where(x => Regex.IsMatch(x.Path, @"\.(esp|esm|esl)\z", RegexOptions.IgnoreCase))
-               .Select(x => x.Path).OrderBy(x => x, (IComparer<string>)StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase))
+               .Select(x => x.Path).OrderBy(x => x, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase))
             throw Error("состав графических плагинов не совпадает с файлами.");
         // This is called only for its cycle check.
         Sorted(m);
