@@ -143,15 +143,15 @@ internal static class AutomaticProfilePolicyTests
             Check(!LegacyStandardProfile.Official(healthy, Hero), "Mismatched Ordinator plugin accepted");
             results.Add("PASS missing official choice rows and incoherent mod/plugin flags require automatic isolated repair");
 
-            var djun = Fixture(root, "graphics"); var definition = Read(djun, Prefix + "modlist.txt").Replace("-GRAPHICS_512\r\n", "+GRAPHICS_512\r\n").Replace("+GRAPHICS_1K-2K", "-GRAPHICS_1K-2K").Replace("+NordenUI 16x9", "-NordenUI 16x9").Replace("-NordenUI 21x9", "+NordenUI 21x9").Replace("-IxleZo - FullGrass", "+IxleZo - FullGrass") + "-My race\r\n-Unknown personal resource\r\n";
-            Write(djun, Prefix + "modlist.txt", definition);
-            Write(djun, Prefix + "plugins.txt", Read(djun, Prefix + "plugins.txt") + "MyRace.esp\r\n");
-            Write(djun, Prefix + "loadorder.txt", Read(djun, Prefix + "loadorder.txt") + "MyRace.esp\r\n");
-            Check(LegacyStandardProfile.Official(djun, Hero), "Graphics/disabled additions classified as changed gameplay");
-            var frozen = new DistributionPlan { Root = djun }; DistributionInstallation.CaptureProfile(frozen);
+            var graphicsRoot = Fixture(root, "graphics"); var definition = Read(graphicsRoot, Prefix + "modlist.txt").Replace("-GRAPHICS_512\r\n", "+GRAPHICS_512\r\n").Replace("+GRAPHICS_1K-2K", "-GRAPHICS_1K-2K").Replace("+NordenUI 16x9", "-NordenUI 16x9").Replace("-NordenUI 21x9", "+NordenUI 21x9").Replace("-IxleZo - FullGrass", "+IxleZo - FullGrass") + "-My race\r\n-Unknown personal resource\r\n";
+            Write(graphicsRoot, Prefix + "modlist.txt", definition);
+            Write(graphicsRoot, Prefix + "plugins.txt", Read(graphicsRoot, Prefix + "plugins.txt") + "MyRace.esp\r\n");
+            Write(graphicsRoot, Prefix + "loadorder.txt", Read(graphicsRoot, Prefix + "loadorder.txt") + "MyRace.esp\r\n");
+            Check(LegacyStandardProfile.Official(graphicsRoot, Hero), "Graphics/disabled additions classified as changed gameplay");
+            var frozen = new DistributionPlan { Root = graphicsRoot }; DistributionInstallation.CaptureProfile(frozen);
             // The edit comes after CaptureProfile, so VerifyProfile must notice that the frozen
             // source changed.
-            Write(djun, Prefix + "modlist.txt", definition + "; later edit\r\n");
+            Write(graphicsRoot, Prefix + "modlist.txt", definition + "; later edit\r\n");
             Reject(() => DistributionInstallation.VerifyProfile(frozen), "in-place source changed after check");
             results.Add("PASS textures, aspect ratio, FullGrass and disabled personal additions retain official identity; in-place update freezes source configuration");
 
@@ -191,36 +191,36 @@ internal static class AutomaticProfilePolicyTests
             Reject(() => DistributionInstallation.VerifyProfile(preserve), "missing selection changed during update");
             results.Add("PASS missing selection creates fresh official profile while retaining other characters; raw selection mutation is guarded");
 
-            var changedPlan = Fixture(root, "retry");
-            Write(changedPlan, Prefix + "modlist.txt", Read(changedPlan, Prefix + "modlist.txt") + "+My race\r\n");
-            var preview = LegacyStandardProfile.Preview(changedPlan); string firstPrepared = LegacyStandardProfile.Create(changedPlan, preview);
-            Write(changedPlan, Prefix + "plugins.txt", Read(changedPlan, Prefix + "plugins.txt") + "MyRace.esp\r\n");
-            var preview2 = LegacyStandardProfile.Preview(changedPlan);
+            var retryRoot = Fixture(root, "retry");
+            Write(retryRoot, Prefix + "modlist.txt", Read(retryRoot, Prefix + "modlist.txt") + "+My race\r\n");
+            var preview = LegacyStandardProfile.Preview(retryRoot); string firstPrepared = LegacyStandardProfile.Create(retryRoot, preview);
+            Write(retryRoot, Prefix + "plugins.txt", Read(retryRoot, Prefix + "plugins.txt") + "MyRace.esp\r\n");
+            var preview2 = LegacyStandardProfile.Preview(retryRoot);
             // The source changes between two migrations, so the second one must get a different
             // destination name and leave the first profile in place.
             Check(preview2.Name != firstPrepared, "Changed source overwrites previous prepared profile");
-            LegacyStandardProfile.Create(changedPlan, preview2);
-            Check(Directory.Exists(At(changedPlan, "MO2/profiles/" + firstPrepared)), "Old prepared profile lost");
+            LegacyStandardProfile.Create(retryRoot, preview2);
+            Check(Directory.Exists(At(retryRoot, "MO2/profiles/" + firstPrepared)), "Old prepared profile lost");
             results.Add("PASS changed source after interrupted migration gets a distinct deterministic destination; earlier prepared profile retained");
             string reusedCandidate = preview2.Name;
             // Disabling the gameplay mod in the release defaults makes the earlier prepared
             // candidate obsolete, so a retry must build a new profile.
-            Write(changedPlan, "IxleZo/Defaults/Profile/modlist.txt", Read(changedPlan, "IxleZo/Defaults/Profile/modlist.txt").Replace("+New gameplay", "-New gameplay"));
-            Write(changedPlan, "IxleZo/Defaults/Profile/plugins.txt", Read(changedPlan, "IxleZo/Defaults/Profile/plugins.txt").Replace("*NewGameplay.esp", "NewGameplay.esp"));
-            var preview3 = LegacyStandardProfile.Preview(changedPlan);
-            var rebuilt = LegacyStandardProfile.Create(changedPlan, preview3);
-            Check(rebuilt != reusedCandidate && !SettingsStore.Active(Read(changedPlan, "MO2/profiles/" + rebuilt + "/modlist.txt"), "New gameplay"), "Retry reused obsolete prepared gameplay");
-            Check(Directory.Exists(At(changedPlan, "MO2/profiles/" + reusedCandidate)), "Obsolete candidate was deleted");
+            Write(retryRoot, "IxleZo/Defaults/Profile/modlist.txt", Read(retryRoot, "IxleZo/Defaults/Profile/modlist.txt").Replace("+New gameplay", "-New gameplay"));
+            Write(retryRoot, "IxleZo/Defaults/Profile/plugins.txt", Read(retryRoot, "IxleZo/Defaults/Profile/plugins.txt").Replace("*NewGameplay.esp", "NewGameplay.esp"));
+            var preview3 = LegacyStandardProfile.Preview(retryRoot);
+            var rebuilt = LegacyStandardProfile.Create(retryRoot, preview3);
+            Check(rebuilt != reusedCandidate && !SettingsStore.Active(Read(retryRoot, "MO2/profiles/" + rebuilt + "/modlist.txt"), "New gameplay"), "Retry reused obsolete prepared gameplay");
+            Check(Directory.Exists(At(retryRoot, "MO2/profiles/" + reusedCandidate)), "Obsolete candidate was deleted");
             results.Add("PASS stale prepared suffix profile after release-default change is retained, not reused as new official gameplay");
             string progress = "MO2/profiles/" + rebuilt + "/saves/Progress.ess";
             // A save is written into the rebuilt profile so the next check can prove a retry keeps
             // it.
-            Write(changedPlan, progress, "progress after prepared profile");
-            int count = Directory.GetDirectories(At(changedPlan, "MO2/profiles")).Length;
-            var preview4 = LegacyStandardProfile.Preview(changedPlan);
+            Write(retryRoot, progress, "progress after prepared profile");
+            int count = Directory.GetDirectories(At(retryRoot, "MO2/profiles")).Length;
+            var preview4 = LegacyStandardProfile.Preview(retryRoot);
             // A retry with unchanged defaults must return the same profile name, create no new
             // directory and leave the save untouched.
-            Check(LegacyStandardProfile.Create(changedPlan, preview4) == rebuilt && Directory.GetDirectories(At(changedPlan, "MO2/profiles")).Length == count && Read(changedPlan, progress) == "progress after prepared profile", "Repeated stale-suffix setup created another profile or reset progress");
+            Check(LegacyStandardProfile.Create(retryRoot, preview4) == rebuilt && Directory.GetDirectories(At(retryRoot, "MO2/profiles")).Length == count && Read(retryRoot, progress) == "progress after prepared profile", "Repeated stale-suffix setup created another profile or reset progress");
             results.Add("PASS retry reuses the matching current-defaults candidate after a stale suffix, without multiplying profiles or changing progress");
 
             var organizerSeed = LegacyStandardProfileTests.Fixture(root, "seed-organizer", Hero);

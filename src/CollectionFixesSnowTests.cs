@@ -234,13 +234,13 @@ static class CollectionFixesSnowTests {
             }
             passes.Add("PASS 1: exact snow016 payload, both FullGrass choices, LF/CRLF/BOM retained, read-only planning, end priority, no-op repeat/no extra journal, exact repeated rollback and personal saves/settings unchanged");
 
-            // For each of the five parents, the parent is first removed (enabled true) or disabled
-            // (enabled false). The repair must then do nothing. Once the repair row is already
+            // For each of the five parents, the parent is first removed (removed true) or disabled
+            // (removed false). The repair must then do nothing. Once the repair row is already
             // active, planning must refuse instead of quietly passing.
-            foreach (string parent in CollectionFixes.SnowRequiredPlugins) foreach (bool enabled in new[] { false, true }) {
-                string test = Fixture(work, "parent-" + Array.IndexOf(CollectionFixes.SnowRequiredPlugins, parent) + "-" + enabled, payload);
+            foreach (string parent in CollectionFixes.SnowRequiredPlugins) foreach (bool removed in new[] { false, true }) {
+                string test = Fixture(work, "parent-" + Array.IndexOf(CollectionFixes.SnowRequiredPlugins, parent) + "-" + removed, payload);
                 Put(test, Prefix + "plugins.txt", Text(test, Prefix + "plugins.txt")
-                    .Replace("*" + parent + "\r\n", enabled ? "" : parent + "\r\n"));
+                    .Replace("*" + parent + "\r\n", removed ? "" : parent + "\r\n"));
                 var before = Snapshot(test, Hero);
                 Check(CollectionFixes.PlanAll(test).Length == 0, "Disabled/missing dependency was silently enabled: " + parent);
                 Same(test, before, "Ineligible repair changed files");

@@ -110,8 +110,8 @@ internal static class CollectionFixesWorldQaTests
     }
     public static void Run(string root)
     {
-        string dir=root,dlc="_CodexNotes/world-fixes-"+Guid.NewGuid().ToString("N"),report=At(root,"_CodexNotes/collection-fixes-world-qa-tests.txt");
-        Directory.CreateDirectory(At(dir,dlc));var lines=new List<string>();
+        string dir=root,workFolder="_CodexNotes/world-fixes-"+Guid.NewGuid().ToString("N"),report=At(root,"_CodexNotes/collection-fixes-world-qa-tests.txt");
+        Directory.CreateDirectory(At(dir,workFolder));var lines=new List<string>();
         try
         {
             var inputs=Payloads.ToDictionary(p=>p,p=>Read(root,p));Check(inputs.All(p=>p.Value!=null),"Stage five published ESPs and both reviewed QA ESPs plus private NIF under the isolated input root");
@@ -121,7 +121,7 @@ internal static class CollectionFixesWorldQaTests
             {
                 // The folder name includes the newline length (2 for CRLF, 1 for LF) and the grass
                 // flag, so each of the four cases gets its own root.
-                string g=Fixture(At(dir,dlc),"combined-"+newline.Length+"-"+grass,inputs,"all",newline,grass);
+                string g=Fixture(At(dir,workFolder),"combined-"+newline.Length+"-"+grass,inputs,"all",newline,grass);
                 var initial=Snapshot(g);Check(LegacyStandardProfile.Official(g,Hero),"Baseline fixture is not official");
                 var changes=CollectionFixes.PlanAll(g);
                 // All seven repairs have to land in a single change per list, three changes in
@@ -146,30 +146,30 @@ internal static class CollectionFixesWorldQaTests
             {
                 string mode=archery?"archery":"boundary",child=archery?"Velrelix - Whiterun Archery Collision QA.esp":"Velrelix - Whiterun Honningbrew Boundary QA.esp",payload=archery?Payloads[5]:Payloads[7];
                 string[] parents=archery?CollectionFixes.ArcheryRequiredPlugins:CollectionFixes.BoundaryRequiredPlugins;
-                foreach(string parent in parents)foreach(bool disabled in new[]{false,true})
+                foreach(string parent in parents)foreach(bool removed in new[]{false,true})
                 {
-                    string g=Fixture(At(dir,dlc),"parent-"+mode+"-"+Array.IndexOf(parents,parent)+"-"+disabled,inputs,mode,"\r\n",false);
-                    // When disabled is true, the parent row is removed completely. Otherwise only
+                    string g=Fixture(At(dir,workFolder),"parent-"+mode+"-"+Array.IndexOf(parents,parent)+"-"+removed,inputs,mode,"\r\n",false);
+                    // When removed is true, the parent row is removed completely. Otherwise only
                     // its asterisk is dropped, leaving the parent present but inactive.
-                    Put(g,Prefix+"plugins.txt",Text(g,Prefix+"plugins.txt").Replace("*"+parent+"\r\n",disabled?"":parent+"\r\n"));Dictionary<string,byte[]> before=Snapshot(g);
+                    Put(g,Prefix+"plugins.txt",Text(g,Prefix+"plugins.txt").Replace("*"+parent+"\r\n",removed?"":parent+"\r\n"));Dictionary<string,byte[]> before=Snapshot(g);
                     Check(CollectionFixes.PlanAll(g).Length==0,"Missing/disabled dependency enabled: "+parent);Same(g,before,"Ineligible repair wrote files");
                     // Activating the child by hand while a parent is missing must make planning
                     // throw instead of quietly accepting the profile.
                     Put(g,Prefix+"plugins.txt",Text(g,Prefix+"plugins.txt")+"*"+child+"\r\n");before=Snapshot(g);
                     Reject(()=>{CollectionFixes.PlanAll(g);},"Active repair with missing dependency accepted");Same(g,before,"Dependency rejection wrote files");
                 }
-                string wrong=Fixture(At(dir,dlc),"corrupt-"+mode,inputs,mode,"\r\n",false);FileTransaction.Write(At(wrong,payload),Corrupt(inputs[payload]));var wb=Snapshot(wrong);
+                string wrong=Fixture(At(dir,workFolder),"corrupt-"+mode,inputs,mode,"\r\n",false);FileTransaction.Write(At(wrong,payload),Corrupt(inputs[payload]));var wb=Snapshot(wrong);
                 Reject(()=>{CollectionFixes.PlanAll(wrong);},"Same-size wrong ESP hash accepted");Same(wrong,wb,"Corrupt ESP rejection wrote files");
                 // With the ESP deleted and the repair not active, planning must do nothing rather
                 // than refuse.
-                string absent=Fixture(At(dir,dlc),"absent-"+mode,inputs,mode,"\r\n",false);File.Delete(At(absent,payload));Dictionary<string,byte[]> absentBefore=Snapshot(absent);
+                string absent=Fixture(At(dir,workFolder),"absent-"+mode,inputs,mode,"\r\n",false);File.Delete(At(absent,payload));Dictionary<string,byte[]> absentBefore=Snapshot(absent);
                 Check(CollectionFixes.PlanAll(absent).Length==0,"Absent inactive repair was activated");
                 Same(absent,absentBefore,"Absent repair wrote files");
             }
             // Private mesh absence/corruption is independent from ESP state.
             foreach(bool missing in new[]{true,false})
             {
-                string g=Fixture(At(dir,dlc),"mesh-"+missing,inputs,"archery");
+                string g=Fixture(At(dir,workFolder),"mesh-"+missing,inputs,"archery");
                 if(missing)File.Delete(At(g,Payloads[6]));else FileTransaction.Write(At(g,Payloads[6]),Corrupt(inputs[Payloads[6]]));Dictionary<string,byte[]> before=Snapshot(g);
                 Reject(()=>{CollectionFixes.PlanAll(g);},"Missing/corrupt private mesh accepted");Same(g,before,"Private mesh rejection wrote files");
             }
@@ -179,7 +179,7 @@ internal static class CollectionFixesWorldQaTests
             // stale outside state are rechecked for restoration as well.
             foreach(string mode in new[]{"dependency","esp","mesh","missing-mesh","profile"})
             {
-                string g=Fixture(At(dir,dlc),"race-"+mode,inputs);DistributionSetupJournal.CommitPost(g,CollectionFixes.PlanAll(g));
+                string g=Fixture(At(dir,workFolder),"race-"+mode,inputs);DistributionSetupJournal.CommitPost(g,CollectionFixes.PlanAll(g));
                 // Disabling the archery mod in the modlist makes the next plan touch only
                 // modlist.txt. The files each mode tampers with afterwards then lie outside that
                 // transaction.
@@ -196,7 +196,7 @@ internal static class CollectionFixesWorldQaTests
             // A real journal-committed owned modlist change may not be accepted with an unrelated active mod,
             // and the same source-eligibility checks protect rollback.
             {
-                string g=Fixture(At(dir,dlc),"allowlist",inputs);var pending=CollectionFixes.PlanAll(g);
+                string g=Fixture(At(dir,workFolder),"allowlist",inputs);var pending=CollectionFixes.PlanAll(g);
                 var c=pending.Single(p=>p.Path==Prefix+"modlist.txt");var before=Snapshot(g);
                 // The only difference from the planned after-image is that an unrelated disabled
                 // mod is turned on.
@@ -207,12 +207,12 @@ internal static class CollectionFixesWorldQaTests
                 // committing that plan must be refused.
                 Put(g,Prefix+"plugins.txt",Text(g,Prefix+"plugins.txt")+"*LaterPersonal.esp\r\n");before=Snapshot(g);
                 Reject(()=>{DistributionSetupJournal.CommitPost(g,pending);},"Stale profile before-image accepted");Same(g,before,"Stale before-image rejection changed files");
-                g=Fixture(At(dir,dlc),"rollback-personal",inputs);DistributionSetupJournal.CommitPost(g,CollectionFixes.PlanAll(g));Put(g,Prefix+"plugins.txt",Text(g,Prefix+"plugins.txt")+"*LaterPersonal.esp\r\n");before=Snapshot(g);
+                g=Fixture(At(dir,workFolder),"rollback-personal",inputs);DistributionSetupJournal.CommitPost(g,CollectionFixes.PlanAll(g));Put(g,Prefix+"plugins.txt",Text(g,Prefix+"plugins.txt")+"*LaterPersonal.esp\r\n");before=Snapshot(g);
                 Reject(()=>{DistributionSetupJournal.Restore(g);},"Rollback overwrote later player edit");Same(g,before,"Rollback refusal partially wrote files");
             }
             lines.Add("PASS 4: owned allowlist rejects unrelated gameplay changes; stale before-images and later personal edits prevent commit/rollback without partial overwrite");
             // An interrupted journal for the two-repair transaction is recovered exactly and can then retry.
-            string retry=Fixture(At(dir,dlc),"interrupted",inputs);var preserved=Snapshot(retry);
+            string retry=Fixture(At(dir,workFolder),"interrupted",inputs);var preserved=Snapshot(retry);
             var planned=CollectionFixes.PlanAll(retry);
             var crash=new DistributionSetupLog{State="applying",Files=planned.Select(c=>new DistributionSetupEntry{Path=c.Path,Before=Convert.ToBase64String(c.Before),After=Convert.ToBase64String(c.After)}).ToArray()};
             // This simulates a crash: the journal is left in the "applying" state with only the
@@ -243,7 +243,7 @@ internal static class CollectionFixesWorldQaTests
             lines.Add("PASS 6: OfficialLists accepts each exact new technical repair and both together, rejects unknown active mods/plugins, lookalike names and duplicate technical rows");
             // The random folder under _CodexNotes keeps every run's fixtures apart, and its path
             // is written to the report so they can be inspected later.
-            File.WriteAllLines(report,lines.Concat(new[]{"ALL PASS",At(dir,dlc),"Exact reviewed payloads; synthetic isolated profile/master/OOD sentinels. No game execution, visuals or full installation asserted."}));
-        }catch(Exception ex){File.WriteAllLines(report,lines.Concat(new[]{"FAIL: "+ex,At(dir,dlc)}));Environment.ExitCode=1;}
+            File.WriteAllLines(report,lines.Concat(new[]{"ALL PASS",At(dir,workFolder),"Exact reviewed payloads; synthetic isolated profile/master/OOD sentinels. No game execution, visuals or full installation asserted."}));
+        }catch(Exception ex){File.WriteAllLines(report,lines.Concat(new[]{"FAIL: "+ex,At(dir,workFolder)}));Environment.ExitCode=1;}
     }
 }

@@ -14,9 +14,8 @@ internal static class DistributionResumeCacheTests {
     internal static void Run(string fixture,List<string>results){
         string tests=Path.Combine(fixture,"Resume cache"), log=Path.Combine(fixture,"resume-cache-tests.txt"); Directory.CreateDirectory(tests);
         List<string>lines=new List<string>();File.WriteAllText(log,"RUNNING native Stage/Apply resume cache checks\r\n",new System.Text.UTF8Encoding(true));
-        // 4194272+33 bytes is 4194305, one byte more than BlockSize, so the payload does not fit
-        // in one block.
-        byte[] packed=new byte[4194272+33];new Random(17832).NextBytes(packed);byte[] body;
+        // One byte more than BlockSize, so the payload does not fit in one block.
+        byte[] packed=new byte[DistributionProtocol.BlockSize+1];new Random(17832).NextBytes(packed);byte[] body;
         DistributionRelease release=DistributionTests.Release(packed,"Data/resume-cache.bin",out body);DistributionFile file=release.Files[0];
         try {
             // Every scenario runs in both ordinary and prepared-tree mode, 8 x 2 = 16, which
@@ -69,14 +68,14 @@ internal static class DistributionResumeCacheTests {
                         // must not be taken as a missing cache file.
                         Check(caught is DirectoryNotFoundException&&caught.Message=="fixture progress callback must propagate","resume cache: callback error swallowed by cache-read catch");Check(DistributionProtocol.FileHash(staged)==file.Hash,"resume cache: callback failure changed staging");
                     } else {
-                        if(caught!=null)throw new Exception("resume cache scenario failed: "+mode,caught);string prepared_path=Prepared(plan);
-                        Check(DistributionProtocol.FileHash(prepared_path)==file.Hash&&new FileInfo(prepared_path).Length==file.Size,"resume cache: rebuilt/reused bytes differ for "+mode);
+                        if(caught!=null)throw new Exception("resume cache scenario failed: "+mode,caught);string preparedPath=Prepared(plan);
+                        Check(DistributionProtocol.FileHash(preparedPath)==file.Hash&&new FileInfo(preparedPath).Length==file.Size,"resume cache: rebuilt/reused bytes differ for "+mode);
                         Check(progress.Last().PrepareDone==plan.StageBytes,"resume cache: preparation did not complete for "+mode);
-                        if(scenario=="valid")Check(File.GetLastWriteTimeUtc(prepared_path)==stamp,"resume cache: valid cache unnecessarily rewritten");
+                        if(scenario=="valid")Check(File.GetLastWriteTimeUtc(preparedPath)==stamp,"resume cache: valid cache unnecessarily rewritten");
                         if(scenario=="post-stage-drift") {
                             // After a successful stage, the prepared bytes are altered and given a
                             // new time; Apply must throw IOException and publish nothing.
-                            byte[] different=(byte[])packed.Clone();different[0]^=1;File.WriteAllBytes(prepared_path,different);File.SetLastWriteTimeUtc(prepared_path,stamp.AddDays(1));bool rejected=false;
+                            byte[] different=(byte[])packed.Clone();different[0]^=1;File.WriteAllBytes(preparedPath,different);File.SetLastWriteTimeUtc(preparedPath,stamp.AddDays(1));bool rejected=false;
                             try{DistributionUpdate.Apply(plan,null,null,null,null,null,null);}catch(IOException){rejected=true;}Check(rejected,"resume cache: post-stage corruption accepted by Apply");Unpublished(plan);
                         } else {
                             DistributionUpdate.Apply(plan,null,null,null,null,null,null);Check(DistributionProtocol.FileHash(At(root,file.Path))==file.Hash,"resume cache: Apply published wrong bytes for "+mode);

@@ -133,12 +133,12 @@ internal static class DistributionTests
             using (RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048))
             {
                 key.PersistKeyInCsp = false;
-                byte[] metadataGz = Bytes(DistributionProtocol.Json.Serialize(release));
-                byte[] metadataCompressed = Gzip(metadataGz);
+                byte[] metadataPlain = Bytes(DistributionProtocol.Json.Serialize(release));
+                byte[] metadataCompressed = Gzip(metadataPlain);
                 // The index carries the hash of the compressed manifest bytes, but the signature
                 // is over the uncompressed JSON. Corrupting the compressed download is therefore
                 // caught independently of the signature.
-                DistributionIndex index = new DistributionIndex { Format=1, Product="WELBELIO", Channel="preview", Version=release.Version, Sequence=release.Sequence, Manifest="releases/2.3-test/manifest.json.gz", ManifestHash=DistributionProtocol.Hash(metadataCompressed), ManifestSignature=Convert.ToBase64String(key.SignData(metadataGz,CryptoConfig.MapNameToOID("SHA256"))), CompressedBytes=metadataCompressed.Length, PlainBytes=metadataGz.Length };
+                DistributionIndex index = new DistributionIndex { Format=1, Product="WELBELIO", Channel="preview", Version=release.Version, Sequence=release.Sequence, Manifest="releases/2.3-test/manifest.json.gz", ManifestHash=DistributionProtocol.Hash(metadataCompressed), ManifestSignature=Convert.ToBase64String(key.SignData(metadataPlain,CryptoConfig.MapNameToOID("SHA256"))), CompressedBytes=metadataCompressed.Length, PlainBytes=metadataPlain.Length };
                 byte[] indexBytes = Bytes(DistributionProtocol.Json.Serialize(index));
                 DistributionEnvelope envelope = new DistributionEnvelope { Payload = Convert.ToBase64String(indexBytes), Signature = Convert.ToBase64String(key.SignData(indexBytes, CryptoConfig.MapNameToOID("SHA256"))) };
                 DistributionIndex indexVerified = DistributionChannel.DecodeIndex(Bytes(DistributionProtocol.Json.Serialize(envelope)), key.ToXmlString(false));

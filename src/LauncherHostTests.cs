@@ -161,9 +161,9 @@ internal static class LauncherHostTests
         string rename=Path.Combine(fixture,"Downloads","newest.exe"),ownDownload=Path.Combine(game,"Downloaded newest.exe");
         string hash=new string('a',64);
         Check(LauncherHost.Plan(game,rename,LauncherHost.IsReady,p=>hash,LauncherHost.NeedsProfileSetup(game)).Action==LauncherHostAction.ForwardInstalled,"Personal profile blocked normal installed-launcher routing");
-        var isolate=LauncherHost.Plan(game,ownDownload,LauncherHost.IsReady,p=>hash,LauncherHost.NeedsProfileSetup(game));
-        Check(isolate.Action==LauncherHostAction.ForwardInstalled,"Renamed download did not route to canonical launcher for a personal profile");
-        var finalIsolation=LauncherHost.Plan(game,isolate.Target,LauncherHost.IsReady,p=>hash,false);
+        var forward=LauncherHost.Plan(game,ownDownload,LauncherHost.IsReady,p=>hash,LauncherHost.NeedsProfileSetup(game));
+        Check(forward.Action==LauncherHostAction.ForwardInstalled,"Renamed download did not route to canonical launcher for a personal profile");
+        var finalIsolation=LauncherHost.Plan(game,forward.Target,LauncherHost.IsReady,p=>hash,false);
         Check(finalIsolation.Action==LauncherHostAction.Isolate && LauncherHost.Plan(game,finalIsolation.Target,LauncherHost.IsReady,p=>hash,false).Action==LauncherHostAction.Stay,"Personal-profile canonical isolation loops");
         foreach(var pair in snapshot)
             Check(Hash(pair.Key)==pair.Value,"Routing modified profile or installation: "+pair.Key);

@@ -204,10 +204,10 @@ internal static class LauncherSelfUpdateTests {
                 env = EnvironmentFor(fixture, "bad-signature", key, transport);
                 Reject(() => LauncherSelfUpdate.Prepare(env, requestedRoot), "Bad signature accepted");
                 Check(transport.Downloads == 0, "Untrusted signature triggered EXE download");
-                var httpEnvelope = Descriptor(exeBytes, currentVersion); httpEnvelope.Url = "http://launcher.example/download/launchers/" + currentVersion.ToString(3) + "/WelbeLio.exe";
-                Reject(() => LauncherSelfUpdate.Decode(Sign(httpEnvelope, key), key.ToXmlString(false)), "HTTP payload URI accepted");
-                var foreignEnvelope = Descriptor(exeBytes, currentVersion); foreignEnvelope.Url = "https://other.invalid/WelbeLio.exe";
-                Reject(() => LauncherSelfUpdate.Decode(Sign(foreignEnvelope, key), key.ToXmlString(false)), "Foreign origin accepted");
+                var httpDescriptor = Descriptor(exeBytes, currentVersion); httpDescriptor.Url = "http://launcher.example/download/launchers/" + currentVersion.ToString(3) + "/WelbeLio.exe";
+                Reject(() => LauncherSelfUpdate.Decode(Sign(httpDescriptor, key), key.ToXmlString(false)), "HTTP payload URI accepted");
+                var foreignDescriptor = Descriptor(exeBytes, currentVersion); foreignDescriptor.Url = "https://other.invalid/WelbeLio.exe";
+                Reject(() => LauncherSelfUpdate.Decode(Sign(foreignDescriptor, key), key.ToXmlString(false)), "Foreign origin accepted");
                 // 16385 is one byte over a 16384-byte bound; the content is irrelevant because
                 // size is checked first.
                 Action oversized = () => LauncherSelfUpdate.Decode(new byte[16385], key.ToXmlString(false));

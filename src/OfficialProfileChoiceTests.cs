@@ -101,9 +101,9 @@ static class OfficialProfileChoiceTests
     static string[] OmitDisabled(string[] lists, bool order)
     {
         string[] result = (string[])lists.Clone();
-        var disabled = new HashSet<string>(Rows(result[1]).Where(IsActiveRow).Select(RowName), StringComparer.OrdinalIgnoreCase);
+        var active = new HashSet<string>(Rows(result[1]).Where(IsActiveRow).Select(RowName), StringComparer.OrdinalIgnoreCase);
         result[1] = Join(Rows(result[1]).Where(IsActivePluginRow));
-        if (order) result[2] = Join(Rows(result[2]).Where(disabled.Contains));
+        if (order) result[2] = Join(Rows(result[2]).Where(active.Contains));
         return result;
     }
 
@@ -183,9 +183,9 @@ static class OfficialProfileChoiceTests
         {
             // 16 masks times 2 for whether the load order was trimmed, giving the 32 cases
             // reported.
-            for (int mask = 0; mask < 16; ++mask) for (int backup = 0; backup < 2; ++backup)
+            for (int mask = 0; mask < 16; ++mask) for (int trimOrder = 0; trimOrder < 2; ++trimOrder)
             {
-                string[] before = OmitDisabled(Fixture(mask), backup != 0);
+                string[] before = OmitDisabled(Fixture(mask), trimOrder != 0);
                 // Flips graphics, UI and grass rows against the defaults, so the test shows that
                 // the player's own values survive.
                 before[0] = before[0].Replace("-GRAPHICS_512", "+GRAPHICS_512").Replace("+GRAPHICS_1K-2K", "-GRAPHICS_1K-2K")
@@ -202,7 +202,7 @@ static class OfficialProfileChoiceTests
                 // Updating an already updated profile must return identical lists.
                 Check(after.SequenceEqual(LegacyStandardProfile.UpdateOfficialLists(opposite, after)), "Repeat not byte-identical");
                 Check(before.SequenceEqual(pb) && opposite.SequenceEqual(pd), "Input mutated");
-                ValidateHeaders(Path.Combine(directory, "matrix-" + mask + "-" + backup), after);
+                ValidateHeaders(Path.Combine(directory, "matrix-" + mask + "-" + trimOrder), after);
             }
             results.Add("PASS 32 opposite-default combinations: omitted disabled plugin/order rows, missing enabled choice rows in defaults, graphics/content preservation, core addition, personal extras disabled, real MAST dependencies, active order, exact repeat and immutable inputs");
 

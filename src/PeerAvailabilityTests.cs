@@ -129,15 +129,15 @@ internal static class PeerAvailabilityTests
             Directory.CreateDirectory(privateRoot);
             // The seed is built from the running check count, so each path gets distinct data and
             // its own privacy folder.
-            byte[] unused, secret = RandomData(700 + checks, 131072);
-            DistributionRelease privateRelease = DistributionTests.Release(secret, path, out unused);
+            byte[] privateCached, secret = RandomData(700 + checks, 131072);
+            DistributionRelease privateRelease = DistributionTests.Release(secret, path, out privateCached);
             // The INI is marked "seed" while the save and user-data files stay "replace", so
             // exclusion must hold both by policy and by path.
             privateRelease.Files[0].Policy = path.EndsWith(".ini") ? "seed" : "replace";
             DistributionChunk privateChunk = privateRelease.Chunks[0];
             Put(privateRoot, path, secret);
-            Put(privateRoot, Cache(privateChunk), unused);
-            Put(privateRoot, Cache(privateChunk) + ".peer", unused);
+            Put(privateRoot, Cache(privateChunk), privateCached);
+            Put(privateRoot, Cache(privateChunk) + ".peer", privateCached);
             Put(privateRoot, ".velrelix-update/staged/" + privateRelease.Files[0].Hash, secret);
             // Every cache form holds matching, valid bytes, so null here comes only from the
             // privacy rule and not from a failed hash check.

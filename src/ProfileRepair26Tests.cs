@@ -112,8 +112,8 @@ internal static class ProfileRepair26Tests
         using (var handle = new FileStream(At(root, "MO2/profiles/" + locked + "/ixlezo-profile.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
             Check(Playthroughs.Current(root) == Hero && DistributionSetup.Installed(root), "Locked inactive marker blocked healthy selected profile");
-            var locked_plan = new DistributionPlan { Root = root }; DistributionInstallation.CaptureProfile(locked_plan);
-            Check(!locked_plan.NewGame && locked_plan.StandardProfile == null, "Locked inactive marker changed repair policy");
+            var lockedPlan = new DistributionPlan { Root = root }; DistributionInstallation.CaptureProfile(lockedPlan);
+            Check(!lockedPlan.NewGame && lockedPlan.StandardProfile == null, "Locked inactive marker changed repair policy");
         }
         Unchanged(root, before);
         results.Add("PASS exclusively locked inactive metadata is skipped without changing current selection or source files");

@@ -40,7 +40,7 @@ static class RfadAppearanceTests
         public Func<string, byte[]> Assets { get { return name =>
         {
             if (name == "RfadAppearance.json") return Description;
-            if (name == "RfadMenuFog.nif") return MenuFog ?? EmbeddedRoad(name);
+            if (name == "RfadMenuFog.nif") return MenuFog ?? EmbeddedAsset(name);
             if (name == "RfadAppearance.r1.json") return Legacy ?? LegacyResource();
             throw new IOException("Unknown fixture resource");
         }; } }
@@ -391,7 +391,7 @@ static class RfadAppearanceTests
     {
         Fixture f = New(area, "menu-" + name);
         Upgrade(f);
-        byte[] menu = EmbeddedRoad("RfadMenuFog.nif");
+        byte[] menu = EmbeddedAsset("RfadMenuFog.nif");
         f.Spec.Files = f.Spec.Files.Concat(new[] { new RfadAppearanceFile { Path = "meshes/interface/intmenufogparticles.nif", Size = menu.Length, Sha256 = RfadAppearance.Hash(menu), Blake3 = RfadCodec.Hash(menu) } }).ToArray();
         f.Write("MO2/mods/Pelvarix - RFAD Visual Pack/meshes/interface/intmenufogparticles.nif", menu);
         Refresh(f); return f;
@@ -399,12 +399,12 @@ static class RfadAppearanceTests
 
     static void MenuFogCases(string area)
     {
-        byte[] menu = EmbeddedRoad("RfadMenuFog.nif");
+        byte[] menu = EmbeddedAsset("RfadMenuFog.nif");
         string target = "MO2/mods/Pelvarix - RFAD Visual Pack/meshes/interface/intmenufogparticles.nif";
         // The embedded menu mesh is pinned by size and hash, and the production manifest must list
         // the same values.
         Check(menu.Length == 7847 && RfadAppearance.Hash(menu) == "39d486b9418f066dc097ea6a4883c2f2be76da64202ff83e6dd111a436057985", "Menu resource pin");
-        RfadAppearanceManifest policy = RoadSpec(EmbeddedRoad("RfadAppearance.json"));
+        RfadAppearanceManifest policy = ParseSpec(EmbeddedAsset("RfadAppearance.json"));
         RfadAppearanceFile expectedFile = policy.Files.Single(x => x.Path == "meshes/interface/intmenufogparticles.nif");
         Check(expectedFile.Size == menu.Length && expectedFile.Sha256 == RfadAppearance.Hash(menu) && expectedFile.Blake3 == RfadCodec.Hash(menu), "Production manifest/menu resource mismatch");
 
@@ -497,11 +497,11 @@ static class RfadAppearanceTests
         SupportState(interrupted, "rfad");
     }
 
-    static byte[] EmbeddedRoad(string name)
+    static byte[] EmbeddedAsset(string name)
     {
         using (Stream s = Assets.Open(name)) using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); return m.ToArray(); }
     }
-    static RfadAppearanceManifest RoadSpec(byte[] b)
+    static RfadAppearanceManifest ParseSpec(byte[] b)
     {
         return new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 }.Deserialize<RfadAppearanceManifest>(Utf8.GetString(b));
     }
@@ -512,7 +512,7 @@ static class RfadAppearanceTests
     }
     static Func<string, byte[]> RoadAssets(Fixture f)
     {
-        return n => n == "RfadAppearance.r3.json" ? EmbeddedRoad(n) : f.Assets(n);
+        return n => n == "RfadAppearance.r3.json" ? EmbeddedAsset(n) : f.Assets(n);
     }
     static void RoadEnsure(Fixture f)
     {
@@ -521,7 +521,7 @@ static class RfadAppearanceTests
     }
     static void SeedRoadPending(Fixture f, string mode, string stage)
     {
-        RfadAppearanceManifest policy = RoadSpec(EmbeddedRoad("RfadAppearance.r3.json"));
+        RfadAppearanceManifest policy = ParseSpec(EmbeddedAsset("RfadAppearance.r3.json"));
         f.Spec.WorldPlugins = policy.WorldPlugins; f.Spec.Files = f.Spec.Files.Where(x => !x.Path.EndsWith(".esp")).ToArray();
         // A 24-byte minimal plugin header: "TES4" at offset 0 and the flag word 0x200
         // little-endian at offset 8. That puts 0x00 at byte 8 and 0x02 at byte 9. Clearing byte 9
@@ -566,9 +566,9 @@ static class RfadAppearanceTests
     }
     static void RoadCases(string area)
     {
-        byte[] r3 = EmbeddedRoad("RfadAppearance.r3.json"), r4 = EmbeddedRoad("RfadAppearance.json");
+        byte[] r3 = EmbeddedAsset("RfadAppearance.r3.json"), r4 = EmbeddedAsset("RfadAppearance.json");
         Check(RfadAppearance.Hash(r3) == "a61e5f810cee79aaa847a8da152391fd047d1a76eec1db54e4c1addd9b1ff08a", "r3 pin");
-        RfadAppearanceManifest old = RoadSpec(r3), current = RoadSpec(r4);
+        RfadAppearanceManifest old = ParseSpec(r3), current = ParseSpec(r4);
         Check(current.MinimumSequence == 9 && current.Revision == "20261104-r4", "r4 sequence");
         // Single throws if an r4 file path has no r3 counterpart, so a newly added path also fails
         // this check. Only size or hash changes count as the delta.
@@ -578,7 +578,7 @@ static class RfadAppearanceTests
         Check(road.Length == 2 && road.All(x => x.Path.StartsWith("meshes/architecture/whiterun/wrterrain/wrmainroadplains")), "Unexpected visual delta");
 
         Fixture five = RoadWorld(area, "roads-fallback"); five.Write("MO2/mods/Pelvarix - RFAD Visual Pack/appearance.json", r3);
-        Func<string, byte[]> assets = n => n == "RfadAppearance.json" ? r4 : EmbeddedRoad(n);
+        Func<string, byte[]> assets = n => n == "RfadAppearance.json" ? r4 : EmbeddedAsset(n);
         // An installed r3 manifest together with release sequence 8, which is below r4's minimum
         // of 9, must keep r3. Sequence 9 must select the embedded r4.
         Check(RfadAppearance.ForInstallation(five.Root, new RfadRelease { Sequence = 8 }, assets)("RfadAppearance.json").SequenceEqual(r3), "Old content fallback");

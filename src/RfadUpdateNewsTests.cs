@@ -176,14 +176,14 @@ internal static class RfadUpdateNewsTests
                 Check(Snapshot(feed, rsa, snapshot).Feed.Author.Revision == Hash('c'),
                     "Same date meaningful new revision accepted");
                 // One byte more than 196608 (192 × 1024).
-                var oversized = new byte[196609];
+                var oversized = new byte[RfadUpdateNews.MaxEnvelope + 1];
                 Reject(() => RfadUpdateNews.Decode(oversized, rsa.ToXmlString(false), null, Now),
                     "Oversized envelope rejected");
                 // The decoded payload is one byte more than 131072 (128 × 1024). The signature is
                 // a dummy, so rejection must come from the size limit, whatever order the checks
                 // run in.
                 var envelope = new DistributionEnvelope { Payload = Convert.ToBase64String(
-                    new byte[131073]), Signature = "YQ==" };
+                    new byte[RfadUpdateNews.MaxPayload + 1]), Signature = "YQ==" };
                 Reject(() => RfadUpdateNews.Decode(Encoding.UTF8.GetBytes(
                     DistributionProtocol.Json.Serialize(envelope)),
                     rsa.ToXmlString(false), null, Now), "Oversized payload rejected");

@@ -119,9 +119,9 @@ internal static class SaveImportUiTests {
                     StandardProfile=new LegacyStandardProfilePlan { Warning="В общей папке overwrite есть файлы: они сохранятся и могут влиять на новый профиль. Перенос создаёт стандартный список модов, но не очищает личные файлы." } };
             // plan is set by reflection and ShowPlan is called directly, so the transition text
             // appears without running the inspection that normally builds a plan.
-            typeof(DistributionWindow).GetField("plan",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).SetValue(distribution,distributionPlan);
-            typeof(DistributionWindow).GetMethod("ShowPlan",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(distribution,new object[0]);
-            var transition=(TextBlock)typeof(DistributionWindow).GetField("profileTransition",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(distribution);
+            typeof(DistributionWindow).GetField("plan",Private).SetValue(distribution,distributionPlan);
+            typeof(DistributionWindow).GetMethod("ShowPlan",Private).Invoke(distribution,new object[0]);
+            var transition=(TextBlock)typeof(DistributionWindow).GetField("profileTransition",Private).GetValue(distribution);
             Check(transition.Visibility==Visibility.Visible && transition.Text.Contains("Создадим основной профиль WELBELIO") && transition.Text.Contains("Имеющиеся профили, их списки модов, настройки и сохранения останутся на месте."),
                 "Official profile transition must explain preservation of existing profiles and saves");
             foreach(var s in new[]{new[]{1000,850},new[]{760,680}}) {
@@ -158,14 +158,14 @@ internal static class SaveImportUiTests {
         int loaded=0;
         var window=new DistributionWindow(root); window.Loaded+=delegate{loaded++;};
         try {
-            var options=(Expander)typeof(DistributionWindow).GetField("options",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
-            var gameFolder=(TextBox)typeof(DistributionWindow).GetField("gameFolder",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
-            var folder=(TextBox)typeof(DistributionWindow).GetField("folder",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
-            var gameButton=(Button)typeof(DistributionWindow).GetField("chooseGame",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
-            var choose=(Button)typeof(DistributionWindow).GetField("choose",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
-            var settings=(Button)typeof(DistributionWindow).GetField("settings",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
-            var inspect=(Button)typeof(DistributionWindow).GetField("inspect",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
-            var apply=(Button)typeof(DistributionWindow).GetField("apply",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
+            var options=(Expander)typeof(DistributionWindow).GetField("options",Private).GetValue(window);
+            var gameFolder=(TextBox)typeof(DistributionWindow).GetField("gameFolder",Private).GetValue(window);
+            var folder=(TextBox)typeof(DistributionWindow).GetField("folder",Private).GetValue(window);
+            var gameButton=(Button)typeof(DistributionWindow).GetField("chooseGame",Private).GetValue(window);
+            var choose=(Button)typeof(DistributionWindow).GetField("choose",Private).GetValue(window);
+            var settings=(Button)typeof(DistributionWindow).GetField("settings",Private).GetValue(window);
+            var inspect=(Button)typeof(DistributionWindow).GetField("inspect",Private).GetValue(window);
+            var apply=(Button)typeof(DistributionWindow).GetField("apply",Private).GetValue(window);
             Check(folder.Text==root && gameFolder.Text=="" && !options.IsExpanded && options.Visibility==Visibility.Collapsed,"Advanced source choices must start collapsed with the existing target and no donor");
             // Raises Click directly, because offscreen controls cannot be clicked.
             settings.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
@@ -173,15 +173,15 @@ internal static class SaveImportUiTests {
             var currentPlan=new DistributionPlan { Root=root, Release=new DistributionRelease { Version="2.3 — пример", Files=new DistributionFile[0], Chunks=new DistributionChunk[0] } };
             // A stale plan and error are injected so the next donor edit can be shown to clear
             // them.
-            typeof(DistributionWindow).GetField("plan",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).SetValue(window,currentPlan);
-            typeof(DistributionWindow).GetField("targetIssue",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).SetValue(window,"Synthetic stale target issue");
-            var transition=(TextBlock)typeof(DistributionWindow).GetField("profileTransition",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window);
+            typeof(DistributionWindow).GetField("plan",Private).SetValue(window,currentPlan);
+            typeof(DistributionWindow).GetField("targetIssue",Private).SetValue(window,"Synthetic stale target issue");
+            var transition=(TextBlock)typeof(DistributionWindow).GetField("profileTransition",Private).GetValue(window);
             transition.Text="Synthetic stale transition"; transition.Visibility=Visibility.Visible;
             // Changing the donor text must reset the plan to null, the target issue to an empty
             // string, hide the transition and restore the start caption.
             gameFolder.Text=donor;
-            Check(typeof(DistributionWindow).GetField("plan",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window)==null &&
-                (string)typeof(DistributionWindow).GetField("targetIssue",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window)=="","Editing the donor path retained a stale installation plan or error");
+            Check(typeof(DistributionWindow).GetField("plan",Private).GetValue(window)==null &&
+                (string)typeof(DistributionWindow).GetField("targetIssue",Private).GetValue(window)=="","Editing the donor path retained a stale installation plan or error");
             Check(folder.Text==root && gameFolder.Text==donor && transition.Visibility==Visibility.Collapsed &&
                 (string)apply.Content=="Начать","Editing the donor changed the target or retained stale transition actions");
             Check(folder.IsEnabled && gameFolder.IsEnabled && choose.IsEnabled && gameButton.IsEnabled && settings.IsEnabled,"Idle source controls are disabled");
@@ -202,7 +202,7 @@ internal static class SaveImportUiTests {
                 // while the locked controls are inspected; the 10-second wait stops a missed
                 // release from hanging the suite.
                 Action<CancellationToken> action=delegate{Check(finish.Wait(TimeSpan.FromSeconds(10)),"Missing synthetic source job release");};
-                var work=(System.Threading.Tasks.Task<bool>)typeof(DistributionWindow).GetMethod("Job",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(window,new object[]{"Проверка интерфейса",action,new Action(delegate{completed=true;})});
+                var work=(System.Threading.Tasks.Task<bool>)typeof(DistributionWindow).GetMethod("Job",Private).Invoke(window,new object[]{"Проверка интерфейса",action,new Action(delegate{completed=true;})});
                 try {
                     Check(!folder.IsEnabled && !gameFolder.IsEnabled && !choose.IsEnabled && !gameButton.IsEnabled && !settings.IsEnabled && !inspect.IsEnabled && !apply.IsEnabled,
                         "Target, donor or action controls remained enabled during work");
@@ -210,7 +210,7 @@ internal static class SaveImportUiTests {
                 } finally { finish.Set(); Wait(work); }
                 Check(work.Result && completed && folder.IsEnabled && gameFolder.IsEnabled && choose.IsEnabled && gameButton.IsEnabled && settings.IsEnabled,
                     "Source controls were not restored after the injected job");
-                Check(folder.Text==root && gameFolder.Text==donor && typeof(DistributionWindow).GetField("plan",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(window)==null,
+                Check(folder.Text==root && gameFolder.Text==donor && typeof(DistributionWindow).GetField("plan",Private).GetValue(window)==null,
                     "Synthetic job changed source choices or restored a stale plan");
             }
             settings.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
@@ -357,7 +357,7 @@ internal static class SaveImportUiTests {
             // Windows still marked busy would refuse to close, so the private busy flag is cleared
             // first. Errors here are swallowed so that cleanup never hides the original failure or
             // skips writing the report.
-            foreach(var window in windows) if(!closed.Contains(window)) try{typeof(SaveImportWindow).GetField("busy",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).SetValue(window,false);window.Close();}catch{}
+            foreach(var window in windows) if(!closed.Contains(window)) try{typeof(SaveImportWindow).GetField("busy",Private).SetValue(window,false);window.Close();}catch{}
             SynchronizationContext.SetSynchronizationContext(original);
             // The report is written even after a failure, with the exception text on a FAIL line
             // and exit code 1.
