@@ -43,8 +43,8 @@ internal static class AutomaticProfilePolicyTests
             Write(root, "IxleZo/Defaults/Profile/plugins.txt", plugins);
             Write(root, "IxleZo/Defaults/Profile/loadorder.txt", Order(plugins));
         }
-        foreach (var name2 in new[] { "modlist.txt", "plugins.txt", "loadorder.txt" })
-            Write(root, Prefix + name2, Read(root, "IxleZo/Defaults/Profile/" + name2));
+        foreach (var listFile in new[] { "modlist.txt", "plugins.txt", "loadorder.txt" })
+            Write(root, Prefix + listFile, Read(root, "IxleZo/Defaults/Profile/" + listFile));
         Write(root, Prefix + "ixlezo-profile.json", "{\"format\":1,\"standardSeries\":\"2.3\"}");
         return root;
     }

@@ -74,8 +74,8 @@ internal static class CollectionFixesBloodchillTests {
             // Planning and commit only work on a real payload, so the run stops unless the live
             // ESP has exactly this size and SHA-256 digest.
             byte[] payload = Read(root, "MO2/mods/Velrelix - Bloodchill Entrance Fix/Velrelix - Bloodchill Entrance Fix.esp"); Check(payload != null && payload.Length == 12623 && DistributionProtocol.Hash(payload) == "399b6000174adc3adcd32441fa69feda8a285bc335a64d6e070cbdc9a0f1c976", "Exact reviewed v2 fixture missing");
-            foreach (string n3 in new[] { "\r\n", "\n" }) {
-                string root2 = Fixture(work, n3.Length == 2 ? "crlf" : "lf", payload, n3);
+            foreach (string newline in new[] { "\r\n", "\n" }) {
+                string root2 = Fixture(work, newline.Length == 2 ? "crlf" : "lf", payload, newline);
                 Dictionary<string, byte[]> before = Snapshot(root2);
                 FileChange[] plan = CollectionFixes.PlanAll(root2);
                 // Exactly one change per list is expected, and each one must pass the owned-change

@@ -355,13 +355,13 @@ internal static class FreshGraphicsDefaultsTests
         {
             // The personal INIs take every quality value from Values[3] plus a 3440x1440 display,
             // while the canonical copies stay at the fresh values.
-            string old232 = low.Read(i);
+            string personalIni = low.Read(i);
             foreach (Setting setting in SettingsStore.Quality.Where(q => q.File == i))
-                old232 = ModSettings.IniSet(old232, setting.Section + "/" + setting.Key, setting.Values[3]);
+                personalIni = ModSettings.IniSet(personalIni, setting.Section + "/" + setting.Key, setting.Values[3]);
             if (i == 2)
-                old232 = ModSettings.IniSet(ModSettings.IniSet(old232, "Display/iSize W", "3440"), "Display/iSize H", "1440");
+                personalIni = ModSettings.IniSet(ModSettings.IniSet(personalIni, "Display/iSize W", "3440"), "Display/iSize H", "1440");
             // The extra section must not reach the new character; a check below looks for it.
-            Text(root, old.Targets[i], old232 + "\r\n[PersonalGameplay]\r\nDoNotImport=1\r\n");
+            Text(root, old.Targets[i], personalIni + "\r\n[PersonalGameplay]\r\nDoNotImport=1\r\n");
             Text(root, "IxleZo/Defaults/Profile/" + Path.GetFileName(old.Targets[i]), low.Read(i));
         }
         LodPreferences lodOld = new LodPreferences();

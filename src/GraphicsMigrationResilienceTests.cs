@@ -163,7 +163,7 @@ static class GraphicsMigrationResilienceTests
    passes.Add("PASS unavailable, missing, busy and invalid optional sources preserve snapshots without blocking planning");
    // Adds a journal entry whose history does not exist, so one available and one unavailable
    // source are mixed in one plan.
-   var mixed=new Fixture(directory,"enbseries/mixed.fx",true,false);var dJournal=DistributionProtocol.Json.Deserialize<DistributionJournal>(File.ReadAllText(At(mixed.Root,mixed.Latest+"/journal.json")));dJournal.Files=dJournal.Files.Concat(new[]{new DistributionJournalEntry{Path="enbseries/missing-history.fx",After=DistributionProtocol.Hash(Bytes("absent official"))}}).ToArray();Put(mixed.Root,mixed.Latest+"/journal.json",Bytes(DistributionProtocol.Json.Serialize(dJournal)));
+   var mixed=new Fixture(directory,"enbseries/mixed.fx",true,false);var journal=DistributionProtocol.Json.Deserialize<DistributionJournal>(File.ReadAllText(At(mixed.Root,mixed.Latest+"/journal.json")));journal.Files=journal.Files.Concat(new[]{new DistributionJournalEntry{Path="enbseries/missing-history.fx",After=DistributionProtocol.Hash(Bytes("absent official"))}}).ToArray();Put(mixed.Root,mixed.Latest+"/journal.json",Bytes(DistributionProtocol.Json.Serialize(journal)));
    var mixedPlan=mixed.Plan();mixed.VerifyPlan(mixedPlan);DistributionSetupJournal.Commit(mixed.Root,mixedPlan,null);Check(mixed.Plan().Length==0,"Repeat migration changed already updated snapshot");
    // Marking the setup log as applying simulates an interruption; the later live edit must survive
    // the restore.

@@ -187,27 +187,27 @@ internal static class LegacyPresetCompatibilityTests {
             Reject(() => DistributionSetupJournal.CommitPost(raceRoot, racePlan), "Profile eligibility race accepted");
             Same(profileBefore);
 
-            string g0 = Fixture(work, "interrupted", assets, "\r\n", true);
-            var interruptedBefore = Snapshot(g0);
-            var changes = CollectionFixes.PlanAll(g0);
+            string interruptedRoot = Fixture(work, "interrupted", assets, "\r\n", true);
+            var interruptedBefore = Snapshot(interruptedRoot);
+            var changes = CollectionFixes.PlanAll(interruptedRoot);
             var setupJournal = new DistributionSetupLog {
                 State = "applying",
                 Files = changes.Select(c => new DistributionSetupEntry { Path = c.Path, Before = Convert.ToBase64String(c.Before), After = Convert.ToBase64String(c.After) }).ToArray()
             };
             // Simulates a crash: the journal says "applying" and only the first planned file has
             // been written.
-            Put(g0, ".velrelix-update/post-setup/0001.json", DistributionProtocol.Json.Serialize(setupJournal));
-            FileTransaction.Write(At(g0, changes[0].Path), changes[0].After);
+            Put(interruptedRoot, ".velrelix-update/post-setup/0001.json", DistributionProtocol.Json.Serialize(setupJournal));
+            FileTransaction.Write(At(interruptedRoot, changes[0].Path), changes[0].After);
             // Recovery must return every file, including the half-applied one, to its pre-plan
             // bytes.
-            DistributionSetupJournal.RecoverPost(g0);
+            DistributionSetupJournal.RecoverPost(interruptedRoot);
             Same(interruptedBefore);
-            CollectionFixes.ApplyInstalled(g0);
-            Check(CollectionFixes.PlanAll(g0).Length == 0, "Startup activation/recovery failed");
-            Put(g0, Prefix(Hero) + "modlist.txt", FileTransaction.Decode(Read(g0, Prefix(Hero) + "modlist.txt")) + "+Later personal" + "\r\n");
-            interruptedBefore = Snapshot(g0);
+            CollectionFixes.ApplyInstalled(interruptedRoot);
+            Check(CollectionFixes.PlanAll(interruptedRoot).Length == 0, "Startup activation/recovery failed");
+            Put(interruptedRoot, Prefix(Hero) + "modlist.txt", FileTransaction.Decode(Read(interruptedRoot, Prefix(Hero) + "modlist.txt")) + "+Later personal" + "\r\n");
+            interruptedBefore = Snapshot(interruptedRoot);
             // Restore must refuse rather than overwrite a modlist edited after the commit.
-            Reject(() => DistributionSetupJournal.Restore(g0), "Later edit overwritten");
+            Reject(() => DistributionSetupJournal.Restore(interruptedRoot), "Later edit overwritten");
             Same(interruptedBefore);
             lines.Add("PASS payload/profile eligibility races, interrupted journal recovery/retry, startup activation and later edit rollback guard");
 

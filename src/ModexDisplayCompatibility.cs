@@ -372,9 +372,9 @@ internal static class ModexDisplayCompatibilityTests {
 
 		string missing = Fixture(work, "new-userdata", next, "bdca47f63131972a0767bf1f6be44084dc4e85dca04f6811e83822759086f5a4");
 		File.Delete(At(missing, data));
-		FileChange[] created2 = ModexCompatibility.Plan(missing, null);
-		Check(created2.Length == 1 && created2[0].Before == null && created2[0].Path == Base + ModexDisplayCompatibility.UserData, "New userdata used wrong provider");
-		DistributionSetupJournal.CommitPost(missing, created2); DistributionSetupJournal.Restore(missing);
+		FileChange[] createdPlan = ModexCompatibility.Plan(missing, null);
+		Check(createdPlan.Length == 1 && createdPlan[0].Before == null && createdPlan[0].Path == Base + ModexDisplayCompatibility.UserData, "New userdata used wrong provider");
+		DistributionSetupJournal.CommitPost(missing, createdPlan); DistributionSetupJournal.Restore(missing);
 		Check(Read(missing, Base + ModexDisplayCompatibility.UserData) == null, "Rollback did not remove created userdata");
 
 		string priority = Fixture(work, "priority", next, "bdca47f63131972a0767bf1f6be44084dc4e85dca04f6811e83822759086f5a4");

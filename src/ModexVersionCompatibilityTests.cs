@@ -131,14 +131,14 @@ internal static class ModexVersionCompatibilityTests {
 
             // Pinned known-key defaults enable the implicit reference key, full key edit, save and rollback.
             var b = ControlSettings.Bindings.Single(x => x.id == "modex");
-            var c0 = new ControlSettings(g, Profile);
-            Check(c0.Available(b) && c0.Read(b) == 211, "Known DLL with {} lost default hotkey");
-            var planned = c0.Plan(new Dictionary<string, int> { { "modex", 199 } });
+            var controls = new ControlSettings(g, Profile);
+            Check(controls.Available(b) && controls.Read(b) == 211, "Known DLL with {} lost default hotkey");
+            var planned = controls.Plan(new Dictionary<string, int> { { "modex", 199 } });
             Check(planned.Count == 1 && planned[0].Path == "MO2/overwrite/Interface/Modex/user/settings.json", "Controls changed unrelated files");
             // Reading and planning must leave the "{}" settings bytes unchanged; only Apply may
             // write them.
             Check(FileTransaction.Decode(Read(g, "MO2/overwrite/Interface/Modex/user/settings.json")) == "{}", "Reading/planning modified settings");
-            c0.Apply(new Dictionary<string, int> { { "modex", 199 } }, null);
+            controls.Apply(new Dictionary<string, int> { { "modex", 199 } }, null);
             Check(new ControlSettings(g, Profile).Read(b) == 199, "New binding did not persist");
             FileTransaction.Restore(g, "controls", null);
             Same(snap);

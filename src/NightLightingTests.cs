@@ -104,18 +104,18 @@ internal static class NightLightingTests
 					c.Path.EndsWith(".ini")), "Unrelated asset changed on toggle");
 				foreach (var c in on.Where(c => c.Path != "IxleZo/night-lighting.json"))
 				{
-					var o1 = Value(c.Before);
-					var n1 = Value(c.After);
+					var originalValue = Value(c.Before);
+					var liftedValue = Value(c.After);
 					// The enabled value must equal the original plus 0.75 EV, compared through
 					// SameValue so formatting differences such as trailing zeros still match.
-					Check(SettingsStore.SameValue(n1, (double.Parse(o1,
+					Check(SettingsStore.SameValue(liftedValue, (double.Parse(originalValue,
 						System.Globalization.CultureInfo.InvariantCulture) + 0.75)
 						.ToString(System.Globalization.CultureInfo.InvariantCulture)),
 						"Incorrect brightness delta");
 					// Writing the old exposure back into the new text must reproduce the old text
 					// exactly, so the toggle may change nothing but the night exposure line.
 					Check(SettingsStore.SectionSet(EnbStyles.Ini(c.After), "ENBEFFECT.FX",
-						"CG.HDR.|- Night - Exposure (in EVs)", o1) == EnbStyles.Ini(c.Before),
+						"CG.HDR.|- Night - Exposure (in EVs)", originalValue) == EnbStyles.Ini(c.Before),
 						"Changed day/interior/color or other parameter");
 					count++;
 				}

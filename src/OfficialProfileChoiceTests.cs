@@ -194,14 +194,14 @@ static class OfficialProfileChoiceTests
                 // saved profile.
                 string[] opposite = Future(OmitDisabled(Fixture(15 - mask), true));
                 // Copies taken before the update show whether the update changed its inputs.
-                string[] pb = (string[])before.Clone(), pd = (string[])opposite.Clone();
+                string[] beforeCopy = (string[])before.Clone(), defaultsCopy = (string[])opposite.Clone();
                 string[] after = LegacyStandardProfile.UpdateOfficialLists(opposite, before);
                 SameChoices(before, after);
                 Check(Active(after[1], "NewCore.esp") && !Active(after[1], "Personal.esp"), "Core addition or personal extra changed");
                 Check(LegacyStandardProfile.OfficialLists(opposite, after), "Official identity lost");
                 // Updating an already updated profile must return identical lists.
                 Check(after.SequenceEqual(LegacyStandardProfile.UpdateOfficialLists(opposite, after)), "Repeat not byte-identical");
-                Check(before.SequenceEqual(pb) && opposite.SequenceEqual(pd), "Input mutated");
+                Check(before.SequenceEqual(beforeCopy) && opposite.SequenceEqual(defaultsCopy), "Input mutated");
                 ValidateHeaders(Path.Combine(directory, "matrix-" + mask + "-" + trimOrder), after);
             }
             results.Add("PASS 32 opposite-default combinations: omitted disabled plugin/order rows, missing enabled choice rows in defaults, graphics/content preservation, core addition, personal extras disabled, real MAST dependencies, active order, exact repeat and immutable inputs");

@@ -43,21 +43,21 @@ static class OfficialProfileUpdateTests
     {
         string root = AutomaticProfilePolicyTests.Fixture(scope, name, false);
         Put(root, "_CodexNotes/launcher-profile.txt", Hero);
-        foreach (string name2 in new[] { Hero, Sibling, Custom })
+        foreach (string profile in new[] { Hero, Sibling, Custom })
         {
             foreach (string file in Files)
             {
-                Put(root, Prefix(name2) + file, Text(root, "IxleZo/Defaults/Profile/" + file));
+                Put(root, Prefix(profile) + file, Text(root, "IxleZo/Defaults/Profile/" + file));
             }
             // "My race" and "Unlisted personal mod" are personal extras appended after the
             // official rows. In the modlist they start disabled.
-            Put(root, Prefix(name2) + "modlist.txt", Text(root, Prefix(name2) + "modlist.txt") + "-My race\r\n-Unlisted personal mod\r\n");
-            Put(root, Prefix(name2) + "plugins.txt", Text(root, Prefix(name2) + "plugins.txt") + "MyRace.esp\r\nUnlisted.esp\r\n");
-            Put(root, Prefix(name2) + "loadorder.txt", Text(root, Prefix(name2) + "loadorder.txt") + "MyRace.esp\r\nUnlisted.esp\r\n");
-            Put(root, Prefix(name2) + "ixlezo-profile.json", "{\"format\":1,\"customName\":\"keep " + name2 + "\"}");
-            Put(root, Prefix(name2) + "saves/Progress.ess", "ESS " + name2);
-            Put(root, Prefix(name2) + "saves/Progress.skse", "SKSE " + name2);
-            Put(root, Prefix(name2) + "SkyrimPrefs.ini", "[Display]\r\niSize W=2560\r\nfShadowDistance=4321\r\n");
+            Put(root, Prefix(profile) + "modlist.txt", Text(root, Prefix(profile) + "modlist.txt") + "-My race\r\n-Unlisted personal mod\r\n");
+            Put(root, Prefix(profile) + "plugins.txt", Text(root, Prefix(profile) + "plugins.txt") + "MyRace.esp\r\nUnlisted.esp\r\n");
+            Put(root, Prefix(profile) + "loadorder.txt", Text(root, Prefix(profile) + "loadorder.txt") + "MyRace.esp\r\nUnlisted.esp\r\n");
+            Put(root, Prefix(profile) + "ixlezo-profile.json", "{\"format\":1,\"customName\":\"keep " + profile + "\"}");
+            Put(root, Prefix(profile) + "saves/Progress.ess", "ESS " + profile);
+            Put(root, Prefix(profile) + "saves/Progress.skse", "SKSE " + profile);
+            Put(root, Prefix(profile) + "SkyrimPrefs.ini", "[Display]\r\niSize W=2560\r\nfShadowDistance=4321\r\n");
         }
         // Enabling "My race" and starring MyRace.esp only in Custom makes it differ from the
         // defaults. The update must then leave it untouched, while Hero and Sibling keep those

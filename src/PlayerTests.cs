@@ -37,11 +37,11 @@ static class PlayerTests
    Check(presets.Length>=11,"Missing real presets");
    Check(Array.Exists(presets,f=>f.problem==null),"No usable presets found");
    Check(ControlSettings.Codes.Length==ControlSettings.Names.Length&&System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(ControlSettings.Codes))==ControlSettings.Codes.Length,"Duplicate key codes");
-   ControlSettings keyboard0=new ControlSettings(root,Playthroughs.Current(root));
+   ControlSettings liveControls=new ControlSettings(root,Playthroughs.Current(root));
    // Bindings in the two core groups must all resolve on the installed profile; other groups are
    // only read if available.
-   Check(System.Linq.Enumerable.All(System.Linq.Enumerable.Where(ControlSettings.Bindings,b=>b.group=="Действия"||b.group=="Колесо"),keyboard0.Available),"Installed core keybinding not resolved");
-   foreach(ControlBinding binding in System.Linq.Enumerable.Where(ControlSettings.Bindings,keyboard0.Available))keyboard0.Read(binding);
+   Check(System.Linq.Enumerable.All(System.Linq.Enumerable.Where(ControlSettings.Bindings,b=>b.group=="Действия"||b.group=="Колесо"),liveControls.Available),"Installed core keybinding not resolved");
+   foreach(ControlBinding binding in System.Linq.Enumerable.Where(ControlSettings.Bindings,liveControls.Available))liveControls.Read(binding);
    // A fresh GUID folder keeps each run's fixtures apart from earlier runs and from the live
    // install.
    string disposable=Path.Combine(root,"_CodexNotes/player-tests-"+Guid.NewGuid().ToString("N"));
@@ -167,8 +167,8 @@ static class PlayerTests
     string logical=ModSettings.ResolveOptional(root,existingModlist,source);
     if(logical!=null)
     {
-     string full0=Path.Combine(root,logical.Replace('/',Path.DirectorySeparatorChar));
-     Put(disposable,logical,File.ReadAllText(full0));
+     string livePath=Path.Combine(root,logical.Replace('/',Path.DirectorySeparatorChar));
+     Put(disposable,logical,File.ReadAllText(livePath));
     }
    }
    ControlSettings editor=new ControlSettings(disposable,keyTest);
@@ -190,7 +190,7 @@ static class PlayerTests
    // install at the start.
    FileTransaction.Restore(disposable,"controls",null);
    Check(new ControlSettings(disposable,keyTest).Read(System.Linq.Enumerable.Single(ControlSettings.Bindings,b=>b.id=="dodge"))==
-         keyboard0.Read(System.Linq.Enumerable.Single(ControlSettings.Bindings,b=>b.id=="dodge")),"Keyboard restore failed");
+         liveControls.Read(System.Linq.Enumerable.Single(ControlSettings.Bindings,b=>b.id=="dodge")),"Keyboard restore failed");
    PlayerData.PrepareLaunch(disposable,profile);
    // PrepareLaunch must create the requests folder that the handoff relies on.
    Check(Directory.Exists(Path.Combine(disposable,(data.Base+"requests").Replace('/',Path.DirectorySeparatorChar))),"Launch directories missing");

@@ -30,10 +30,10 @@ internal static class PortablePathsTests
      if (!File.Exists(source) && rel == "Data/CalienteTools/BodySlide/Config.xml") source = FileTransaction.Within(root, "MO2/mods/BodySlide_and_Outfit_Studio_/CalienteTools/BodySlide/Config.xml");
      File.Copy(source, target);
     }
-    string ini2 = FileTransaction.Within(sandbox, "MO2/ModOrganizer.ini");
+    string sandboxIni = FileTransaction.Within(sandbox, "MO2/ModOrganizer.ini");
     // Adds a tool that sits outside the pack, to check that rebasing leaves paths outside the old
     // root alone.
-    if (!ini.Contains("D:/PGPatcher/PGPatcher.exe")) File.AppendAllText(ini2, "\r\n99\\binary=D:/PGPatcher/PGPatcher.exe\r\n99\\workingDirectory=D:/PGPatcher\r\n99\\title=External fixture tool\r\n");
+    if (!ini.Contains("D:/PGPatcher/PGPatcher.exe")) File.AppendAllText(sandboxIni, "\r\n99\\binary=D:/PGPatcher/PGPatcher.exe\r\n99\\workingDirectory=D:/PGPatcher\r\n99\\title=External fixture tool\r\n");
     string customBody = "MO2/overwrite/CalienteTools/BodySlide/Config.xml";
     FileTransaction.Write(FileTransaction.Within(sandbox, customBody), File.ReadAllBytes(FileTransaction.Within(root, "MO2/mods/BodySlide_and_Outfit_Studio_/CalienteTools/BodySlide/Config.xml")));
     foreach (FileChange change in PortableTools.Plan(sandbox, "Velrelix 2.2 - Personal 18+")) FileTransaction.Write(FileTransaction.Within(sandbox, change.Path), change.After);

@@ -153,11 +153,11 @@ internal static class RfadDismemberingTests {
         Check(U.GetString(edit).Contains("+User  \r\n-Other\r\n"), "Unrelated spaces/newlines lost");
         Check(edit.SequenceEqual(RfadDismemberingStrings.Edit(edit, new[]{"RFAD - Dismembering Russian Strings Fix"}, "RFAD - Dismembering Russian Strings Fix")), "Edit not repeat-safe");
 
-        RfadAppearanceManifest m2;
+        RfadAppearanceManifest appearanceManifest;
         using (Stream s=typeof(RfadAppearance).Assembly.GetManifestResourceStream("RfadAppearance.json"))
         using (StreamReader read=new StreamReader(s))
-            m2=new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength=33554432 }.Deserialize<RfadAppearanceManifest>(read.ReadToEnd());
-        byte[] appearance=U.GetBytes("# world and DF\r\n+DF\r\n+Unrelated user mod\r\n"+string.Join("\r\n",m2.Donors.Select(n=>"+"+n))+"\r\n");
+            appearanceManifest=new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength=33554432 }.Deserialize<RfadAppearanceManifest>(read.ReadToEnd());
+        byte[] appearance=U.GetBytes("# world and DF\r\n+DF\r\n+Unrelated user mod\r\n"+string.Join("\r\n",appearanceManifest.Donors.Select(n=>"+"+n))+"\r\n");
         // Every appearance mode is crossed with both the canonical and an adopted fix name. Each
         // planner must be a fixed point of the other's output, with the fix placed right after the
         // visual pack and before DF.

@@ -1279,8 +1279,8 @@ internal static class RfadInstallTests
                 "Paused install was marked complete");
             var partial = Directory.GetFiles(Path.Combine(paused, ".rfad-update", "stage"), "*.part").Single();
             Check(File.ReadAllText(partial) == "ONE-CHUNK", "Verified first chunk not retained");
-            var first3 = resume.Files[0].Chunks[0];
-            File.Delete(Path.Combine(paused, ".rfad-update", "cache", first3 + ".zst"));
+            var firstChunk = resume.Files[0].Chunks[0];
+            File.Delete(Path.Combine(paused, ".rfad-update", "cache", firstChunk + ".zst"));
             calls = 0;
             RfadInstall.RunAt(paused, resume.Release(3), false, CancellationToken.None, null,
                 (c, s) => { Interlocked.Increment(ref calls); return resume.Fetch(c, s); }, () => { }, null, false, null, null, false, null, null);
@@ -1334,10 +1334,10 @@ internal static class RfadInstallTests
             Reject(() => RfadInstall.ValidateRange(System.Net.HttpStatusCode.PartialContent, 4, "bytes 8-11/*", 8, 4), "Unknown range total accepted");
 
             var longRoot = Make(area, "long-path");
-            var long1 = new Data();
+            var longPathData = new Data();
             var longRelative = "Data/" + new string('a', 75) + "/" + new string('b', 75) + "/" + new string('c', 40) + ".bin";
-            long1.Add(longRelative, "managed", "LONG-PATH");
-            Install(longRoot, long1, 1);
+            longPathData.Add(longRelative, "managed", "LONG-PATH");
+            Install(longRoot, longPathData, 1);
             var longInstalled = longRoot + "\\" + longRelative.Replace('/', '\\');
             Check(longInstalled.Length > 260 && File.ReadAllText(@"\\?\" + longInstalled) == "LONG-PATH", "Long-path installation failed");
             Check(File.ReadAllText(Path.Combine(untouched, "sentinel.txt")) == "VELRELIX PRIVATE", "Isolation sentinel changed");

@@ -83,19 +83,19 @@ namespace IxleZo.Updater {
      string liveLoadorder=File.ReadAllText(liveBefore.At("MO2/profiles/"+liveBefore.ProfileName+"/loadorder.txt"));
      // Every profile combination remains data-driven without mutating the real install.
      for(int ordinator=0;ordinator<2;ordinator++) for(int companion=0;companion<2;companion++){
-      string[] plan3=Playthroughs.Plan(liveBefore.Read(0),livePlugins,liveLoadorder,ordinator==1,companion==1);
-      plan3=CombatCompatibility.Plan(root,plan3[0],plan3[1],plan3[2]);
-      Playthroughs.Validate(root,plan3[0],plan3[1]);
-      Check(SettingsStore.Active(plan3[0],"Ordinator 9.35.0")==(ordinator==1),"Ordinator flag");
+      string[] baseLists=Playthroughs.Plan(liveBefore.Read(0),livePlugins,liveLoadorder,ordinator==1,companion==1);
+      baseLists=CombatCompatibility.Plan(root,baseLists[0],baseLists[1],baseLists[2]);
+      Playthroughs.Validate(root,baseLists[0],baseLists[1]);
+      Check(SettingsStore.Active(baseLists[0],"Ordinator 9.35.0")==(ordinator==1),"Ordinator flag");
       // Apothecary, Thaumaturgy and Smithing must be active exactly when Ordinator is not, so the
       // two perk setups are never both enabled.
-      Check(SettingsStore.Active(plan3[0],"Apothecary - An Alchemy Overhaul")==(ordinator==0),"Apothecary flag");
-      Check(SettingsStore.Active(plan3[0],"Thaumaturgy - An Enchanting Overhaul")==(ordinator==0),"Thaumaturgy flag");
-      Check(SettingsStore.Active(plan3[0],"Smithing Perk Overhaul")==(ordinator==0),"Smithing flag");
-      Check(SettingsStore.Active(plan3[0],"Experience - MCM")==(companion==1),"XP companion missing");
+      Check(SettingsStore.Active(baseLists[0],"Apothecary - An Alchemy Overhaul")==(ordinator==0),"Apothecary flag");
+      Check(SettingsStore.Active(baseLists[0],"Thaumaturgy - An Enchanting Overhaul")==(ordinator==0),"Thaumaturgy flag");
+      Check(SettingsStore.Active(baseLists[0],"Smithing Perk Overhaul")==(ordinator==0),"Smithing flag");
+      Check(SettingsStore.Active(baseLists[0],"Experience - MCM")==(companion==1),"XP companion missing");
       // Each of the 4 base combinations is fed through another 2×2 quest/plant choice, which gives
       // the 16 transitions listed in the PASS line.
-      for(int quests=0;quests<2;quests++) for(int plants=0;plants<2;plants++){ var plan4=Playthroughs.Plan(plan3[0],plan3[1],plan3[2],quests==1,plants==1); plan4=CombatCompatibility.Plan(root,plan4[0],plan4[1],plan4[2]); Playthroughs.Validate(root,plan4[0],plan4[1]); }
+      for(int quests=0;quests<2;quests++) for(int plants=0;plants<2;plants++){ var transitionLists=Playthroughs.Plan(baseLists[0],baseLists[1],baseLists[2],quests==1,plants==1); transitionLists=CombatCompatibility.Plan(root,transitionLists[0],transitionLists[1],transitionLists[2]); Playthroughs.Validate(root,transitionLists[0],transitionLists[1]); }
      }
      // Create an isolated temporary profile structure, headers and rule resolution.
      string rules=At(sandbox,"rules"); Directory.CreateDirectory(At(rules,"MO2/overwrite"));
@@ -107,8 +107,8 @@ namespace IxleZo.Updater {
      string source="MO2/profiles/Velrelix 2.2 - Personal 18+/";
      // modFiles indexes 1 to 3 become "+" rows and indexes 0 and 4 become "-" rows. A trailing
      // disabled "-Experience" row matches the empty Experience folder.
-     string root18=string.Join("\r\n",modFiles.Select((p,i)=>(i>=1&&i<=3?"+":"-")+p[0]))+"\r\n-Experience\r\n";
-     Put(rules,source+"modlist.txt",root18);
+     string sourceModlist=string.Join("\r\n",modFiles.Select((p,i)=>(i>=1&&i<=3?"+":"-")+p[0]))+"\r\n-Experience\r\n";
+     Put(rules,source+"modlist.txt",sourceModlist);
      Put(rules,source+"plugins.txt","*Apothecary.esp\r\n*Thaumaturgy.esp\r\n*Smithing Perks Overhaul SE.esp\r\n");
      Put(rules,source+"loadorder.txt","Apothecary.esp\r\nThaumaturgy.esp\r\nSmithing Perks Overhaul SE.esp\r\n");
      Put(rules,source+"settings.ini","[General]\r\nLocalSaves=true\r\nLocalSettings=true\r\n");
@@ -120,7 +120,7 @@ namespace IxleZo.Updater {
      // The new profile's saves folder must be empty, because saves from the source character
      // belong to a different plugin setup.
      Check(Directory.GetFiles(At(rules,"MO2/profiles/"+created+"/saves")).Length==0,"Old saves copied into incompatible playthrough");
-     Check(File.ReadAllText(At(rules,source+"saves/existing.ess"))=="saved-character" && File.ReadAllText(At(rules,source+"modlist.txt"))==root18,"Original character changed");
+     Check(File.ReadAllText(At(rules,source+"saves/existing.ess"))=="saved-character" && File.ReadAllText(At(rules,source+"modlist.txt"))==sourceModlist,"Original character changed");
      var createdSettings=new SettingsStore(rules,created);
      Check(createdSettings.Targets[0].Contains(created),"Graphics targets original profile");
      Playthroughs.Select(rules,"Velrelix 2.2 - Personal 18+");
