@@ -57,7 +57,7 @@ internal static class PreviewWorker {
                     long vertexCount = 0, triangleCount = 0;
                     int shapeCount = 0;
                     // Bounds start at the opposite infinities so the first vertex sets both; they
-                    // are written as null when no vertex was read.
+                    // are written as null when no vertex reached them.
                     double[] min = new[] { double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity };
                     double[] max = new[] { double.NegativeInfinity, double.NegativeInfinity, double.NegativeInfinity };
                     // Names the model being worked on, so after a crash or hang it shows which one
@@ -129,7 +129,7 @@ internal static class PreviewWorker {
                     index++;
                     // Status "invisible" means Export found every shape hidden or see-through and
                     // returned no file.
-                    results.WriteLine(FileTransaction.Json.Serialize(new { model = logical, status = error != null ? "error" : file.Length == 0 ? "invisible" : "ok", error = error, file = file, vertices = vertexCount, triangles = triangleCount, shapes = shapeCount, min = vertexCount > 0 ? min : null, max = vertexCount > 0 ? max : null, textures = textureWarnings.Distinct().ToArray(), dependencies = modAssets.Dependencies() }));
+                    results.WriteLine(FileTransaction.Json.Serialize(new { model = logical, status = error != null ? "error" : file.Length == 0 ? "invisible" : "ok", error = error, file = file, vertices = vertexCount, triangles = triangleCount, shapes = shapeCount, min = min[0] <= max[0] ? min : null, max = min[0] <= max[0] ? max : null, textures = textureWarnings.Distinct().ToArray(), dependencies = modAssets.Dependencies() }));
                     // Every 20 models the progress count is replaced atomically and a collection
                     // is forced to free the meshes built for the audit.
                     if (index % 20 == 0) { CatalogStore.Atomic(job + ".progress", index.ToString()); GC.Collect(); }
